@@ -1,0 +1,13 @@
+namespace rmsql.Helper
+{
+    /// <summary>
+    /// The values aren't contiguous: warning is 4, not 3.
+    /// </summary>
+    enum eSeverity
+    {
+            none=0,
+            info,
+            error,
+            warning=4
+    };
+}
