@@ -11,6 +11,14 @@ namespace vcdbaPSlib
 	/// </summary>
 	public class Logger
 	{
+        // Levels passed to Write: 1 also shows the entry on the console, 0 writes the log file only.
+        public const int LevelFull = 1, LevelTraceOnly = 0;
+        public const int LOGGER_INFO = 1, LOGGER_DEBUG = 0;
+        public const int ERR_LEVEL_ERROR = 1, ERR_LEVEL_INFO_UI = 1, ERR_LEVEL_ERROR_UI = 1, ERR_LEVEL_DEBUG = 0;
+        public static class RMSAction { public const int TUI_Action = 1, TUI_Error = 1, Debug = 0; }
+        public static class MsgType { public const int Message = 1, Error = 1, Info = 0; }
+        public static class LoggingSeverity { public const int CRITICAL = 1; }
+
 		// An object that contains error messages created in this solution
 		private static string outputMessage = null;
 
@@ -84,6 +92,14 @@ namespace vcdbaPSlib
         {
             return Write(logFile, logEntry, (int)0);
 
+        }
+
+        /// <summary>
+        /// Errors and warnings reach the console; info stays in the log file.
+        /// </summary>
+        public static bool Write(string logFile, string logEntry, eSeverity severity)
+        {
+            return Write(logFile, logEntry, severity >= eSeverity.error ? 1 : 0);
         }
 
         /// <summary>
@@ -245,4 +261,12 @@ namespace vcdbaPSlib
             regCurrentVersion.Close();
         }
 	}
+
+    /// <summary>
+    /// Status levels for Logger.Write.
+    /// </summary>
+    public static class Output
+    {
+        public const int DEFAULT_STATUS = 1, DEBUG_STATUS = 0;
+    }
 }

@@ -9,7 +9,6 @@ using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using RM.SQLSvrOps.CLI;
 using RM.InFormCLI;
 
 

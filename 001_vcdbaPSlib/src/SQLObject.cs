@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using System.Diagnostics;
-using RmSqlOps.CLI.Net;
 using RM.Utils;
 using System.Runtime.Remoting;
 using Microsoft.Win32;

@@ -10,7 +10,6 @@ using System.IO;
 using System.Security.Principal;
 
 using RM.Utils;
-using RM.SqlOps;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 

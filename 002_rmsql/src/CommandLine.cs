@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using vcdbaPSlib;
 using RM.Utils;
 using RM.InFormCLI;
-using Microsoft.SqlServer.Management.Smo.Wmi;
 using Microsoft.Win32;
 using rmsql.Helper;
 namespace rmsql

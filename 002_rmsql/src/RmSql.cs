@@ -42,7 +42,7 @@ namespace rmsql
                 // before any remote object is used, and registering it again in the same process
                 // throws.
                 TcpChannel channel = new TcpChannel();
-                ChannelServices.RegisterChannel(channel, true);
+                ChannelServices.RegisterChannel(channel, false);
 
                 RM.Utils.LoggerNet rmSqlLogger = new RM.Utils.LoggerNet();
                 rmSqlLogger.Initialize("rmsql");

@@ -8,6 +8,15 @@ public class CVcdbaDirectory
 	DirectoryInfo m_di;
 
 	/// <summary>
+	/// The folder that DeleteFamilyIfOnlyChild works on.
+	/// </summary>
+	public CVcdbaDirectory(string dirPath)
+	{
+		m_sDirPath = dirPath;
+		m_di = new DirectoryInfo(dirPath);
+	}
+
+	/// <summary>
 	/// Bubble sort, in place, oldest access time first. The strict comparison keeps files with
 	/// equal times in their original order. An empty list is left untouched.
 	/// </summary>

@@ -4,7 +4,6 @@ using System.Net;
 
 using vcdbaPSlib;
 using RM.Utils;
-using RM.Utils.CLI;
 using Microsoft.Win32;
 using rmsql.Helper;
 
@@ -84,7 +83,7 @@ namespace rmsql.Commands
                 nbucmd = "";
                 // Fills nbucmd, physicalHostName and IsClustered. physicalHostName is used later
                 // by the storage check and CreateVC.
-                Smo.GetSqlNetworkProperties(log, virtualserver, instance, out nbucmd, out physicalHostName, out IsClustered);
+                Smo.GetSqlNetworkProperties(log, virtualserver, instance, ref nbucmd, ref physicalHostName, ref IsClustered);
 
                 //validate logical server name      
                 returnValue = RmsShared.ValidateServer(virtualserver);
@@ -108,8 +107,8 @@ namespace rmsql.Commands
                 if (returnValue != 0)
                     return returnValue;
 
-                RmsShared.CreateSQLObject(targetserver, out sqlObject);
-                RmsShared.CreateRmSqlObject(targetserver, out rmsqlObject);
+                RmsShared.CreateSQLObject(targetserver, ref sqlObject);
+                RmsShared.CreateRmSqlObject(targetserver, ref rmsqlObject);
                 Logger.Write(log, "<<Backup function called>>");
                 // A given timestamp means an existing virtual copy is backed up, so no new copy is
                 // made.
@@ -162,7 +161,7 @@ namespace rmsql.Commands
                         bool isPreRun = false;
                         string output = "";
 
-                        returnValue = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), out output, out isPreRun, out retentionLockValue);
+                        returnValue = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), ref output, ref isPreRun, ref retentionLockValue);
 
                         if (returnValue != 0)
                         {
@@ -171,7 +170,7 @@ namespace rmsql.Commands
                     }
 
                     // create new virtual copy
-                    RmsShared.CreateVC(virtualserver, database, instance, this.physicalHostName, nbucmd, copyBackup, false, retentionLockValue, out timestamp);
+                    RmsShared.CreateVC(virtualserver, database, instance, this.physicalHostName, nbucmd, copyBackup, false, retentionLockValue, ref timestamp);
                     createVC = true;
 
                 }//end of create point-in-time vc
@@ -203,7 +202,7 @@ namespace rmsql.Commands
                 backupkey.SetValue("backuphost", targetserver);
                 
                 // virtualCopySourceHost is always empty at this point.
-                RmsShared.Mount(sqlObject, timestamp, virtualserver, targetserver, virtualCopySourceHost, database, instance, RmsShared.DataFilePath, out mount);
+                RmsShared.Mount(sqlObject, timestamp, virtualserver, targetserver, virtualCopySourceHost, database, instance, RmsShared.DataFilePath, ref mount);
 
                 //save mount information to registry
                 backupkey.SetValue("mount", mount);

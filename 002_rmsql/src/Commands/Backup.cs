@@ -4,7 +4,6 @@ using System.Net;
 
 using vcdbaPSlib;
 using RM.Utils;
-using RM.Utils.CLI;
 using Microsoft.Win32;
 using rmsql.Helper;
 

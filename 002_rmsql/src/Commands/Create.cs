@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RM.Utils;
-using RM.SQL;
 using System.Collections;
 using Microsoft.Win32;
 using vcdbaPSlib;

@@ -1,6 +1,4 @@
-using RM.Utils.SnapX;
 using rmsql.Helper;
-using RMsql.Helper;
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -12,7 +10,7 @@ namespace rmsql.Commands
     /// Implements the display command: reads one server's repository XML and prints either a table
     /// of its virtual copies or the details of the copy with the timestamp given by -t.
     /// </summary>
-    class Display : RMsql.Helper.ICmd
+    class Display : ICmd
     {
         /// <summary>
         /// Filled once by the static constructor and shared by every instance; Validate checks
@@ -116,7 +114,7 @@ namespace rmsql.Commands
             {
                 return errCode;
             }
-            RmsShared.CreateRCObject(pInputServer, out rco);
+            RmsShared.CreateRCObject(pInputServer, ref rco);
 
             // The path is "<data path><SERVER>\<SERVER>_<repository file>", so getDataPath must
             // end in a separator. For server SQL1 this gives "...SQL1\SQL1_" followed by the

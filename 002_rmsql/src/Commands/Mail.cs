@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using rmsql.Helper;
-using RM.Utils.SnapX;
-using RMsql.Helper;
 using vcdbaPSlib;
 
 namespace rmsql.Commands
@@ -10,7 +8,7 @@ namespace rmsql.Commands
     /// <summary>
     /// Sends a test e-mail using the SMTP settings stored for a server and instance.
     /// </summary>
-    class Mail : RMsql.Helper.ICmd
+    class Mail : ICmd
     {
         private static Dictionary<string, OptionProperties> _supportedFlags;
 

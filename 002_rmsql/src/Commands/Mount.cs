@@ -91,7 +91,7 @@ namespace rmsql.Commands
 				if(!bypass)
                     RmsShared.CheckOwnerName(timestamp, virtualserver);
                 RmsShared.Mount(sqlobj, timestamp, virtualserver, targetserver, mountpoint,
-                                              database, instance, RmsShared.DataFilePath, out diff);
+                                              database, instance, RmsShared.DataFilePath, ref diff);
             }
             catch (RmException rme)
             {

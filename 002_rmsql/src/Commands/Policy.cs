@@ -4,7 +4,6 @@ namespace rmsql.Commands
     using System.Collections.Generic;
     using System.Net;
     using RM.Utils;
-    using RM.GUI.Config;
     using vcdbaPSlib;
     using System.IO;
     using RM.InFormCLI;
@@ -105,7 +104,7 @@ namespace rmsql.Commands
 				string version;
 				if (flags.ContainsKey("exp"))
 				{
-				    retVal = RmsShared.ExtractExpirationTime(flags["exp"][0].Trim(), out newExpiration);
+				    retVal = RmsShared.ExtractExpirationTime(flags["exp"][0].Trim(), ref newExpiration);
 					if (retVal != 0)
 					{
 						return retVal;
@@ -126,7 +125,7 @@ namespace rmsql.Commands
 					}
 					
 					version = null;
-					InFormCliNet.GetInFormVersion(out version);
+					InFormCliNet.GetInFormVersion(ref version);
 					Logger.Write(RmsShared.log, "version: " + version, Logger.MsgType.Info);
 					// This is an ordinal string comparison, not a numeric one. For example,
 					// "2.10.0" sorts before "2.3.1" and is rejected.

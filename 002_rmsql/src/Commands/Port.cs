@@ -82,7 +82,7 @@ namespace rmsql.Commands
             {
                 RmsShared.CreateSQLObject(virtualserver, ref sqlobj);
                 //Now check to see whether this host has sql server installed
-                ret = sqlobj.OperateRemoteReg("get", "Version", null, out result);
+                ret = sqlobj.OperateRemoteReg("get", "Version", null, ref result);
 
             }
             catch (Exception e)
@@ -101,7 +101,7 @@ namespace rmsql.Commands
 
             if (portNumber != 0)
             {
-                ret = sqlobj.OperateRemoteReg("set", "PortNo", portNumber.ToString(), out result);
+                ret = sqlobj.OperateRemoteReg("set", "PortNo", portNumber.ToString(), ref result);
                 if (ret == 1)
                 {
                     Logger.Write(log, "Portconfig error: can not set port.", Logger.RMSAction.Debug);
@@ -116,7 +116,7 @@ namespace rmsql.Commands
             }
             else
             {
-                ret = sqlobj.OperateRemoteReg("get", "PortNo", null, out result);
+                ret = sqlobj.OperateRemoteReg("get", "PortNo", null, ref result);
 
                 if (ret == 1)
                 {

@@ -82,8 +82,8 @@ namespace rmsql.Commands
                 if (targetserver.ToUpper().Equals(Dns.GetHostName().ToUpper()))
                 {
                     Logger.Write(log, "Running postbackup on server [" + targetserver + "]", Output.DEBUG_STATUS);
-                    RmsShared.CreateSQLObject(targetserver, out sqlobj);
-                    RmsShared.CreateRmSqlObject(targetserver, out rmssobj); 
+                    RmsShared.CreateSQLObject(targetserver, ref sqlobj);
+                    RmsShared.CreateRmSqlObject(targetserver, ref rmssobj); 
                         // Check if target need cleanup
                     returnval = RmsShared.backupcleanup(sqlobj, timestamp, virtualserver, targetserver, database, instance,true);
                     // A failed cleanup is only logged and PostBackup still runs, so the status
@@ -103,11 +103,11 @@ namespace rmsql.Commands
                 {
                     // The writer and repository XML files on this node are deleted before the
                     // command is forwarded, because the target cannot remove files kept here.
-                    RmsShared.CreateSQLObject(Dns.GetHostName().ToUpper(), out sqlobj);
+                    RmsShared.CreateSQLObject(Dns.GetHostName().ToUpper(), ref sqlobj);
                     RmsShared.DeleteWriterXml(timestamp, virtualserver, sqlobj);
                     // Cleanup the repository xmls created on vdi node
                     RmsShared.DeleteRepositoryXmls(timestamp, virtualserver, sqlobj);
-                    RmsShared.CreateRCObject(targetserver, out rcobj);
+                    RmsShared.CreateRCObject(targetserver, ref rcobj);
                     Logger.Write(log, "Sending command [" + arguments + "] to target server [" + targetserver + "]", Output.DEBUG_STATUS);
                     // The call is sent without waiting, so this method returns before the target
                     // has finished and does not see its result.

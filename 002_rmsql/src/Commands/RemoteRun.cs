@@ -4,7 +4,6 @@ namespace rmsql.Commands
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;
-    using RM.CLI.Net;
     using RM.InFormCLI;
     using RM.Utils;
     using rmsql.Helper;

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using vcdbaPSlib;
 
 using RM.Utils;
-using RM.Utils.CLI;
 using Microsoft.Win32;
 using rmsql.Helper;
 
@@ -29,7 +28,7 @@ namespace rmsql.Commands
                 return returnValue;
             }
 
-            RmsShared.CreateSQLObject(virtualserver, out sqlObject);
+            RmsShared.CreateSQLObject(virtualserver, ref sqlObject);
 
             // To be safe, check the desired output folder on local host and create
             // it if it does not already exist
@@ -42,7 +41,7 @@ namespace rmsql.Commands
 
             string remoteFileName = "";
             string fileName = "";
-            if (sqlObject.GenerateRMReport(out remoteFileName, out fileName))
+            if (sqlObject.GenerateRMReport(ref remoteFileName, ref fileName))
             {
                 // CreateNew throws if a file with the report's name is already in the output
                 // folder.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using vcdbaPSlib;
-using RM.Utils.CLI;
 
 namespace rmsql.Commands
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using rmsql.Helper;
-using RMsql.Helper;
 using vcdbaPSlib;
 using System.IO;
 using System.Net;
@@ -12,7 +11,7 @@ namespace rmsql.Commands
     /// Shows the repository location on the local host, or moves it with -a, keeping the old data
     /// when -r is given.
     /// </summary>
-    class Repository : RMsql.Helper.ICmd
+    class Repository : ICmd
     {
         private static Dictionary<string, OptionProperties> _supportedFlags;
         private string alterLocation = "";
@@ -93,7 +92,7 @@ namespace rmsql.Commands
             try
             {
                 /* Local Server only ~ alter location */
-                RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), out rso);
+                RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), ref rso);
                 // Empty server, instance and database arguments are passed; this is the path
                 // printed as "from" in the move message.
                 rso.GetRepositoryPath("", "", "", out repositoryPath);

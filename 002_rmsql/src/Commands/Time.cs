@@ -118,10 +118,10 @@ namespace rmsql.Commands
             }
             try
             {
-                RmsShared.CreateSQLObject(virtualserver, out sqlobj);
+                RmsShared.CreateSQLObject(virtualserver, ref sqlobj);
                 // The read of "Version" acts as a probe that the registry key can be opened before
                 // anything is written; a return of 1 is taken as a missing or broken installation.
-                returnval = sqlobj.OperateRemoteReg("get", "Version", null, out value);
+                returnval = sqlobj.OperateRemoteReg("get", "Version", null, ref value);
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace rmsql.Commands
             // settings written before it stay changed.
             if (backupTimeout != 0)
             {
-                returnval = sqlobj.OperateRemoteReg("setDword", "BackupTimeout", backupTimeout.ToString(), out value);
+                returnval = sqlobj.OperateRemoteReg("setDword", "BackupTimeout", backupTimeout.ToString(), ref value);
                 if (returnval == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not set port.", Output.DEBUG_STATUS);
@@ -148,7 +148,7 @@ namespace rmsql.Commands
             }
             if (promoteTimeout != 0)
             {
-                returnval = sqlobj.OperateRemoteReg("setDword", "PromoteTimeOut", promoteTimeout.ToString(), out value);
+                returnval = sqlobj.OperateRemoteReg("setDword", "PromoteTimeOut", promoteTimeout.ToString(), ref value);
                 if (returnval == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not set port.", Output.DEBUG_STATUS);
@@ -160,7 +160,7 @@ namespace rmsql.Commands
             // restart.
             if (analyzeInterval != 0)
             {                
-                returnval = sqlobj.OperateRemoteReg("setDword", "AnalyzeInterval", analyzeInterval.ToString(), out value);
+                returnval = sqlobj.OperateRemoteReg("setDword", "AnalyzeInterval", analyzeInterval.ToString(), ref value);
                 if (returnval  == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not set port.", Output.DEBUG_STATUS);
@@ -173,14 +173,14 @@ namespace rmsql.Commands
             // writes nothing.
             if (backupTimeout == 0 && promoteTimeout == 0 && analyzeInterval == 0)
             {
-                returnval = sqlobj.OperateRemoteReg("getDword", "PromoteTimeOut", null, out value);
+                returnval = sqlobj.OperateRemoteReg("getDword", "PromoteTimeOut", null, ref value);
                 if(returnval == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not get PromoteTimeOut.", Output.DEBUG_STATUS);
                     return Command.FAILURE;
                 }
                 Logger.Write(log, "The promote time out is [" + value + "] seconds. \n", Output.DEFAULT_STATUS);
-                returnval = sqlobj.OperateRemoteReg("getDword", "BackupTimeout", null, out value);
+                returnval = sqlobj.OperateRemoteReg("getDword", "BackupTimeout", null, ref value);
                 if (returnval == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not get BackupTimeout.", Output.DEBUG_STATUS);
@@ -188,7 +188,7 @@ namespace rmsql.Commands
                 }
                 Logger.Write(log, "The backup time out is [" + value + "] minutes. \n", Output.DEFAULT_STATUS);
 
-                returnval = sqlobj.OperateRemoteReg("getDword", "AnalyzeInterval", null, out value);
+                returnval = sqlobj.OperateRemoteReg("getDword", "AnalyzeInterval", null, ref value);
                 if (returnval == 1)
                 {
                     Logger.Write(log, "Timeconfig error: can not get AnalyzeInterval.", Output.DEBUG_STATUS);

@@ -66,7 +66,7 @@ namespace rmsql.Commands
                 // An empty result means the repository has no mount recorded for this timestamp;
                 // that case is reported as user error instead of attempting an unmount.
                 mountserver = XmlRepository.MountServer(timestamp, virtualserver, System.Net.Dns.GetHostName().ToUpper(),
-                                                           ref prefermount, out serverType, log, out mode);
+                                                           ref prefermount, ref serverType, log, ref mode);
                 if (mountserver.Equals(""))
                 {
                     Logger.Write(log, "The Virtual Copy " + timestamp + " is not mounted\n", Logger.RMSAction.TUI_Error);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using RM.Utils;
-using RM.Utils.CLI;
 using Microsoft.Win32;
 
 using vcdbaPSlib;

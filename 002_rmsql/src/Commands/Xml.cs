@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 
 using vcdbaPSlib;
-using RM.Utils.CLI;
 
 namespace rmsql.Commands
 {

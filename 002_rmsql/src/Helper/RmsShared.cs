@@ -24,6 +24,8 @@ namespace rmsql.Helper
 
         public static string rcrepository = "RCSQLServerRepository.xml"; 
         public static string NBUrepository = "SQLNBUBackupRepository.xml";
+        // Error codes of this layer carry these bits; they are shown as "RMS" and the low 16 bits.
+        public const uint RmsBaseErrorCode = RM.Utils.CliErrCode.SQL_CLI_LAYER;
 
         public static string DataFilePath { get; set; }
         public static string InstallPath { get; set; }

@@ -1,9 +1,9 @@
-namespace rmsql.Helper
+namespace vcdbaPSlib
 {
     /// <summary>
     /// The values aren't contiguous: warning is 4, not 3.
     /// </summary>
-    enum eSeverity
+    public enum eSeverity
     {
             none=0,
             info,
