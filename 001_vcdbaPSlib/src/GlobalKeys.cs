@@ -16,5 +16,17 @@ namespace vcdbaPSlib
         /// </summary>
         public static String RegProdKey = @"SOFTWARE\ZENTETRA\RM_SQL";
         public static String RegProdKeyFull = @"HKEY_LOCAL_MACHINE\" + RegProdKey;
+
+        /// <summary>
+        /// Writes the product settings to disk now, so that other processes see a change at once
+        /// (Mono's registry otherwise saves a changed key a few seconds later).
+        /// </summary>
+        public static void Flush()
+        {
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegProdKey))
+            {
+                key.Flush();
+            }
+        }
     }
 }

@@ -481,6 +481,7 @@ namespace vcdbaPSlib
                     Directory.Delete(from, true);
             }
             Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", to);
+            GlobalKeys.Flush();
             Logger.Write(_log, "MoveRepository from " + from + " to " + to + " retain " + retain);
             return 0;
         }

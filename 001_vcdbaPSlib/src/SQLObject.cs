@@ -227,6 +227,7 @@ namespace vcdbaPSlib
                 try
                 {
                     Registry.SetValue(GlobalKeys.RegProdKeyFull, valueName, inValue);
+                    GlobalKeys.Flush();
 
                 }
                 catch (Exception e) {
@@ -241,6 +242,7 @@ namespace vcdbaPSlib
                 try
                 {
                     Registry.SetValue(GlobalKeys.RegProdKeyFull, valueName, int.Parse(inValue), RegistryValueKind.DWord);
+                    GlobalKeys.Flush();
 
                 }
                 catch (Exception e) {
@@ -271,6 +273,7 @@ namespace vcdbaPSlib
                 string install_path = Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", "").ToString();
                 data_path = install_path + "Data\\";
                 Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", data_path);
+                GlobalKeys.Flush();
                 Logger.Write(remotelog, "new DataFilePath:" + data_path,0);
 
             }
@@ -287,6 +290,7 @@ namespace vcdbaPSlib
             string install_path = Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", "").ToString();
             string data_path = install_path + "Data\\";
             Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", data_path);
+            GlobalKeys.Flush();
             return 0;
         }
 

@@ -1,0 +1,37 @@
+#!/bin/sh
+# Makes a sample state for the stand-ins (see README, "Stand-ins") in the folder $1 (default
+# $RMSQL_STANDIN): an InServ array with two base volumes, a default SQL Server instance with db1
+# and db2 on VV_SQL1, and a named instance INST1 with sales and hr on VV_SQL2.
+set -e
+S=${1:-$RMSQL_STANDIN}
+U=$(whoami)
+V=$S/inserv/vv
+mkdir -p "$S/sqlserver" "$V/VV_SQL1/MSSQL" "$V/VV_SQL2/INST1"
+for db in db1 db2; do
+  echo "rows of $db" > "$V/VV_SQL1/MSSQL/$db.mdf"
+  echo "log of $db" > "$V/VV_SQL1/MSSQL/${db}_log.ldf"
+done
+for db in sales hr; do
+  echo "rows of $db" > "$V/VV_SQL2/INST1/$db.mdf"
+  echo "log of $db" > "$V/VV_SQL2/INST1/${db}_log.ldf"
+done
+cat > "$S/sqlserver/MSSQLSERVER.xml" <<XML
+<SqlServer Version="10.0.1600" Edition="Developer Edition" ProductLevel="RTM" Sysadmins="$U">
+  <Database Name="master" Owner="sa"><File>$S/system/master.mdf</File></Database>
+  <Database Name="db1" Owner="$U"><File>$V/VV_SQL1/MSSQL/db1.mdf</File><File>$V/VV_SQL1/MSSQL/db1_log.ldf</File></Database>
+  <Database Name="db2" Owner="sa"><File>$V/VV_SQL1/MSSQL/db2.mdf</File><File>$V/VV_SQL1/MSSQL/db2_log.ldf</File></Database>
+</SqlServer>
+XML
+cat > "$S/sqlserver/INST1.xml" <<XML
+<SqlServer Version="10.50.1600" Edition="Standard Edition" ProductLevel="SP1" Sysadmins="$U">
+  <Database Name="sales" Owner="$U"><File>$V/VV_SQL2/INST1/sales.mdf</File><File>$V/VV_SQL2/INST1/sales_log.ldf</File></Database>
+  <Database Name="hr" Owner="$U"><File>$V/VV_SQL2/INST1/hr.mdf</File><File>$V/VV_SQL2/INST1/hr_log.ldf</File></Database>
+</SqlServer>
+XML
+cat > "$S/inserv/inserv.xml" <<XML
+<InServ Serial="1300123" Version="2.3.1">
+  <VV Id="1" Name="VV_SQL1" Type="base" Parent="" Expiration="0" Host="" MountPoint="" RcGroup="" />
+  <VV Id="2" Name="VV_SQL2" Type="base" Parent="" Expiration="0" Host="" MountPoint="" RcGroup="" />
+</InServ>
+XML
+echo "Stand-in state made in $S"
