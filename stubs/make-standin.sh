@@ -7,13 +7,10 @@ S=${1:-$RMSQL_STANDIN}
 U=$(whoami)
 V=$S/inserv/vv
 mkdir -p "$S/sqlserver" "$V/VV_SQL1/MSSQL" "$V/VV_SQL2/INST1"
-for db in db1 db2; do
-  echo "rows of $db" > "$V/VV_SQL1/MSSQL/$db.mdf"
-  echo "log of $db" > "$V/VV_SQL1/MSSQL/${db}_log.ldf"
-done
-for db in sales hr; do
-  echo "rows of $db" > "$V/VV_SQL2/INST1/$db.mdf"
-  echo "log of $db" > "$V/VV_SQL2/INST1/${db}_log.ldf"
+for f in VV_SQL1/MSSQL/db1 VV_SQL1/MSSQL/db2 VV_SQL2/INST1/sales VV_SQL2/INST1/hr; do
+  echo "rows of $(basename $f)" > "$V/$f.mdf"
+  echo "log of $(basename $f)" > "$V/${f}_log.ldf"
+  truncate -s 512K "$V/$f.mdf"
 done
 cat > "$S/sqlserver/MSSQLSERVER.xml" <<XML
 <SqlServer Version="10.0.1600" Edition="Developer Edition" ProductLevel="RTM" Sysadmins="$U">

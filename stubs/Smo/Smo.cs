@@ -39,10 +39,12 @@ namespace Microsoft.SqlServer.Management.Common
 
 namespace Microsoft.SqlServer.Management.Smo
 {
+    [Serializable]
     public class SmoException : Exception
     {
         public SmoException(string message) : base(message, new Exception(message)) { }
         public SmoException(string message, Exception inner) : base(message, inner) { }
+        protected SmoException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
     }
 
     public enum MediaTypes { ClusteredDrive = 1 }
@@ -207,7 +209,7 @@ namespace Microsoft.SqlServer.Management.Smo
         /// <summary>Size in MB of the files on disk.</summary>
         public double Size
         {
-            get { return Math.Round(_files.Where(File.Exists).Sum(f => new FileInfo(f).Length) / 1048576.0, 2); }
+            get { return _files.Where(File.Exists).Sum(f => new FileInfo(f).Length) / 1048576.0; }
         }
         public bool IsSystemObject { get { return SystemNames.Contains(Name.ToLower()); } }
         public bool IsDatabaseSnapshot { get { return _element.GetAttribute("Snapshot") == "true"; } }
