@@ -36,6 +36,7 @@ namespace Tests
                 .Replace("@INSTALL@", Install).Replace("@STATE@", Root).Replace("9932", port.ToString()));
             Exec("/bin/sh", Repo + "/stubs/make-standin.sh " + StandIn);
             ChannelServices.RegisterChannel(new TcpChannel(), false);
+            new RM.Utils.LoggerNet().Initialize("rmsql");
             rmsql.Helper.RmsShared.ReadRegistryValues();
             _agent = Start(Install + "RMSQLAgent.exe", "");
             for (int i = 0; i < 100; i++)

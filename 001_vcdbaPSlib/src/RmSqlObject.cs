@@ -423,7 +423,7 @@ namespace vcdbaPSlib
             backup.AppendChild(TextElement(doc, "BackupKeyword", BackupKeyword(server, instance, database, timestamp)));
             backup.AppendChild(TextElement(doc, "Master", masterServer));
             string includes = IncludeListFile(policy);
-            if (File.Exists(includes))
+            if (includes != null && File.Exists(includes))
             {
                 foreach (string dir in File.ReadAllLines(includes).Where(l => l.Trim() != ""))
                 {
@@ -468,22 +468,26 @@ namespace vcdbaPSlib
             string to = newLocation.TrimEnd('\\', '/') + "\\Data\\";
             if (String.Compare(Path.GetFullPath(from).TrimEnd('/', '\\'), Path.GetFullPath(to).TrimEnd('/', '\\'), true) == 0)
                 throw new RmException("The repository is already at [" + to + "]", 1);
-            Directory.CreateDirectory(to);
             if (Directory.Exists(from))
             {
-                foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-                {
-                    string target = to + file.Substring(Path.GetFullPath(from).Length).TrimStart('/', '\\');
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target, true);
-                }
+                CopyTree(from, to);
                 if (!retain)
                     Directory.Delete(from, true);
             }
+            Directory.CreateDirectory(to);
             Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", to);
             GlobalKeys.Flush();
             Logger.Write(_log, "MoveRepository from " + from + " to " + to + " retain " + retain);
             return 0;
+        }
+
+        private static void CopyTree(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, to + Path.GetFileName(file), true);
+            foreach (string dir in Directory.GetDirectories(from))
+                CopyTree(dir, to + Path.GetFileName(dir) + "\\");
         }
 
         /// <summary>
@@ -525,9 +529,13 @@ namespace vcdbaPSlib
             return server.ToUpper() + "_" + InstanceName(instance) + "_" + database + "_" + timestamp;
         }
 
+        /// <summary>
+        /// The policy's include list; null when NetBackup is not installed.
+        /// </summary>
         private static string IncludeListFile(string policy)
         {
-            return new SQLObject().getNBUincludesFile() + policy + "\\includes";
+            SQLObject sqlObject = new SQLObject();
+            return sqlObject.isNBUinstalled() == null ? null : sqlObject.getNBUincludesFile() + policy + "\\includes";
         }
 
         private static string InstallPath

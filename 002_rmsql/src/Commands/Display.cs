@@ -40,7 +40,7 @@ namespace rmsql.Commands
             if (!subCmd.Equals(""))
             {
                 Logger.Write(log, "Error: Sub-Command [" + subCmd + "] specified. " +
-                                "Sub-Commands are not supported with this command.\n");
+                                "Sub-Commands are not supported with this command.\n", Logger.ERR_LEVEL_ERROR_UI);
                 return (1);
             }
             retCode = OptionProperties.ValidateFlags(flags, _supportedFlags);
@@ -75,7 +75,7 @@ namespace rmsql.Commands
             // together with -t fails validation.
             if (DisasterRecovery && (!timestamp.Equals("")))
             {
-                 Logger.Write(log, "The combination of -rc and -t arguments is not supported.\r\n");
+                 Logger.Write(log, "The combination of -rc and -t arguments is not supported.\r\n", Logger.ERR_LEVEL_INFO_UI);
                  return (1);
             }
 
@@ -326,8 +326,8 @@ namespace rmsql.Commands
             
             if (timestampT != null)
             {
-                Logger.Write(log, "\n\n- Virtual Copy [" + timestampT + "] information\r\n");
-                Logger.Write(log, "    ------------------------------------------------------------\r\n");
+                Logger.Write(log, "\n\n- Virtual Copy [" + timestampT + "] information\r\n", Logger.ERR_LEVEL_INFO_UI);
+                Logger.Write(log, "    ------------------------------------------------------------\r\n", Logger.ERR_LEVEL_INFO_UI);
                 displayData.SetDisplayTimestamp(timestampT);
             }
 
@@ -484,7 +484,7 @@ namespace rmsql.Commands
                 // Nothing matched the filters, so a message is printed instead of an empty table.
                 if (displayData.Count == 0)
                 {
-                    Logger.Write(log, "\nNo virtual copy found\r\n\r\n");
+                    Logger.Write(log, "\nNo virtual copy found\r\n\r\n", Logger.ERR_LEVEL_INFO_UI);
                     return;
                 }
 
@@ -509,16 +509,16 @@ namespace rmsql.Commands
                                      "{4,-" + this.nMaxMountedStatus + "}" +
                                      "{5,-" + this.nMaxExpirationTime + "}" + "\r\n";
 
-                Logger.Write(log, "\n"); // just for format adjustment.
+                Logger.Write(log, "\n", Logger.ERR_LEVEL_INFO_UI); // just for format adjustment.
 
                 titlename = string.Format(StrFormat, "Timestamp", "SQL Server", "SQL Instance", "Database", "Mounted Status", "Expiration Time");
-                Logger.Write(log, titlename);
+                Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
 
                 // display the underline.
 
                 titlename = string.Format(StrFormat, "---------", "----------", "------------", "--------",
                                                         "--------------", "---------------");
-                Logger.Write(log, titlename);
+                Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
 
                 using (HashSet<VcInfo>.Enumerator it = this.displayData.GetEnumerator())
                 {
@@ -526,17 +526,17 @@ namespace rmsql.Commands
                     {
                         titlename = string.Format(StrFormat, it.Current.timestamp, it.Current.serverName, it.Current.InstanceName, it.Current.database,
                                                             it.Current.mountedStatus, it.Current.expirationTime);
-                        Logger.Write(log, titlename);
+                        Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
                     }
                 }
-                Logger.Write(log, "\n");
+                Logger.Write(log, "\n", Logger.ERR_LEVEL_INFO_UI);
                 if (displayData.Count == 1)
                 {
-                    Logger.Write(log, "There is " + displayData.Count + " virtual copy found\r\n\r\n");
+                    Logger.Write(log, "There is " + displayData.Count + " virtual copy found\r\n\r\n", Logger.ERR_LEVEL_INFO_UI);
                 }
                 else
                 {
-                    Logger.Write(log, "There are " + displayData.Count + " virtual copies found\r\n\r\n");
+                    Logger.Write(log, "There are " + displayData.Count + " virtual copies found\r\n\r\n", Logger.ERR_LEVEL_INFO_UI);
                 }
             }
 
@@ -558,24 +558,24 @@ namespace rmsql.Commands
                         // blocks.
                         if (it.Current.timestamp.Equals(this.timestampDisplay))
                         {
-                            Logger.Write(log, "\n    - OriginalVolumeName: " + it.Current.OriginalVolumeName);
-                            Logger.Write(log, "\n    - Snapshot: " + it.Current.Snapshotvv);
-                            Logger.Write(log, "\n    - ExpirationTime: " + it.Current.expirationTime);
-                            Logger.Write(log, "\n    - VCTimestamp: " + it.Current.timestamp);
+                            Logger.Write(log, "\n    - OriginalVolumeName: " + it.Current.OriginalVolumeName, Logger.ERR_LEVEL_INFO_UI);
+                            Logger.Write(log, "\n    - Snapshot: " + it.Current.Snapshotvv, Logger.ERR_LEVEL_INFO_UI);
+                            Logger.Write(log, "\n    - ExpirationTime: " + it.Current.expirationTime, Logger.ERR_LEVEL_INFO_UI);
+                            Logger.Write(log, "\n    - VCTimestamp: " + it.Current.timestamp, Logger.ERR_LEVEL_INFO_UI);
                             if (!it.Current.mountPoint.Equals(""))
                             {
-                                Logger.Write(log, "\n    - Exposure: " + it.Current.mountPoint);
+                                Logger.Write(log, "\n    - Exposure: " + it.Current.mountPoint, Logger.ERR_LEVEL_INFO_UI);
                             }
 
                             found = true;
-                            Logger.Write(log, "\n    ------------------------------------------------------------\r\n");
+                            Logger.Write(log, "\n    ------------------------------------------------------------\r\n", Logger.ERR_LEVEL_INFO_UI);
                         }
                     }
                 }
 
                 if (!found)
                 {
-                    Logger.Write(log, "\n\n[" + this.timestampDisplay + "] is NOT found in the repository\r\n\r\n");
+                    Logger.Write(log, "\n\n[" + this.timestampDisplay + "] is NOT found in the repository\r\n\r\n", Logger.ERR_LEVEL_INFO_UI);
                 }
                 Logger.Write(log, "\n display -t completes\r\n", Logger.ERR_LEVEL_DEBUG);
             }

@@ -69,7 +69,7 @@ namespace rmsql.Commands
                 }
                 catch (Exception ex)
                 {
-                    Logger.Write(log, alterLocation + " is not a valid path : " + ex.Message + "\n");
+                    Logger.Write(log, alterLocation + " is not a valid path : " + ex.Message + "\n", Logger.ERR_LEVEL_ERROR_UI);
                     return (1);
                 }
             }
