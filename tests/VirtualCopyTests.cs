@@ -107,5 +107,27 @@ namespace Tests
             new RmSqlObject().UpdateCreate(_agent.Host, "(local)", "db2", databaseCopy, "", "", "someone-else");
             Assert.Throws<RmException>(() => RmsShared.CheckOwnerName(databaseCopy, _agent.Host));
         }
+    
+
+        [Fact]
+        public void VirtualCopyCommandsStopAtTheLicenceCheck()
+        {
+            string output;
+            const string licence = "Recovery Manager license Checking...FAILED!!";
+            Assert.Equal(1, _agent.Run("create -s " + _agent.Host + " -d db1", out output));
+            Assert.Contains(licence, output);
+            Assert.Equal(3, _agent.Run("create -s " + _agent.Host + " -d nosuchdb", out output));
+            Assert.Equal(1, _agent.Run("create -s " + _agent.Host + " -exp 5x", out output));
+            Assert.Contains("not in the correct format", output);
+            Assert.Equal(1, _agent.Run("create -s " + _agent.Host + " -w 10", out output));
+            Assert.Contains("[-w] option is valid only if [-rc] option is specified", output);
+
+            string ts = Create(_agent, "db2");
+            Assert.Contains(licence, _agent.Run("mount -s " + _agent.Host + " -t " + ts));
+            Assert.Contains(licence, _agent.Run("remove -s " + _agent.Host + " -t " + ts));
+            Assert.Contains(licence, _agent.Run("clean -s " + _agent.Host + " -t " + ts));
+            Mount(_agent, ts, "db2");
+            Assert.Contains(licence, _agent.Run("unmount -s " + _agent.Host + " -t " + ts));
+        }
     }
 }
