@@ -1,7 +1,9 @@
 #!/bin/sh
 # Makes a sample state for the stand-ins (see README, "Stand-ins") in the folder $1 (default
 # $RMSQL_STANDIN): an InServ array with two base volumes, a default SQL Server instance with db1
-# and db2 on VV_SQL1, and a named instance INST1 with sales and hr on VV_SQL2.
+# and db2 on VV_SQL1, a named instance INST1 with sales and hr on VV_SQL2, and a NetBackup client
+# install (its registry key under $MONO_REGISTRY_PATH) whose master server, this host, has the
+# policy pol with the schedules full and incr.
 set -e
 S=${1:-$RMSQL_STANDIN}
 U=$(whoami)
@@ -31,4 +33,21 @@ cat > "$S/inserv/inserv.xml" <<XML
   <VV Id="2" Name="VV_SQL2" Type="base" Parent="" Expiration="0" Host="" MountPoint="" RcGroup="" />
 </InServ>
 XML
+NB=$S/netbackup
+mkdir -p "$NB/policies" "$NB/install/NetBackup/bin/admincmd"
+hostname > "$NB/masters"
+printf 'full\nincr\n' > "$NB/policies/pol"
+HERE=$(cd "$(dirname "$0")" && pwd)
+cp "$HERE/netbackup/bpclntcmd.exe" "$NB/install/NetBackup/bin/"
+cp "$HERE/netbackup/bpplsched.exe" "$NB/install/NetBackup/bin/admincmd/"
+if [ -n "$MONO_REGISTRY_PATH" ]; then
+  K=$MONO_REGISTRY_PATH/LocalMachine/software/veritas/netbackup/currentversion
+  mkdir -p "$K"
+  cat > "$K/values.xml" <<XML
+<values>
+<value name="Install Type" type="string">NetBackup Client</value>
+<value name="INSTALLDIR" type="string">$NB/install/</value>
+</values>
+XML
+fi
 echo "Stand-in state made in $S"

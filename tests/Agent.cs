@@ -29,6 +29,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Root + "registry");
             Environment.SetEnvironmentVariable("RMSQL_STANDIN", StandIn);
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            Environment.SetEnvironmentVariable("PATH", Repo + "/stubs/netbackup:" + Environment.GetEnvironmentVariable("PATH"));
             string key = Root + "registry/LocalMachine/software/zentetra/rm_sql/";
             Directory.CreateDirectory(key);
             int port = FreePort();

@@ -524,9 +524,13 @@ namespace vcdbaPSlib
 
         #region backup and restore
 
+        /// <summary>
+        /// The backup's keyword and the name of its NetBackup progress log, for example
+        /// SRV_MSSQLSERVER_db1_020405162103 for the default instance.
+        /// </summary>
         private static string BackupKeyword(string server, string instance, string database, string timestamp)
         {
-            return server.ToUpper() + "_" + InstanceName(instance) + "_" + database + "_" + timestamp;
+            return server + "_" + (instance == "" || instance == "(local)" ? "MSSQLSERVER" : instance) + "_" + database + "_" + timestamp;
         }
 
         /// <summary>
@@ -535,7 +539,10 @@ namespace vcdbaPSlib
         private static string IncludeListFile(string policy)
         {
             SQLObject sqlObject = new SQLObject();
-            return sqlObject.isNBUinstalled() == null ? null : sqlObject.getNBUincludesFile() + policy + "\\includes";
+            string model = sqlObject.isNBUinstalled();
+            if (model == null)
+                return null;
+            return sqlObject.getNBUincludesFile() + policy + (model.Contains("Client") ? ".inc" : "\\includes");
         }
 
         private static string InstallPath
@@ -635,10 +642,10 @@ namespace vcdbaPSlib
             string keyword = BackupKeyword(server, instance, database, timestamp);
             string logDir = InstallPath + "log\\NBUlog\\";
             Directory.CreateDirectory(logDir);
-            string args = "-S \"" + master + "\" -k \"" + keyword + "\" -L \"" + logDir + "restore_" + keyword + ".log\" -w";
+            string args = "-S \"" + master + "\" -k \"" + keyword + "\" -L \"" + logDir + keyword + ".log\" -w";
             if (altLocation != "")
             {
-                string rename = logDir + "rename_" + keyword + ".txt";
+                string rename = logDir + keyword + ".rename";
                 File.WriteAllText(rename, "change / to " + altLocation.TrimEnd('\\', '/') + "/\n");
                 args += " -R \"" + rename + "\"";
             }

@@ -1,0 +1,109 @@
+using System.Collections;
+using System.IO;
+using Microsoft.Win32;
+using rmsql.Helper;
+using vcdbaPSlib;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("agent")]
+    public class BackupTests
+    {
+        private readonly Agent _agent;
+        public BackupTests(Agent agent) { _agent = agent; }
+
+        private RmSqlObject RmSql()
+        {
+            RmSqlObject rmSql = null;
+            RmsShared.CreateRmSqlObject(_agent.Host, ref rmSql);
+            return rmSql;
+        }
+
+        private string Live(string database)
+        {
+            return _agent.StandIn + "inserv/vv/VV_SQL1/MSSQL/" + database + ".mdf";
+        }
+
+        [Fact]
+        public void BackupAndRestoreStopAtTheLicenceCheck()
+        {
+            string output;
+            Assert.Equal(1, _agent.Run("backup -s " + _agent.Host + " -d db1 -p pol -u full -M " + _agent.Host, out output));
+            Assert.Contains("Recovery Manager license Checking...FAILED!!", output);
+            Assert.Equal(1, _agent.Run("backup -s " + _agent.Host + " -d db1 -u full -M " + _agent.Host, out output));
+            Assert.Contains("Required option [-p] is missing", output);
+            Assert.Contains("USAGE:", output);
+            string ts = VirtualCopyTests.Create(_agent, "db1");
+            Assert.Equal(1, _agent.Run("restore -s " + _agent.Host + " -d db1 -t " + ts, out output));
+            Assert.Contains("Recovery Manager license Checking...FAILED!!", output);
+            Assert.Equal(1, _agent.Run("restore -s " + _agent.Host + " -t " + ts + " -clonedb x", out output));
+            Assert.Contains("[-clonedb] can only be specified for Database File Copy Restore", output);
+        }
+
+        [Fact]
+        public void PostbackupCleansUpTheRecordedJob()
+        {
+            string ts = VirtualCopyTests.Create(_agent, "db1");
+            string mountPoint = VirtualCopyTests.Mount(_agent, ts, "db1");
+            string job = RmsShared.RegProdKey + @"\BACKUP\" + _agent.Host + @"\(LOCAL)@@DB1\" + ts;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(job))
+            {
+                key.SetValue("createVC", true);
+                key.SetValue("retain", false);
+                key.SetValue("mount", true);
+                key.SetValue("policy", "pol");
+                key.SetValue("nbuserver", _agent.Host);
+                key.SetValue("nbuschedule", "full");
+                key.SetValue("backuphost", _agent.Host);
+                key.Flush();
+            }
+            string output;
+            Assert.Equal(0, _agent.Run("postbackup -s " + _agent.Host + " -d db1 -t " + ts + " -r 0", out output));
+            Assert.False(Directory.Exists(mountPoint + "/VV_SQL1"));
+            Assert.False(Directory.Exists(_agent.Root + "registry/LocalMachine/software/zentetra/rm_sql/backup/" + _agent.Host.ToLower() + "/(local)@@db1/" + ts));
+            Assert.Contains(ts, _agent.Run("listbackup -s " + _agent.Host + " -d db1"));
+            Assert.DoesNotContain(ts, _agent.Run("display -s " + _agent.Host));
+        }
+
+        [Fact]
+        public void BackupImageRestoresIntoAnAlternateLocation()
+        {
+            string ts = VirtualCopyTests.Create(_agent, "db2");
+            string mountPoint = VirtualCopyTests.Mount(_agent, ts, "db2");
+            Assert.Equal(0u, RmSql().CreateBackup(_agent.Host, "(local)", "db2", ts, "pol", "full", _agent.Host));
+            string image = _agent.StandIn + "netbackup/images/" + _agent.Host + "_MSSQLSERVER_db2_" + ts + "/";
+            Assert.Contains(mountPoint + "/VV_SQL1/MSSQL/db2.mdf", File.ReadAllText(image + "files"));
+            RmSql().RestoreBackup(_agent.Host, "(local)", "db2", ts, _agent.Host, _agent.Root + "alt" + ts);
+            Assert.StartsWith("rows of db2", File.ReadAllText(_agent.Root + "alt" + ts + mountPoint + "/VV_SQL1/MSSQL/db2.mdf"));
+            Assert.Equal(48u, RmSql().CreateBackup(_agent.Host, "(local)", "db2", ts, "pol", "full", "localhost"));
+        }
+
+        [Fact]
+        public void FileCopyRestoreAndClone()
+        {
+            string ts = VirtualCopyTests.Create(_agent, "db1");
+            File.WriteAllText(Live("db1"), "changed");
+            VirtualCopyTests.Mount(_agent, ts, "db1");
+            ArrayList files = null;
+            RmSql().RestoreFileCopy(_agent.Host, "(local)", "db1", ts, false, false, "", "", ref files);
+            Assert.StartsWith("rows of db1", File.ReadAllText(Live("db1")));
+
+            string clone = _agent.Root + "clone" + ts;
+            RmSql().RestoreFileCopy(_agent.Host, "(local)", "db1", ts, false, false, clone, "db1clone" + ts, ref files);
+            Smo.SMOAttachDb(RmsShared.log, _agent.Host, "(local)", "db1", "db1clone" + ts, clone);
+            Assert.True(Smo.IsDatabaseExists(RmsShared.log, _agent.Host, "(local)", "db1clone" + ts));
+            Assert.StartsWith("rows of db1", File.ReadAllText(clone + "/db1clone" + ts + ".mdf"));
+            InServTests.Console(() => RmsShared.UnMount(VirtualCopyTests.SqlObject(_agent), ts, _agent.Host, _agent.Host, "db1", "(local)"));
+        }
+
+        [Fact]
+        public void VolumeRestorePutsTheBaseBack()
+        {
+            string ts = VirtualCopyTests.Create(_agent, "db2");
+            File.WriteAllText(Live("db2"), "changed");
+            RmSql().RestoreVolume(_agent.Host, "(local)", "db2", ts, false);
+            Assert.StartsWith("rows of db2", File.ReadAllText(Live("db2")));
+        }
+    }
+}
