@@ -57,9 +57,10 @@ namespace Tests
             return port;
         }
 
-        private static Process Start(string exe, string args)
+        private static Process Start(string exe, string args, string folder = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
+            info.WorkingDirectory = folder ?? Environment.CurrentDirectory;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
@@ -79,7 +80,7 @@ namespace Tests
         /// <summary>Runs rmsql.exe with the arguments; returns its exit code and what it printed.</summary>
         public int Run(string args, out string output, string input = "")
         {
-            Process p = Start(Install + "rmsql.exe", args);
+            Process p = Start(Install + "rmsql.exe", args, Root);
             p.StandardInput.Write(input);
             p.StandardInput.Close();
             System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();

@@ -69,7 +69,8 @@ namespace vcdbaPSlib
             string rm_reg = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", null);
             rm_reg = rm_reg.Remove(rm_reg.Length - 4);
             string tmpPath = rm_reg + @"goodies\temp\";
-            string args = "/path=\"" + tmpPath + "\"";
+            // Mono reads a backslash in the arguments as an escape, so the folder is passed with '/'.
+            string args = "/path=\"" + tmpPath.Replace('\\', '/') + "\"";
             if (System.IO.Directory.Exists(tmpPath))
             {
                 System.IO.Directory.Delete(tmpPath, true);
