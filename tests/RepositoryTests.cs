@@ -49,10 +49,10 @@ namespace Tests
         {
             string policy = _agent.Host + "/" + _agent.Host + "_MOVETEST_Policy.xml";
             _agent.Run("policy -s " + _agent.Host + " -i MOVETEST -n 3");
-            Assert.Contains("Current Repository Location: " + _agent.Data, _agent.Run("repository"));
+            Assert.Contains("Current Repository Location: " + _agent.Data, _agent.Run("repository").Replace('\\', '/'));
             string output;
             Assert.True(0 == _agent.Run("repository -a '" + (_agent.Root + "moved").Replace('/', '\\') + "'", out output), output);
-            Assert.Contains("Moved repository from " + _agent.Data, output);
+            Assert.Contains("Moved repository from " + _agent.Data, output.Replace('\\', '/'));
             Assert.True(File.Exists(_agent.Root + "moved/Data/" + policy));
             Assert.False(Directory.Exists(_agent.Data));
             Assert.True(0 == _agent.Run("repository -a '" + _agent.Root.Replace('/', '\\') + "'", out output), output);

@@ -267,6 +267,21 @@ namespace rmsql.Commands
         /// </summary>
         public void Usage()
         {
-        }		
+            Console.WriteLine("\nUSAGE:");
+            Console.WriteLine("      RMSql remoterun -s <SQL Server> -ps <primary server> -rcvv <volume> -t <timestamp>");
+            Console.WriteLine("                      [-i <SQL instance>] [-d <database>] [-w <seconds>] [-exp <hours>] [-user <owner>] [-r]");
+            Console.WriteLine("\nRuns on the secondary server of a Remote Copy: waits until the group of the volume is");
+            Console.WriteLine("synchronized, snapshots its volumes and records the virtual copy.");
+            Console.WriteLine("\nOptions:");
+            Console.WriteLine("      -s SQL Server       SQL server for which database belongs.");
+            Console.WriteLine("      -ps primary server  The server that started the Remote Copy.");
+            Console.WriteLine("      -rcvv volume        A volume of the Remote Copy group.");
+            Console.WriteLine("      -t timestamp        The timestamp of the virtual copy.");
+            Console.WriteLine("      -w seconds          Optional: seconds between synchronization checks (default 120).");
+            Console.WriteLine("      -exp hours          Optional: expiration time of the snapshots in hours.");
+            Console.WriteLine("      -user owner         Optional: owner of the virtual copy.");
+            Console.WriteLine("      -r                  Optional: remove the oldest virtual copies over the policy limit.");
+            Console.WriteLine("");
+        }
     }
 }
