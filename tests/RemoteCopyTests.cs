@@ -62,7 +62,7 @@ namespace Tests
             Group();
             RCObject rco = null;
             RmsShared.CreateRCObject(_agent.Host, ref rco);
-            Assert.Equal(0, rco.backExecute("rmsql.exe", "remoterun -s " + _agent.Host + " -ps " + _agent.Host + " -rcvv VV_SQL2 -t 010126093020 -w 1 -i INST1 -d sales", true));
+            Assert.Equal(0, rco.backExecute("rmsql.exe", "remoterun -s " + _agent.Host + " -ps " + _agent.Host + " -rcvv VV_SQL2 -t 010126093020 -w 1 -i INST1 -d hr", true));
             Assert.Contains("rc2_ro_010126093020", File.ReadAllText(Inserv));
             Assert.Equal(0u, RM.InFormCLI.InFormCliNet.SyncRcopy("RCG", new System.Collections.ArrayList(), new System.Collections.ArrayList(), _agent.Host));
         }
