@@ -1,5 +1,4 @@
 using System.IO;
-using Microsoft.Win32;
 using rmsql.Helper;
 using vcdbaPSlib;
 using Xunit;
@@ -12,28 +11,11 @@ namespace Tests
         private readonly Agent _agent;
         public BackupJobTests(Agent agent) { _agent = agent; }
 
-        /// <summary>Records a backup job of a new copy of db2 as backup records it.</summary>
-        private string RecordJob()
-        {
-            string ts = VirtualCopyTests.Create(_agent, "db2");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RmsShared.RegProdKey + @"\BACKUP\" + _agent.Host + @"\(LOCAL)@@DB2\" + ts))
-            {
-                key.SetValue("createVC", true);
-                key.SetValue("retain", true);
-                key.SetValue("mount", false);
-                key.SetValue("policy", "pol");
-                key.SetValue("nbuserver", _agent.Host);
-                key.SetValue("nbuschedule", "full");
-                key.SetValue("backuphost", _agent.Host);
-                key.Flush();
-            }
-            return ts;
-        }
-
         [Fact]
         public void BkupstatusListsAndJobcleanRemovesAJob()
         {
-            string ts = RecordJob();
+            string ts = VirtualCopyTests.Create(_agent, "db2");
+            BackupTests.RecordJob(_agent, "db2", ts, true, false);
             string output = _agent.Run("bkupstatus -s " + _agent.Host + " -d db2");
             Assert.Contains(ts + "  pol", output);
             Assert.Equal(1, _agent.Run("jobclean -s " + _agent.Host + " -d db2 -t 010101010101", out output));

@@ -20,6 +20,22 @@ namespace Tests
             return rmSql;
         }
 
+        /// <summary>Records a backup job of the copy as backup records it.</summary>
+        public static void RecordJob(Agent agent, string database, string ts, bool retain, bool mount)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RmsShared.RegProdKey + @"\BACKUP\" + agent.Host + @"\(LOCAL)@@" + database.ToUpper() + @"\" + ts))
+            {
+                key.SetValue("createVC", true);
+                key.SetValue("retain", retain);
+                key.SetValue("mount", mount);
+                key.SetValue("policy", "pol");
+                key.SetValue("nbuserver", agent.Host);
+                key.SetValue("nbuschedule", "full");
+                key.SetValue("backuphost", agent.Host);
+                key.Flush();
+            }
+        }
+
         private string Live(string database)
         {
             return _agent.StandIn + "inserv/vv/VV_SQL1/MSSQL/" + database + ".mdf";
@@ -46,18 +62,7 @@ namespace Tests
         {
             string ts = VirtualCopyTests.Create(_agent, "db1");
             string mountPoint = VirtualCopyTests.Mount(_agent, ts, "db1");
-            string job = RmsShared.RegProdKey + @"\BACKUP\" + _agent.Host + @"\(LOCAL)@@DB1\" + ts;
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(job))
-            {
-                key.SetValue("createVC", true);
-                key.SetValue("retain", false);
-                key.SetValue("mount", true);
-                key.SetValue("policy", "pol");
-                key.SetValue("nbuserver", _agent.Host);
-                key.SetValue("nbuschedule", "full");
-                key.SetValue("backuphost", _agent.Host);
-                key.Flush();
-            }
+            RecordJob(_agent, "db1", ts, false, true);
             string output;
             Assert.Equal(0, _agent.Run("postbackup -s " + _agent.Host + " -d db1 -t " + ts + " -r 0", out output));
             Assert.False(Directory.Exists(mountPoint + "/VV_SQL1"));

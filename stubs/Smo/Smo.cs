@@ -97,7 +97,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         internal XmlElement Root { get { Connect(); return _doc.DocumentElement; } }
 
-        private void Connect()
+        internal void Connect()
         {
             if (_doc != null)
                 return;
@@ -171,9 +171,9 @@ namespace Microsoft.SqlServer.Management.Smo
         public string VersionString { get { return Attr("Version", "10.0.1600"); } }
         public Version Version { get { return new Version(VersionString); } }
         public bool IsClustered { get { return Attr("Clustered", "false") == "true"; } }
-        public string NetName { get { _server.Root.ToString(); return System.Net.Dns.GetHostName().ToUpper(); } }
+        public string NetName { get { _server.Connect(); return System.Net.Dns.GetHostName().ToUpper(); } }
         public string ComputerNamePhysicalNetBIOS { get { return NetName; } }
-        public string State { get { _server.Root.ToString(); return "Existing"; } }
+        public string State { get { _server.Connect(); return "Existing"; } }
     }
 
     public class DatabaseCollection : IEnumerable
