@@ -5,4 +5,5 @@ cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v q
 chmod +x stubs/make-standin.sh
 export MONO_IOMAP=all
-mono "$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools -name xunit.console.exe | grep net48/ | head -1)" tests/bin/Debug/Tests.dll -parallel none -noshadow "$@"
+PACKAGES=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/Tests.dll -parallel none -noshadow "$@"

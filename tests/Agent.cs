@@ -39,7 +39,8 @@ namespace Tests
             ChannelServices.RegisterChannel(new TcpChannel(), false);
             new RM.Utils.LoggerNet().Initialize("rmsql");
             rmsql.Helper.RmsShared.ReadRegistryValues();
-            _agent = Start(Install + "RMSQLAgent.exe", "");
+            // The agent's console goes to a file, as the README's start does.
+            _agent = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"exec mono '" + Install + "RMSQLAgent.exe' > '" + Root + "agent.out' 2>&1\"") { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try { new TcpClient("127.0.0.1", port).Close(); return; }
