@@ -53,8 +53,6 @@ namespace RM.Utils
     /// </summary>
     public class LoggerNet
     {
-        public string LogFile { get; private set; }
-
         public void Initialize(string name)
         {
             string logPath = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "LogFilePath", null);
@@ -62,7 +60,6 @@ namespace RM.Utils
             {
                 Directory.CreateDirectory(logPath);
             }
-            LogFile = logPath + name + ".log";
         }
     }
 
