@@ -3,6 +3,9 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v q
+# The native stand-in for kernel32's GetVolumePathNameW, and the dllmap that points the agent at it.
+cc -shared -fPIC -o install/RM/SQL/libkernel32standin.so stubs/kernel32/volume.c
+cp stubs/kernel32/vcdbaPSlib.dll.config install/RM/SQL/
 export MONO_IOMAP=all
 PACKAGES=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 OUT=$(mktemp)

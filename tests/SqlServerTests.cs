@@ -46,6 +46,17 @@ namespace Tests
         }
 
         [Fact]
+        public void VolumeMountPointIsTheVvFolderOrTheRoot()
+        {
+            string vv = _agent.StandIn + "inserv/vv/";
+            string hr = rmsql.Helper.Smo.GetVolumeMountPoint(_agent.Host, vv + "VV_SQL2/INST1/hr.mdf");
+            Assert.Equal((vv + "VV_SQL2/").ToUpper(), hr);
+            Assert.Equal(hr, rmsql.Helper.Smo.GetVolumeMountPoint(_agent.Host, vv + "VV_SQL2/INST1/sales_log.ldf"));
+            Assert.Equal((vv + "VV_SQL1/").ToUpper(), rmsql.Helper.Smo.GetVolumeMountPoint(_agent.Host, vv + "VV_SQL1/MSSQL/db1.mdf"));
+            Assert.Equal("/", rmsql.Helper.Smo.GetVolumeMountPoint(_agent.Host, _agent.StandIn + "system/master.mdf"));
+        }
+
+        [Fact]
         public void SqlAccessCheckNeedsSysadminOrOwner()
         {
             string file = _agent.StandIn + "sqlserver/NOADMIN.xml";
