@@ -39,8 +39,6 @@ int GetVolumePathNameW(const uint16_t *path, uint16_t *volume, int length)
                 ;
             end++;
         }
-        else
-            end = 1;
     }
     if ((int)end + 1 > length)
         return 0;
