@@ -103,6 +103,43 @@ namespace Tests
         }
 
         [Fact]
+        public void CloneNumbersTheSecondaryFilesOfAllFilegroups()
+        {
+            string dir = _agent.StandIn + "inserv/vv/VV_SQL1/MSSQL/", instanceFile = _agent.StandIn + "sqlserver/MSSQLSERVER.xml";
+            foreach (string f in new[] { "multi.mdf", "multi_a.ndf", "multi_b.ndf", "multi_log.ldf" })
+                File.WriteAllText(dir + f, "rows of " + f);
+            File.WriteAllText(instanceFile, File.ReadAllText(instanceFile).Replace("</SqlServer>", "<Database Name=\"multi\" Owner=\"sa\"><File>" + dir + "multi.mdf</File><File FileGroup=\"FG1\">" + dir +
+                "multi_a.ndf</File><File FileGroup=\"FG2\">" + dir + "multi_b.ndf</File><File>" + dir + "multi_log.ldf</File></Database></SqlServer>"));
+            string ts = VirtualCopyTests.Create(_agent, "multi");
+            VirtualCopyTests.Mount(_agent, ts, "multi");
+            string clone = _agent.Root + "clone" + ts;
+            ArrayList files = null;
+            RmSql().RestoreFileCopy(_agent.Host, "(local)", "multi", ts, false, false, clone, "copy" + ts, ref files);
+            Smo.SMOAttachDb(RmsShared.log, _agent.Host, "(local)", "multi", "copy" + ts, clone);
+            string attached = File.ReadAllText(instanceFile);
+            Assert.Contains(clone + "\\copy" + ts + "_2.ndf", attached);
+            Assert.Contains(clone + "\\copy" + ts + "_3.ndf", attached);
+            Assert.Equal("rows of multi_b.ndf", File.ReadAllText(clone + "/copy" + ts + "_3.ndf"));
+            InServTests.Console(() => RmsShared.UnMount(VirtualCopyTests.SqlObject(_agent), ts, _agent.Host, _agent.Host, "multi", "(local)"));
+        }
+
+        [Fact]
+        public void PolicyCheckOnAMasterServerReadsItsSchedules()
+        {
+            using (RegistryKey nbu = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\VERITAS\NetBackup\CurrentVersion"))
+            {
+                nbu.SetValue("Install Type", "NetBackup Master Server");
+                try
+                {
+                    Assert.Equal(0u, new SQLObject().ValidateNBUInstallation(_agent.Host, "pol", "incr", System.Environment.MachineName, true));
+                    Assert.Contains("pair you specified do not exist", Assert.Throws<RM.Utils.RmException>(() =>
+                        new SQLObject().ValidateNBUInstallation(_agent.Host, "pol", "weekly", System.Environment.MachineName, true)).Message);
+                }
+                finally { nbu.SetValue("Install Type", "NetBackup Client"); }
+            }
+        }
+
+        [Fact]
         public void VolumeRestorePutsTheBaseBack()
         {
             string ts = VirtualCopyTests.Create(_agent, "db2");

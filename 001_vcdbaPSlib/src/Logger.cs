@@ -216,9 +216,13 @@ namespace vcdbaPSlib
             string _InstallPath = regCurrentVersion.GetValue("InstallPath", "").ToString();
             string TraceHistoryStr  = regCurrentVersion.GetValue("TraceHistory","5").ToString();
             string TraceLevelStr    = regCurrentVersion.GetValue("TraceLevel","5").ToString();
-            // This cast expects a DWORD value in the registry. Any other type throws, and the
-            // exception reaches the caller's catch in Write.
-            TraceLogSize            = (int)regCurrentVersion.GetValue("TraceLogSize",MinLogSize);  //2MB
+            // A value that is not a number falls back to the 2MB minimum.
+             try
+             {
+               TraceLogSize = int.Parse(regCurrentVersion.GetValue("TraceLogSize",MinLogSize).ToString());  //2MB
+             }
+             catch (Exception ex)
+             {TraceLogSize = MinLogSize;}
               
              try
              {

@@ -26,11 +26,12 @@ namespace vcdbaPSlib
                 Directory.CreateDirectory(dir);
             }
             XmlSerializer p = new XmlSerializer(policy.GetType());
-            // StreamWriter truncates any existing file. If Serialize throws, the writer is not
-            // closed and the file can be left empty.
-            TextWriter w = new StreamWriter(policyFile);
-            p.Serialize(w, policy);
-            w.Close();
+            // StreamWriter truncates any existing file. If Serialize throws, the writer is still
+            // closed, but the file can be left empty.
+            using (TextWriter w = new StreamWriter(policyFile))
+            {
+                p.Serialize(w, policy);
+            }
         }
 
 
@@ -43,13 +44,14 @@ namespace vcdbaPSlib
         {
             CVcdbaPolicyData policy = new CVcdbaPolicyData();
             // A missing file is not an error; the defaults are returned instead. A malformed file
-            // makes Deserialize throw, and the stream then stays open.
+            // makes Deserialize throw; the stream is closed all the same.
             if (File.Exists(policyFile))
             {
                 XmlSerializer p = new XmlSerializer(policy.GetType());
-                FileStream fileStream = new FileStream(policyFile, FileMode.Open);
-                policy = (CVcdbaPolicyData)p.Deserialize(fileStream);
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(policyFile, FileMode.Open))
+                {
+                    policy = (CVcdbaPolicyData)p.Deserialize(fileStream);
+                }
             }
             maxVC = policy.iMaxVC;
             deleteOldVC = policy.bDeleteOldVC;

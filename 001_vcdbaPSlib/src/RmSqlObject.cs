@@ -530,7 +530,7 @@ namespace vcdbaPSlib
         /// </summary>
         private static string BackupKeyword(string server, string instance, string database, string timestamp)
         {
-            return server + "_" + (instance == "" || instance == "(local)" ? "MSSQLSERVER" : instance) + "_" + database + "_" + timestamp;
+            return server + "_" + (instance == "" || String.Compare(instance, "(local)", true) == 0 ? "MSSQLSERVER" : instance) + "_" + database + "_" + timestamp;
         }
 
         /// <summary>
@@ -667,14 +667,15 @@ namespace vcdbaPSlib
                 throw new RmException("The Virtual Copy [" + timestamp + "] is not mounted", 1);
             string mountPoint = exposure.GetAttribute("MountPoint");
             files = new ArrayList();
-            int secondary = 2;
+            int secondary = 2, logs = 0;
             foreach (KeyValuePair<string, string> f in CopyFiles(server, database, timestamp, (vv, rel) => mountPoint + "\\" + vv + "\\" + rel))
             {
                 string target = f.Value;
                 if (altLocation != "")
                 {
                     string ext = Path.GetExtension(f.Value).ToLower();
-                    string name = ext == ".ldf" ? newDbName + "_log.ldf" : ext == ".ndf" ? newDbName + "_" + secondary++ + ".ndf" : newDbName + ".mdf";
+                    string name = ext == ".ldf" ? newDbName + "_log" + (++logs > 1 ? logs.ToString() : "") + ".ldf" : ext == ".ndf" ? newDbName + "_" + secondary++ + ".ndf"
+                        : ext == ".mdf" ? newDbName + ".mdf" : Path.GetFileName(f.Value);
                     target = altLocation.TrimEnd('\\', '/') + "\\" + name;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target));

@@ -119,6 +119,7 @@ namespace vcdbaPSlib
             commKey = Registry.LocalMachine.CreateSubKey(commandKeyPath);
             commKey.SetValue("point", point);
             commKey.SetValue("sleep", sleep, RegistryValueKind.DWord);
+            commKey.Close();
         }
         public void RemoveInjectionReg(string commKey)
         {
@@ -612,12 +613,14 @@ namespace vcdbaPSlib
             if (!exited)
             {
                  Logger.Write(remotelog,"The command " + command + " timed out after timeout value:" + timeout + "\n",0);
+                 Exec.Kill();
             }
             else
             {
                 if (needOutput)
                 {
                     result = Exec.StandardOutput.ReadToEnd();
+                    Exec.WaitForExit();
                 }
                 else
                 {
@@ -636,7 +639,7 @@ namespace vcdbaPSlib
 
             }
 
-
+            Exec.Close();
             return result;
 
         }

@@ -404,9 +404,7 @@ namespace vcdbaPSlib
             catch (Microsoft.SqlServer.Management.Smo.SmoException se)
             {
                 Logger.Write(log, "SMO:" + se.ToString(), MsgLogLevelEnum.DEBUG_MSG);
-                // This reads InnerException.Message, so an SmoException with no inner exception
-                // would throw NullReferenceException here instead.
-                throw new RmException("Failed to check database existence [" + database + "]. " + se.InnerException.Message, 1);
+                throw new RmException("Failed to check database existence [" + database + "]. " + (se.InnerException ?? se).Message, 1);
             }
         }
 
@@ -456,6 +454,8 @@ namespace vcdbaPSlib
                 Logger.Write(log, "\nPrimaryFilePath: " + db.PrimaryFilePath, MsgLogLevelEnum.DEBUG_MSG);
                 StringCollection sc = new StringCollection();
                 Int32 count;
+                // numbering of the secondary data files starts at 2 and runs across all filegroups
+                Int32 dataFileCount = 2;
 
                 // A trailing separator is added so the folder can be used as the directory for
                 // Path.Combine.
@@ -472,9 +472,6 @@ namespace vcdbaPSlib
                     {
                         Logger.Write(log, "\nFile: " + fg.Files[count].ToString(), MsgLogLevelEnum.DEBUG_MSG);
                     }
-
-                    // numbering of the secondary data files starts at 2
-                    Int32 dataFileCount = 2;
                     foreach (DataFile df in fg.Files)
                     {
                         Logger.Write(log, "\nDataFile: " + df.FileName, MsgLogLevelEnum.DEBUG_MSG);
@@ -506,18 +503,18 @@ namespace vcdbaPSlib
                         else
                         {
                             Logger.Write(log, "Ignoring unknown SQL file extension:" + orgNetDbName, MsgLogLevelEnum.DEBUG_MSG);
+                            continue;
                         }
 
                         Logger.Write(log, "\nNew Datafile: " + orgDir, MsgLogLevelEnum.DEBUG_MSG);
 
-                        // A file with an unknown extension still gets its bare directory added to
-                        // the list, because orgDir was not extended.
                         sc.Add(orgDir);
                      
                     }
                 }
 
                 // do it again for the log files
+                Int32 logFileCount = 0;
                 foreach (LogFile lf in db.LogFiles)
                 {
                     Logger.Write(log, "\nLogFile: " + lf.FileName, MsgLogLevelEnum.DEBUG_MSG);
@@ -534,9 +531,10 @@ namespace vcdbaPSlib
                         orgDir = altLocation;
                     }
 
-                    // Every log file maps to the same name, "<newDbName>_log.ldf". Example:
-                    // newDbName "Copy" gives Copy_log.ldf.
-                    orgDir = Path.Combine(orgDir, newDbName + "_" + "log" + LogFileExt);
+                    // The first log file maps to "<newDbName>_log.ldf", the next ones to
+                    // "<newDbName>_log2.ldf" and so on. Example: newDbName "Copy" gives Copy_log.ldf.
+                    logFileCount++;
+                    orgDir = Path.Combine(orgDir, newDbName + "_" + "log" + (logFileCount > 1 ? logFileCount.ToString() : "") + LogFileExt);
 
                     Logger.Write(log, "\nNew LogFile: " + orgDir, MsgLogLevelEnum.DEBUG_MSG);
 
@@ -550,7 +548,7 @@ namespace vcdbaPSlib
             catch (Microsoft.SqlServer.Management.Smo.SmoException se)
             {
                 Logger.Write(log, "SMO:" + se.ToString(), MsgLogLevelEnum.DEBUG_MSG);
-                throw new RmException("Failed to attach database [" + newDbName + "]. " + se.InnerException.Message, 1);
+                throw new RmException("Failed to attach database [" + newDbName + "]. " + (se.InnerException ?? se).Message, 1);
             }
         
             return (0);

@@ -223,8 +223,11 @@ namespace Microsoft.SqlServer.Management.Smo
         {
             get
             {
+                // A data file's group is its FileGroup attribute; PRIMARY where it has none.
                 FileGroupCollection groups = new FileGroupCollection();
-                groups.Add(new FileGroup("PRIMARY", _files.Where(f => !IsLog(f)).Select(f => new DataFile(f))));
+                groups.AddRange(_element.SelectNodes("File").Cast<XmlElement>().Where(f => !IsLog(f.InnerText))
+                    .GroupBy(f => f.GetAttribute("FileGroup") == "" ? "PRIMARY" : f.GetAttribute("FileGroup"))
+                    .Select(g => new FileGroup(g.Key, g.Select(f => new DataFile(f.InnerText)))));
                 return groups;
             }
         }
