@@ -84,9 +84,12 @@ namespace Tests
             Process p = Start(Install + "rmsql.exe", args, Root);
             p.StandardInput.Write(input);
             p.StandardInput.Close();
-            System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();
-            output = p.StandardOutput.ReadToEnd() + err.Result;
+            System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync(), text = p.StandardOutput.ReadToEndAsync();
+            // A run that hangs is ended after a minute.
+            if (!p.WaitForExit(60000))
+                p.Kill();
             p.WaitForExit();
+            output = text.Result + err.Result;
             return p.ExitCode;
         }
 

@@ -57,6 +57,11 @@ namespace Tests
             Assert.Contains("Delete oldest virtual copy: [YES]", output);
             Assert.Equal(1, _agent.Run("policy -s NOPOLICYHOST -q", out output));
             Assert.Contains("No Policy record is found", output);
+            // InForm 2.10.0 is later than 2.3.1, the least that -exp needs.
+            string inserv = _agent.StandIn + "inserv/inserv.xml", state = System.IO.File.ReadAllText(inserv);
+            System.IO.File.WriteAllText(inserv, state.Replace("Version=\"2.3.1\"", "Version=\"2.10.0\""));
+            try { Assert.Equal(0, _agent.Run("policy -s " + _agent.Host + " -i POLTEST -exp 48h", out output)); }
+            finally { System.IO.File.WriteAllText(inserv, state); }
         }
     }
 }

@@ -35,6 +35,8 @@ namespace Tests
         public void RemoterunSnapshotsTheGroup()
         {
             Group();
+            // A mark that an earlier run left behind, with its timestamp key.
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RmsShared.RegProdKey + @"\RC\" + _agent.Host + @"_(LOCAL)_DB1\010126093000").Close();
             string output;
             Assert.Equal(0, _agent.Run("remoterun -s " + _agent.Host + " -ps " + _agent.Host + " -rcvv VV_SQL1 -t 010126093015 -w 1 -d db1 -exp 24", out output));
             string state = File.ReadAllText(Inserv);
@@ -45,6 +47,12 @@ namespace Tests
 
             Assert.NotEqual(0, _agent.Run("remoterun -s " + _agent.Host + " -ps " + _agent.Host + " -rcvv NOSUCHVV -t 010126093016 -w 1 -d db1", out output));
             Assert.Contains("NOSUCHVV", output);
+            Assert.Empty(Directory.GetDirectories(RcKeys));
+
+            // A volume whose group the array no longer has.
+            File.WriteAllText(Inserv, File.ReadAllText(Inserv).Replace("</InServ>", "<VV Id=\"90\" Name=\"VV_LOST\" Type=\"base\" RcGroup=\"LOST\" /></InServ>"));
+            Assert.Equal(1, _agent.Run("remoterun -s " + _agent.Host + " -ps " + _agent.Host + " -rcvv VV_LOST -t 010126093017 -w 1 -d db1", out output));
+            Assert.Contains("Failed to get the volumes of Remote Copy group [LOST]", output);
             Assert.Empty(Directory.GetDirectories(RcKeys));
         }
 

@@ -151,12 +151,12 @@ namespace rmsql
             //Check the command is valid
             if (!_cmdList.ContainsKey(cmdLine.Cmd))
             {
-                // An unknown command prints the usage and still returns success.
+                // An unknown command prints the usage and fails.
                 Logger.Write(log,
                     "Command [" + cmdLine.Cmd + "] not found, please see the usage for supported commands.\n",
                     Logger.LevelFull);
                 PrintUsage();
-                return ErrorCode.ERROR_SUCCESS;
+                return (uint)ExitCodes.InvalidUserInput;
             }
 
             //Find the mapping between cmd and object
@@ -166,13 +166,13 @@ namespace rmsql
             //Create instance of the class through reflection
             t = System.Type.GetType(strTypeName);
             // The type name is looked up by its full name in this assembly. Renaming a command
-            // class without updating _cmdList ends up here, and the result is still success.
+            // class without updating _cmdList ends up here, and the command fails.
             if (t == null)
             {
                 Console.WriteLine("Fatal Error! Class implementation [{0}[ not found for command [{1}]", cmdLine.Cmd, strTypeName);
                 Logger.Write(log, "Fatal Error! Class implementation " + cmdLine.Cmd + " not found for command " + strTypeName
                     , Logger.LevelFull);
-                return ErrorCode.ERROR_SUCCESS;
+                return Command.FAILURE;
             }
 
             // Each mapped class needs a parameterless constructor and must implement ICmd,

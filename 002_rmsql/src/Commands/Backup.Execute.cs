@@ -185,11 +185,14 @@ namespace rmsql.Commands
                     Logger.Write(log, "Create all the Backup registry information", Logger.LOGGER_DEBUG);
                     backupkey = Registry.LocalMachine.CreateSubKey(registryKey + virtualserver.ToUpper());
                 }
+                backupkey.Close();
                 // The key path is BACKUP\<SERVER>\<INSTANCE>@@<DATABASE>\<timestamp>.
                 // IsBackupJobRunning reads this same layout, so both must change together.
                 registryKey = registryKey + virtualserver.ToUpper() + @"\" + instance.ToUpper() + @"@@" + database.ToUpper() + @"\" + timestamp;
 
                 backupkey = Registry.LocalMachine.OpenSubKey(registryKey, true);
+                if (backupkey != null)
+                    backupkey.Close();
                 Logger.Write(log, "Creating the backup registry for " + timestamp, Logger.LOGGER_DEBUG);
                 backupkey = Registry.LocalMachine.CreateSubKey(registryKey);
                 backupkey.SetValue("createVC", createVC);
@@ -283,7 +286,7 @@ namespace rmsql.Commands
                 logpath = virtualserver + "_";
                 // The NetBackup log name uses MSSQLSERVER for the default instance, e.g.
                 // SRV_MSSQLSERVER_db1_020405162103.log.
-                if (instance.Equals("") || instance.Equals("(local)"))
+                if (instance.Equals("") || string.Compare(instance, "(local)", true) == 0)
                 {
                     logpath += "MSSQLSERVER";
                 }
@@ -360,6 +363,8 @@ namespace rmsql.Commands
             //if database key exists, a backup job is already registered for it.
             if (databaseKey != null)
             {
+                databaseKey.Close();
+                backupkey.Close();
                 return true;
             }
 
@@ -381,16 +386,23 @@ namespace rmsql.Commands
                         RegistryKey server_key = database_key.OpenSubKey(dbsets[j]);
                         target_host_name = (string)server_key.GetValue("backuphost", null);
                         target_policy_name = (string)server_key.GetValue("policy", null);
+                        server_key.Close();
 
                         // target_policy_name is only compared after the host matches.
                         if (targetserver.Equals(target_host_name, StringComparison.OrdinalIgnoreCase) && target_policy_name.Equals(policy, StringComparison.OrdinalIgnoreCase))
                         {
                             Logger.Write(log, "policy is matching, another job is running \n");
+                            database_key.Close();
+                            instanceKey.Close();
+                            backupkey.Close();
                             return true;
                         }
                     }
+                    database_key.Close();
                 }
+                instanceKey.Close();
             }
+            backupkey.Close();
             return false;
         }
     }

@@ -247,8 +247,8 @@ namespace rmsql.Commands
                 {
                     so.SetDataPath();
                 }
-                // A SocketException while reaching the secondary is only logged, and execution
-                // continues. Other failures here propagate.
+                // A SocketException while reaching the secondary is logged and ends the run.
+                // Other failures here propagate.
                 try
                 {
                     if (DisasterRecovery)
@@ -285,7 +285,7 @@ namespace rmsql.Commands
                 {
                     Logger.Write(log, "Connection to target server: [" + secondaryserver + "] Failed with Error: " + e.Message + ".\n", 1);
                     Logger.Write(log, e.ToString(), 0);
-
+                    return 1;
                 }
 
                 if (database.Equals(""))

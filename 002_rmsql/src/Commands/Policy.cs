@@ -127,9 +127,8 @@ namespace rmsql.Commands
 					version = null;
 					InFormCliNet.GetInFormVersion(ref version);
 					Logger.Write(RmsShared.log, "version: " + version, Logger.MsgType.Info);
-					// This is an ordinal string comparison, not a numeric one. For example,
-					// "2.10.0" sorts before "2.3.1" and is rejected.
-					if (version.CompareTo("2.3.1") < 0)
+					// The version is compared part by part as numbers, so "2.10.0" is above "2.3.1".
+					if (new Version(version).CompareTo(new Version("2.3.1")) < 0)
 					{
 						Logger.Write(log, "Current InForm OS is [" + version + "]. The [-exp] option can only be specified with InForm OS 2.3.1 and higher.\n",
 							Logger.MsgType.Error);

@@ -90,8 +90,11 @@ namespace rmsql.Commands
             if (flags.ContainsKey("exp"))
             {
                 isExpiration = true;
-                // Parsed without a try block, so a non-numeric -exp value throws out of Validate.
-                expirationTime = UInt32.Parse(flags["exp"][0]);
+                if (!UInt32.TryParse(flags["exp"][0], out expirationTime))
+                {
+                    Logger.Write(log, "The expiration [-exp] must be a number of hours.\n", Logger.MsgType.Error);
+                    return (uint)ExitCodes.InvalidUserInput;
+                }
             }
 			
 			if (flags.ContainsKey("user"))
@@ -120,7 +123,6 @@ namespace rmsql.Commands
             RmsShared.SetRCOn(virtualserver, instance, database, timestamp);
 
             Logger.Write(log, "Server is:" + virtualserver + " Target is:" + primaryserver, Logger.MsgType.Info);
-            RmsShared.CreateRCObject(primaryserver, ref rcobject);
 
             string rcgroup = "";
             ArrayList newVVNames = new ArrayList();
@@ -129,16 +131,21 @@ namespace rmsql.Commands
 
             try
             {
+                RmsShared.CreateRCObject(primaryserver, ref rcobject);
                 rcutil.GetRcGroupFromVV(rcgroupvv, ref rcgroup);
                 ArrayList vvNames = null;
                 ArrayList vvIds = null;
 
 
-                // If this call fails, newVVNames stays empty. The wait and the snapshot below
-                // still run.
+                // If this call fails, the run stops here.
                 retVal = rcutil.GetRcGroupLocalVVNamesAndIds(rcgroup, ref vvNames, ref vvIds);
 
-                if (retVal == 0)
+                if (retVal != 0)
+                {
+                    Logger.Write(log, "Failed to get the volumes of Remote Copy group [" + rcgroup + "]\n", Logger.MsgType.Error);
+                    return retVal;
+                }
+                else
                 {
                     Logger.Write(log, "rcgroup : " + rcgroup + " rcgroupvv: " + rcgroupvv + " vv counts: " + vvNames.Count, Logger.MsgType.Message);
 
@@ -156,12 +163,14 @@ namespace rmsql.Commands
                 }
 				
 				// Defaults to 120 seconds between sync checks. The -w value is read in seconds, so
-				// 30 gives 30000 ms. Large values overflow Int32.
+				// 30 gives 30000 ms.
 				int waitMeltTimeInMilliseconds = 120000;
 				
 				if (waittime != "")
 				{
-					waitMeltTimeInMilliseconds = (Int32.Parse(waittime))*1000;
+					if (!Int32.TryParse(waittime, out waitMeltTimeInMilliseconds) || waitMeltTimeInMilliseconds < 0 || waitMeltTimeInMilliseconds > Int32.MaxValue / 1000)
+						throw new RmException("The wait time [-w] must be a number of seconds", 1);
+					waitMeltTimeInMilliseconds = waitMeltTimeInMilliseconds*1000;
 				}
 				
 				// Wait so that melt is finished and VVs are synced.
@@ -188,8 +197,8 @@ namespace rmsql.Commands
                 DateTime ExpirationTime = DateTime.Now;
                 if (isExpiration)
                 {
-                    // An -exp value of 0 sets no volume expiration, but ExpirationTimeString is
-                    // still filled with the current time.
+                    // An -exp value of 0 sets no volume expiration, and no expiration time is
+                    // recorded.
                     if (expirationTime != 0)
                     {
                         ExpirationTime = DateTime.Now.AddHours(expirationTime);
@@ -201,7 +210,7 @@ namespace rmsql.Commands
                 }
                 
                 string ExpirationTimeString = "";
-                if (isExpiration == true) ExpirationTimeString = ExpirationTime.ToString();
+                if (isExpiration == true && expirationTime != 0) ExpirationTimeString = ExpirationTime.ToString();
 				
                 Logger.Write(log, "UPDATE repository", Logger.MsgType.Info);
                 RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmsqlobj);
@@ -229,11 +238,11 @@ namespace rmsql.Commands
                                                
 
 
-                // A repository update failure is only logged. The retVal from it is overwritten if
-                // -r is given.
+                // A repository update failure ends the run with its code.
                 if (retVal != 0)
                 {
                     Logger.Write(log, "Error during updating the Repository\n", Logger.MsgType.Error);
+                    return retVal;
                 }
 
                 if (shouldRemoveVC == true)

@@ -614,7 +614,7 @@ namespace rmsql.Commands
             // Log name pattern, for example server1_inst_testdb_020405162103, or
             // server1_MSSQLSERVER_... for the default instance.
             string filename = virtualserver + "_";
-            if (instance.Equals("") || instance.Equals("(local)"))
+            if (instance.Equals("") || string.Compare(instance, "(local)", true) == 0)
                 filename += "MSSQLSERVER";
             else
                 filename += instance;

@@ -29,9 +29,8 @@ namespace rmsql.Commands
             result = OptionProperties.ValidateFlags(flags, _supportedFlags);
             if (result != 0)
                 return result;
-            // An empty sub-command passes validation, but then clean stays false and Execute does
-            // nothing and returns 0.
-            if (subCmd !="" && !OptionProperties.ValidateSubCmd(subCmd, _supportedSubCmds))
+            // The sub-command is required: an empty one fails validation.
+            if (!OptionProperties.ValidateSubCmd(subCmd, _supportedSubCmds))
                 return (uint)ExitCodes.InvalidUserInput;
        
             virtualserver = flags["s"][0].ToUpper();

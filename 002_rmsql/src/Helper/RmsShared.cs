@@ -324,6 +324,7 @@ namespace rmsql.Helper
                         }
                     }
                 }
+                tKey.Close();
 
                 // The data folder always exists after a successful return.
                 if (Directory.Exists(RmsShared.DataFilePath) == false)
@@ -396,9 +397,8 @@ namespace rmsql.Helper
                 {
                     if (InServ.InserveLevelcheck(targetserver, ref levelStr))
                     {
-                        // This is an ordinal string comparison, not a numeric one, so "2.10" sorts
-                        // before "2.3.1".
-                        if (levelStr.CompareTo("2.3.1") >= 0)
+                        // The level is compared part by part as numbers, so "2.10" is above "2.3.1".
+                        if (new Version(levelStr).CompareTo(new Version("2.3.1")) >= 0)
                         {
                             vvcnt = 256;
                         }
@@ -704,7 +704,7 @@ namespace rmsql.Helper
             RegistryKey tKey = Registry.LocalMachine.OpenSubKey(keystr);
             if (tKey == null)
             {
-                Registry.LocalMachine.CreateSubKey(keystr);
+                Registry.LocalMachine.CreateSubKey(keystr).Close();
                 tKey = Registry.LocalMachine.CreateSubKey(keystr + "\\" + timestamp);
                 tKey.SetValue("Status", "In Process");
                 tKey.Close();
@@ -712,10 +712,10 @@ namespace rmsql.Helper
             else
             {
                 Logger.Write(log, "RC information didn't cleanup properly last time");
-                // DeleteSubKey throws if the key still has subkeys, such as a leftover timestamp
-                // key.
-                Registry.LocalMachine.DeleteSubKey(keystr);
-                Registry.LocalMachine.CreateSubKey(keystr);
+                // The leftover key is deleted with its subkeys, such as a leftover timestamp key.
+                tKey.Close();
+                Registry.LocalMachine.DeleteSubKeyTree(keystr);
+                Registry.LocalMachine.CreateSubKey(keystr).Close();
                 tKey = Registry.LocalMachine.CreateSubKey(keystr + "\\" + timestamp);
                 tKey.SetValue("Status", "In Process");
                 tKey.Close();
@@ -751,6 +751,7 @@ namespace rmsql.Helper
             }
             else
             {
+                tKey.Close();
                 Registry.LocalMachine.DeleteSubKey(keystr + "\\" + timestamp);
                 Registry.LocalMachine.DeleteSubKey(keystr);
             }
@@ -1265,6 +1266,7 @@ namespace rmsql.Helper
                     Logger.Write(log, "NBU server : " + nbuserver);
                     nbuschedule = tKey.GetValue("nbuschedule").ToString();
                     Logger.Write(log, "NBU schedule : " + nbuschedule);
+                    tKey.Close();
                 }
                 catch (System.NullReferenceException)
                 {
