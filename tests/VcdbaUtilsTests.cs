@@ -45,5 +45,14 @@ namespace Tests
             Assert.False(Directory.Exists(folder + "pair/child"));
             Assert.True(Directory.Exists(folder + "pair/sibling"));
         }
+
+        [Fact]
+        public unsafe void MarshalStringHandsTheWideCopyToTheCaller()
+        {
+            ushort* copy = null;
+            BackupRepository.MarshalString("db1", ref copy);
+            Assert.Equal("db1", System.Runtime.InteropServices.Marshal.PtrToStringUni((IntPtr)copy));
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)copy);
+        }
     }
 }

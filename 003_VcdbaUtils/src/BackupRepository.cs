@@ -62,14 +62,14 @@ internal class BackupRepository
 		}
 	}
 
-	public unsafe static void MarshalString(string s, ushort* os)
+	public unsafe static void MarshalString(string s, ref ushort* os)
 	{
 		int length;
 		ushort* chars;
 		IntPtr buffer;
 		// The HGlobal copy is only a source for wcscpy and is freed at the end, once the
 		// characters are in the malloc'd buffer.
-		IntPtr hglobal = Marshal.StringToHGlobalAuto(s);
+		IntPtr hglobal = Marshal.StringToHGlobalUni(s);
 		chars = (ushort*) ((void*) hglobal);
 		length = s.Length;
 		uint size;

@@ -78,6 +78,10 @@ public class CVcdbaDirectory
 				{
 					parent.Delete(true);
 				}
+				else
+				{
+					this.m_di.Delete(true);
+				}
 			}
 			else if (String.Compare(this.m_di.Name, this.m_di.Root.Name) != 0)
 			{
