@@ -211,7 +211,7 @@ namespace vcdbaPSlib
 
         public static void InitTraceDetails()
         {
-            RegistryKey regCurrentVersion = Registry.LocalMachine.OpenSubKey(GlobalKeys.RegProdKey, true);
+            RegistryKey regCurrentVersion = Registry.LocalMachine.OpenSubKey(GlobalKeys.RegProdKey);
 
             string _InstallPath = regCurrentVersion.GetValue("InstallPath", "").ToString();
             string TraceHistoryStr  = regCurrentVersion.GetValue("TraceHistory","5").ToString();
