@@ -33,7 +33,7 @@ namespace Tests
             string key = Root + "registry/LocalMachine/software/zentetra/rm_sql/";
             Directory.CreateDirectory(key);
             int port = FreePort();
-            File.WriteAllText(key + "values.xml", File.ReadAllText(Repo + "/002_rmsql/settings/values.xml")
+            File.WriteAllText(key + "values.xml", File.ReadAllText(Repo + "/rmsql/settings/values.xml")
                 .Replace("@INSTALL@", Install).Replace("@STATE@", Root).Replace("9932", port.ToString()));
             Exec("/bin/sh", Repo + "/stubs/make-standin.sh " + StandIn);
             ChannelServices.RegisterChannel(new TcpChannel(), false);
