@@ -80,17 +80,17 @@ namespace rmsql
             
 
             Console.WriteLine("Command {0} SubCommand {1} ", Cmd, SubCmd);
-            Logger.Write(RmsShared.log, "Command " + Cmd + " SubCommand " + SubCmd, 1);
+            Logger.Write(RmsShared.log, "Command " + Cmd + " SubCommand " + SubCmd, Logger.LevelFull);
             foreach (KeyValuePair<string, List<string>> entry in Flags)
             {
                 string flag = entry.Key;
                 List<string> values = entry.Value;
                 Console.WriteLine("Flag " + flag + " values count " + values.Count);
-                Logger.Write(RmsShared.log, "Flag " + flag + " values count " + values.Count, 0);
+                Logger.Write(RmsShared.log, "Flag " + flag + " values count " + values.Count, Logger.LevelTraceOnly);
                 for (int i = 0; i < values.Count; i++)
                 {
                     Console.WriteLine(values[i]);
-                    Logger.Write(RmsShared.log, values[i], 0);
+                    Logger.Write(RmsShared.log, values[i], Logger.LevelTraceOnly);
                 }
             }
         }//end PrintParsedOutput

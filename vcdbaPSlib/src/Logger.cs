@@ -78,9 +78,9 @@ namespace vcdbaPSlib
 		/// <param name="logEntry">The string to be logged.</param>
 		public static bool Write(string logEntry)
 		{
-            string installPath = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "LogFilePath", null);
-            string logFile = installPath + "RMSQLAgent.log";
-            return (Write(logFile, logEntry, 0));
+            string logFilePath = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "LogFilePath", null);
+            string logFile = logFilePath + "RMSQLAgent.log";
+            return (Write(logFile, logEntry, LevelTraceOnly));
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace vcdbaPSlib
         /// <param name="logEntry">The string to be logged.</param>
         public static bool Write(string logFile, string logEntry)
         {
-            return Write(logFile, logEntry, (int)0);
+            return Write(logFile, logEntry, LevelTraceOnly);
 
         }
 
@@ -99,7 +99,7 @@ namespace vcdbaPSlib
         /// </summary>
         public static bool Write(string logFile, string logEntry, eSeverity severity)
         {
-            return Write(logFile, logEntry, severity >= eSeverity.error ? 1 : 0);
+            return Write(logFile, logEntry, severity >= eSeverity.error ? LevelFull : LevelTraceOnly);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace vcdbaPSlib
         {
             // At level 1 the entry is also appended to the in-memory LogMessages, but only after
             // that text was reset with "".
-            if (level == 1)
+            if (level == LevelFull)
             {
                 LogMessages = logEntry;
             }
@@ -195,7 +195,7 @@ namespace vcdbaPSlib
                 }
 
                 // if debugging write to screen
-                if (level >= 1)
+                if (level >= LevelFull)
                 {
                    System.Console.Write(logEntry);
                 }

@@ -168,7 +168,7 @@ namespace vcdbaPSlib
 
                 }
                 catch (Exception e) { 
-                    Logger.Write(remotelog, e.ToString(),0);
+                    Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                     rstValue = 1;
 
                 }
@@ -191,7 +191,7 @@ namespace vcdbaPSlib
                 }
                 catch (Exception e) { 
                   
-                    Logger.Write(remotelog, e.ToString(),0);
+                    Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                     rstValue = 1;
                 }
             }
@@ -205,7 +205,7 @@ namespace vcdbaPSlib
 
                 }
                 catch (Exception e) { 
-                    Logger.Write(remotelog, e.ToString(),0);
+                    Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                     rstValue = 1;
                 }
             }
@@ -220,7 +220,7 @@ namespace vcdbaPSlib
 
                 }
                 catch (Exception e) { 
-                    Logger.Write(remotelog, e.ToString(),0);
+                    Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                     rstValue = 1; 
                 }
             }
@@ -233,7 +233,7 @@ namespace vcdbaPSlib
 
                 }
                 catch (Exception e) {
-                    Logger.Write(remotelog, e.ToString(),0);
+                    Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                     rstValue = 1;
 
 
@@ -248,14 +248,14 @@ namespace vcdbaPSlib
 
                 }
                 catch (Exception e) {
-                     Logger.Write(remotelog, e.ToString(),0);
+                     Logger.Write(remotelog, e.ToString(),Logger.LevelTraceOnly);
                      rstValue = 1;
                 }
             }
 
             else
             {
-                Logger.Write(remotelog, "operateRemoteReg: Unsupported operation.",0);
+                Logger.Write(remotelog, "operateRemoteReg: Unsupported operation.",Logger.LevelTraceOnly);
                 rstValue = 1;
 
             }
@@ -267,16 +267,16 @@ namespace vcdbaPSlib
 
         public string getDataPath()
         {
-            Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path",0);
+            Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path",Logger.LevelTraceOnly);
             string data_path = Registry.GetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", "").ToString();
-            Logger.Write(remotelog, "DataFilePath:" + data_path,0);
+            Logger.Write(remotelog, "DataFilePath:" + data_path,Logger.LevelTraceOnly);
             if (data_path.Equals(""))
             {
                 string install_path = Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", "").ToString();
                 data_path = install_path + "Data\\";
                 Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", data_path);
                 GlobalKeys.Flush();
-                Logger.Write(remotelog, "new DataFilePath:" + data_path,0);
+                Logger.Write(remotelog, "new DataFilePath:" + data_path,Logger.LevelTraceOnly);
 
             }
             if (!System.IO.Directory.Exists(data_path))
@@ -288,7 +288,7 @@ namespace vcdbaPSlib
 
         public int SetDataPath()
         {
-            Logger.Write(remotelog, "Set the SQL Recovery Manager data path",0);
+            Logger.Write(remotelog, "Set the SQL Recovery Manager data path",Logger.LevelTraceOnly);
             string install_path = Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", "").ToString();
             string data_path = install_path + "Data\\";
             Registry.SetValue(GlobalKeys.RegProdKeyFull, "DataFilePath", data_path);
@@ -298,14 +298,14 @@ namespace vcdbaPSlib
 
         public string isNBUinstalled()
         {
-            Logger.Write(remotelog,"Checking NBU installation",0);
+            Logger.Write(remotelog,"Checking NBU installation",Logger.LevelTraceOnly);
             return (string)Registry.GetValue(REG_NBU_PATH, "Install Type", null);
         }
 
 
         public string getNBUincludesFile()
         {
-            Logger.Write(remotelog, "Get the NBU include files",0);
+            Logger.Write(remotelog, "Get the NBU include files",Logger.LevelTraceOnly);
             string nbu_install_path = (string)Registry.GetValue(REG_NBU_PATH, "INSTALLDIR", null);
             string nbu_model = isNBUinstalled();
             if (nbu_model.Contains("Client"))
@@ -394,7 +394,7 @@ namespace vcdbaPSlib
 
                 reader.Close();
 
-                Logger.Write(remotelog,"content returned for XMLfile:" + filename,0);
+                Logger.Write(remotelog,"content returned for XMLfile:" + filename,Logger.LevelTraceOnly);
 
                 return str;
 
@@ -402,7 +402,7 @@ namespace vcdbaPSlib
             }
             else
             {
-                Logger.Write(remotelog,"XMLfile:" + filename + " is not exist.",0);
+                Logger.Write(remotelog,"XMLfile:" + filename + " is not exist.",Logger.LevelTraceOnly);
                 return null;
 
             }
@@ -470,7 +470,7 @@ namespace vcdbaPSlib
             try
             {
                 exec(exe, args, 0, false, ref ec);
-                Logger.Write(remotelog, "NetBackup validation result:" + ec,0);
+                Logger.Write(remotelog, "NetBackup validation result:" + ec,Logger.LevelTraceOnly);
             }
             catch (Exception e)
             {
@@ -479,7 +479,7 @@ namespace vcdbaPSlib
             }
             if (ec == 0)
             {
-                Logger.Write(remotelog, exe + " is validated.",0);
+                Logger.Write(remotelog, exe + " is validated.",Logger.LevelTraceOnly);
             }
             else
             {
@@ -511,7 +511,7 @@ namespace vcdbaPSlib
                             else
                             {
                                 Logger.Write(remotelog, "The policy [" + policyname
-                                       + "] and schedule [" + nbuschedule + "] check complete\n", 0);
+                                       + "] and schedule [" + nbuschedule + "] check complete\n", Logger.LevelTraceOnly);
                             }
                         }
                         else
@@ -593,12 +593,12 @@ namespace vcdbaPSlib
         public string exec(String command, String args, int timeout, bool needOutput,
              ref int exitcode)
         {
-            Logger.Write(remotelog,"<<exec>>",0);
+            Logger.Write(remotelog,"<<exec>>",Logger.LevelTraceOnly);
             string result = "";
             bool exited = true;
             exitcode = -1;
             Process Exec = new Process();
-            Logger.Write(remotelog,"Command: " + command + " Args: " + args + " \n",0);
+            Logger.Write(remotelog,"Command: " + command + " Args: " + args + " \n",Logger.LevelTraceOnly);
             Exec.StartInfo.FileName = command;
             Exec.StartInfo.UseShellExecute = false;
             Exec.StartInfo.Arguments = args;
@@ -612,7 +612,7 @@ namespace vcdbaPSlib
             }
             if (!exited)
             {
-                 Logger.Write(remotelog,"The command " + command + " timed out after timeout value:" + timeout + "\n",0);
+                 Logger.Write(remotelog,"The command " + command + " timed out after timeout value:" + timeout + "\n",Logger.LevelTraceOnly);
                  Exec.Kill();
             }
             else
@@ -632,7 +632,7 @@ namespace vcdbaPSlib
                 {
 
                     exitcode = Exec.ExitCode;
-                    Logger.Write(remotelog,"Exit Code: " + exitcode + " Result: " + result + " \n",0);
+                    Logger.Write(remotelog,"Exit Code: " + exitcode + " Result: " + result + " \n",Logger.LevelTraceOnly);
                 }
 
 

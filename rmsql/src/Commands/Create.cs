@@ -71,7 +71,7 @@ namespace rmsql.Commands
             // none.
             if (subCmd != "")
             {
-                Logger.Write(log, "Error: Sub-Command [" + subCmd + "] specified. Sub-Commands are not supported with this command.\n", 1);
+                Logger.Write(log, "Error: Sub-Command [" + subCmd + "] specified. Sub-Commands are not supported with this command.\n", Logger.LevelFull);
                 return 1;
             }
 
@@ -82,7 +82,7 @@ namespace rmsql.Commands
             //-w only if RC
             if (flags.ContainsKey("w") && !flags.ContainsKey("rc"))
             {
-                Logger.Write(log, "[-w] option is valid only if [-rc] option is specified", 1);
+                Logger.Write(log, "[-w] option is valid only if [-rc] option is specified", Logger.LevelFull);
                 return 1;
             }
 
@@ -117,13 +117,13 @@ namespace rmsql.Commands
                     uint timeout = UInt32.Parse(waittime);
                     if (timeout < 1 || timeout > 120)
                     {
-                        Logger.Write(log, "The wait time value should be between 1 - 120\n", 1);
+                        Logger.Write(log, "The wait time value should be between 1 - 120\n", Logger.LevelFull);
                         return 1;
                     }
                 }
                 catch (Exception)
                 {
-                    Logger.Write(log, "The input for [-w] was not in the correct format", 1);
+                    Logger.Write(log, "The input for [-w] was not in the correct format", Logger.LevelFull);
                     return 1;
                 }
             }
@@ -170,29 +170,29 @@ namespace rmsql.Commands
         /// </summary>
         private UInt32 CreateVC(string arguments)
         {
-            Logger.Write(log, "<<Create function called>>", 0);
-            string productionBrowseName = "";
+            Logger.Write(log, "<<Create function called>>", Logger.LevelTraceOnly);
+            string timestamp = "";
             RCObject rco = null;
             SQLObject so = null;
             RmSqlObject rmso = null;
             uint retVal = 0;
-            string userName = "";
+            string policyServer = "";
             string sqlServerPath = "";
             bool isExceedPolicy = false;
-            string ret = "";
+            string oldest = "";
             uint expTime = 0;
             uint remotePolicyType;
-            uint policyExpTime;
-            bool spaceUsage = false;
+            uint policyDbVCs;
+            bool policyRemoveVC = false;
             bool localRCon = true;
 
             try
             {
-                string intanceFromReg = "";
+                string sqlNetworkName = "";
                 // Resolves the physical host and clustering state for the named server. The
                 // physical host, not the virtual name, is the target for the SQL object and the
                 // storage checks below.
-                Smo.GetSqlNetworkProperties(log, virtualserver, instance, ref intanceFromReg, ref physicalHostName, ref IsClustered);
+                Smo.GetSqlNetworkProperties(log, virtualserver, instance, ref sqlNetworkName, ref physicalHostName, ref IsClustered);
 
                 retVal = RmsShared.ValidateServer(virtualserver);
                 if (retVal != (uint)ExitCode.success)
@@ -214,19 +214,19 @@ namespace rmsql.Commands
                     RmUtilsObject rMO = null;
                     string remoteServer = System.Net.Dns.GetHostName().ToUpper();
                     remotePolicyType = 0;
-                    policyExpTime = 0;
+                    policyDbVCs = 0;
 
-                    uint policyCreateExpTime = 0;
-                    spaceUsage = false;
+                    uint policyInstVCs = 0;
+                    policyRemoveVC = false;
 
                     if (DisasterRecovery)
                         remoteServer = secondaryserver;
 
                     RmsShared.CreateRmUtilsObject(remoteServer, ref rMO);
-                    rMO.QueryVirtualCopyPolicy(virtualserver, instance, ref policyExpTime, ref policyCreateExpTime, ref spaceUsage, ref remotePolicyType);
+                    rMO.QueryVirtualCopyPolicy(virtualserver, instance, ref policyDbVCs, ref policyInstVCs, ref policyRemoveVC, ref remotePolicyType);
                     if (remotePolicyType == 0)
                     {
-                        Logger.Write(log, "The policy type on server [" + remoteServer + "] is numeric, editing expiration policy is not permitted\n", 1);
+                        Logger.Write(log, "The policy type on server [" + remoteServer + "] is numeric, editing expiration policy is not permitted\n", Logger.LevelFull);
                         return 1;
                     }
                 }
@@ -234,11 +234,11 @@ namespace rmsql.Commands
                 //Is Disaster Recovery?
                 if (DisasterRecovery && InFormCliNet.CheckLicense("Remote Copy") != 0)
                 {
-                    Logger.Write(log, "You don't have a valid license for Remote Copy", 1);
+                    Logger.Write(log, "You don't have a valid license for Remote Copy", Logger.LevelFull);
                     return 1;
                 }
 
-                Logger.Write(log, "Server is:" + virtualserver + " Target is:" + physicalHostName, 0);
+                Logger.Write(log, "Server is:" + virtualserver + " Target is:" + physicalHostName, Logger.LevelTraceOnly);
 
                 RmsShared.CreateSQLObject(physicalHostName, ref so);
                 // An empty data path means none is set up yet on this host, so a default is set
@@ -253,11 +253,11 @@ namespace rmsql.Commands
                 {
                     if (DisasterRecovery)
                     {
-                        string outputDirectory = "";
-                        if (!InServ.InserveLevelcheck(physicalHostName, ref outputDirectory))
+                        string informVersion = "";
+                        if (!InServ.InserveLevelcheck(physicalHostName, ref informVersion))
                             return 1;
 
-                        Logger.Write(log, "Server is:" + virtualserver + " Target is:" + secondaryserver, 0);
+                        Logger.Write(log, "Server is:" + virtualserver + " Target is:" + secondaryserver, Logger.LevelTraceOnly);
 
                         RmsShared.CreateRCObject(secondaryserver, ref rco);
                         rco.getDataPath();
@@ -270,12 +270,12 @@ namespace rmsql.Commands
                         {
                             if (versionb == 1)
                             {
-                                Logger.Write(log, "ERROR: package version mis-match.\n", 1);
-                                Logger.Write(log, "The Backup Server and the Production Server need to have the same version of Recovery Manager for SQL.\n", 1);
+                                Logger.Write(log, "ERROR: package version mis-match.\n", Logger.LevelFull);
+                                Logger.Write(log, "The Backup Server and the Production Server need to have the same version of Recovery Manager for SQL.\n", Logger.LevelFull);
                             }
                             else
                             {
-                                Logger.Write(log, "Error on the Production Server", 1);
+                                Logger.Write(log, "Error on the Production Server", Logger.LevelFull);
                             }
                             return 1;
                         }
@@ -283,14 +283,14 @@ namespace rmsql.Commands
                 }
                 catch (SocketException e)
                 {
-                    Logger.Write(log, "Connection to target server: [" + secondaryserver + "] Failed with Error: " + e.Message + ".\n", 1);
-                    Logger.Write(log, e.ToString(), 0);
+                    Logger.Write(log, "Connection to target server: [" + secondaryserver + "] Failed with Error: " + e.Message + ".\n", Logger.LevelFull);
+                    Logger.Write(log, e.ToString(), Logger.LevelTraceOnly);
                     return 1;
                 }
 
                 if (database.Equals(""))
                 {
-                    Logger.Write(log, "Database name is not provided\n", 0);
+                    Logger.Write(log, "Database name is not provided\n", Logger.LevelTraceOnly);
                 }
 
                 if (!RmsShared.PreRunCheck(virtualserver, virtualserver, instance, database, localRCon) || !InServ.Inservecheck(physicalHostName))
@@ -300,12 +300,12 @@ namespace rmsql.Commands
 
                 if (!DisasterRecovery)
                 {
-                    userName = System.Net.Dns.GetHostName().ToUpper();
-                    Logger.Write(log, "Checking policy for local server: "+userName, 0);
+                    policyServer = System.Net.Dns.GetHostName().ToUpper();
+                    Logger.Write(log, "Checking policy for local server: "+policyServer, Logger.LevelTraceOnly);
                 }
                 else
                 {
-                    Logger.Write(log, "Query RC status for Target: " + secondaryserver, 0);
+                    Logger.Write(log, "Query RC status for Target: " + secondaryserver, Logger.LevelTraceOnly);
                     String keyOnRemoteServer;
                     string temp = "";
                     string value = "";
@@ -321,7 +321,7 @@ namespace rmsql.Commands
                     {
                         temp = virtualserver.ToUpper() + "_" + instance.ToUpper() + "_" + database.ToUpper();
                     }
-                    Logger.Write(log, "key : " + temp, 0);
+                    Logger.Write(log, "key : " + temp, Logger.LevelTraceOnly);
                     keyOnRemoteServer = RmsShared.RegProdKey + "\\RC\\" + temp;
                     isFound = rco.OperateRemoteReg("KeyExist", keyOnRemoteServer, null, ref value);
 
@@ -329,25 +329,25 @@ namespace rmsql.Commands
                     // but the run is not stopped.
                     if (isFound == 0)
                     {
-                        Logger.Write(log, "No registry lock. Proceed.", 0);
+                        Logger.Write(log, "No registry lock. Proceed.", Logger.LevelTraceOnly);
 
                     }
                     else
                     {
                         if (database.Equals(""))
-                            Logger.Write(log, "Another RC job is currently running at Target server [" + secondaryserver + "] for Instance [" + instance + "]", 1);
+                            Logger.Write(log, "Another RC job is currently running at Target server [" + secondaryserver + "] for Instance [" + instance + "]", Logger.LevelFull);
                         else
-                            Logger.Write(log, "Another RC job is currently running at Target server [" + secondaryserver + "] for Database [" + database + "]", 1);
+                            Logger.Write(log, "Another RC job is currently running at Target server [" + secondaryserver + "] for Database [" + database + "]", Logger.LevelFull);
                     }
-                    Logger.Write(log, "Check RC Policy...", 0);
+                    Logger.Write(log, "Check RC Policy...", Logger.LevelTraceOnly);
 
                     // The policy is checked on the server that will store the copy: the secondary
                     // with "-rc", otherwise this host.
-                    userName = secondaryserver;
-                    Logger.Write(log, "Checking policy for secondary server: " + userName, 0);
+                    policyServer = secondaryserver;
+                    Logger.Write(log, "Checking policy for secondary server: " + policyServer, Logger.LevelTraceOnly);
                 }     
-                Logger.Write(log, "Checking Virtual Copy policy on server [" + userName + "]...\n", 1);
-                retVal = RmsShared.ApplyPolicy(virtualserver, instance, database, userName, ref ret, ref isExceedPolicy, ref expTime);
+                Logger.Write(log, "Checking Virtual Copy policy on server [" + policyServer + "]...\n", Logger.LevelFull);
+                retVal = RmsShared.ApplyPolicy(virtualserver, instance, database, policyServer, ref oldest, ref isExceedPolicy, ref expTime);
                 if (retVal != (uint)ExitCode.success)
                 {
                     return retVal;
@@ -359,72 +359,72 @@ namespace rmsql.Commands
                     finalExp = createExpirationTime;
 
                 // local snapshot
-                RmsShared.CreateVC(virtualserver, database, instance, physicalHostName, intanceFromReg, copyBackup, DisasterRecovery, finalExp, ref productionBrowseName);
+                RmsShared.CreateVC(virtualserver, database, instance, physicalHostName, sqlNetworkName, copyBackup, DisasterRecovery, finalExp, ref timestamp);
                 //remote copy part
                 if (DisasterRecovery)
                 {
-                    ArrayList vvListVidMap = new ArrayList();
-                    ArrayList vvListBaseVidMap = new ArrayList();
-                    ArrayList VvSnapBaseMap = new ArrayList();
+                    ArrayList baseVVs = new ArrayList();
+                    ArrayList roVVs = new ArrayList();
+                    ArrayList rwVVs = new ArrayList();
                     string RCGroupName = "";
 
-                    Logger.Write(log, "Data File path: " + RmsShared.DataFilePath + "\n", 0);
-                    // CreateVC sets productionBrowseName. This file, and the XML files below, are
+                    Logger.Write(log, "Data File path: " + RmsShared.DataFilePath + "\n", Logger.LevelTraceOnly);
+                    // CreateVC sets timestamp. This file, and the XML files below, are
                     // looked up under that name.
-                    string SnapInfoPath = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + productionBrowseName + "_snapshotinfo.xml";
-                    Logger.Write(log, "Snapshotinfo file : " + SnapInfoPath + "\n", 0);
+                    string SnapInfoPath = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + timestamp + "_snapshotinfo.xml";
+                    Logger.Write(log, "Snapshotinfo file : " + SnapInfoPath + "\n", Logger.LevelTraceOnly);
 
-                    Logger.Write(log, "Validating Remote Copy configuration...\n", 1);
+                    Logger.Write(log, "Validating Remote Copy configuration...\n", Logger.LevelFull);
                     RemoteCopyUtilNet remoteCopyNetObj = new RemoteCopyUtilNet();
-                    XmlRepository.getbaseVVsROsRWs(SnapInfoPath, ref vvListVidMap, ref vvListBaseVidMap, ref VvSnapBaseMap, RmsShared.log);
+                    XmlRepository.getbaseVVsROsRWs(SnapInfoPath, ref baseVVs, ref roVVs, ref rwVVs, RmsShared.log);
                     // The Remote Copy group is taken from the first base volume, so at least one
                     // volume must be listed.
-                    remoteCopyNetObj.GetRcGroupFromVV((string)vvListVidMap[0], ref RCGroupName);
-                    Logger.Write(log, "RCgroup found as " + RCGroupName, 0);
-                    for (int count = 0; count < vvListVidMap.Count; count++)
+                    remoteCopyNetObj.GetRcGroupFromVV((string)baseVVs[0], ref RCGroupName);
+                    Logger.Write(log, "RCgroup found as " + RCGroupName, Logger.LevelTraceOnly);
+                    for (int count = 0; count < baseVVs.Count; count++)
                     {
-                        Logger.Write(log, "basevv: " + (string)vvListVidMap[count], 0);
+                        Logger.Write(log, "basevv: " + (string)baseVVs[count], Logger.LevelTraceOnly);
                     }
 
                     ArrayList localBaseVVlist = null;
                     remoteCopyNetObj.GetRcGroupLocalVVs(RCGroupName, ref localBaseVVlist);
                     // Every snapshot volume must be in the group. A count mismatch aborts through
                     // RmException, which triggers cleanup.
-                    if (localBaseVVlist.Count != vvListVidMap.Count)
+                    if (localBaseVVlist.Count != baseVVs.Count)
                     {
-                        Logger.Write(log, "The volumes in the Remote Copy group are not updated", 1);
+                        Logger.Write(log, "The volumes in the Remote Copy group are not updated", Logger.LevelFull);
                         throw new RmException("The volumes in the Remote Copy group are not updated", 1);
                     }
-                    Logger.Write(log, "Remote Copy group [" + RCGroupName + "] is validated successfully \n\n", 1);
+                    Logger.Write(log, "Remote Copy group [" + RCGroupName + "] is validated successfully \n\n", Logger.LevelFull);
 
-                    Logger.Write(log, "Initiating synchronization...\n", 1);
+                    Logger.Write(log, "Initiating synchronization...\n", Logger.LevelFull);
                     String rcopyTarget = "";
                     remoteCopyNetObj.GetRcGroupTarget(RCGroupName, ref rcopyTarget);
-                    Logger.Write(log, "Got target " + rcopyTarget + " Result: " + retVal, 0);
-                    InFormCliNet.SyncRcopy(RCGroupName, vvListVidMap, vvListBaseVidMap, rcopyTarget);
+                    Logger.Write(log, "Got target " + rcopyTarget + " Result: " + retVal, Logger.LevelTraceOnly);
+                    InFormCliNet.SyncRcopy(RCGroupName, baseVVs, roVVs, rcopyTarget);
 
                     RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmso);
-                    rmso.UpdateClean(virtualserver, instance, database, productionBrowseName);
+                    rmso.UpdateClean(virtualserver, instance, database, timestamp);
 
                     #region update xmls on target
                     // The snapshot, snapshotinfo and writer XMLs are copied to the same relative
                     // reserve path on the secondary. The local copies are then deleted.
-                    string snapshotInfoLocation = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + virtualserver + "_" + productionBrowseName + ".xml";
+                    string snapshotInfoLocation = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + virtualserver + "_" + timestamp + ".xml";
                     string xmlInfo = XmlRepository.GetXMLPlain(snapshotInfoLocation, log);
-                    Logger.Write(log, "snapshotinfo xml @" + snapshotInfoLocation, 0);
-                    Logger.Write(log, "snapshotinfo xml will locate @" + rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_" + productionBrowseName + ".xml", 0);
+                    Logger.Write(log, "snapshotinfo xml @" + snapshotInfoLocation, Logger.LevelTraceOnly);
+                    Logger.Write(log, "snapshotinfo xml will locate @" + rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_" + timestamp + ".xml", Logger.LevelTraceOnly);
                     rco.verifyDir(rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\");
-                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_" + productionBrowseName + ".xml");
+                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_" + timestamp + ".xml");
 
                     xmlInfo = XmlRepository.GetXMLPlain(SnapInfoPath, log);
-                    Logger.Write(log, "backupdoc xml @" + SnapInfoPath, 0);
-                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + productionBrowseName + "_snapshotinfo.xml");
+                    Logger.Write(log, "backupdoc xml @" + SnapInfoPath, Logger.LevelTraceOnly);
+                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + timestamp + "_snapshotinfo.xml");
 
 
-                    string snapshotWriterInfo = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + virtualserver + "_writer_" + productionBrowseName + ".xml";
+                    string snapshotWriterInfo = RmsShared.DataFilePath + virtualserver + "\\XMLDoc\\reserve\\" + virtualserver + "_writer_" + timestamp + ".xml";
                     xmlInfo = XmlRepository.GetXMLPlain(snapshotWriterInfo, log);
-                    Logger.Write(log, "backupdoc xml @" + snapshotWriterInfo, 0);
-                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_writer_" + productionBrowseName + ".xml");
+                    Logger.Write(log, "backupdoc xml @" + snapshotWriterInfo, Logger.LevelTraceOnly);
+                    rco.saveXMLPlain(xmlInfo, rco.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\reserve\\" + virtualserver + "_writer_" + timestamp + ".xml");
 
                     if (File.Exists(SnapInfoPath))
                     {
@@ -443,7 +443,7 @@ namespace rmsql.Commands
                     #region construct remote call by uitiliy
                     // Arguments for the secondary's own rmsql run. Every value is quoted so that
                     // names containing spaces survive.
-                    string commands = "remoterun -rcvv \"" + (string)vvListVidMap[0] + "\" -t \"" + productionBrowseName + "\" -s \"" + virtualserver + "\" -ps \"" + System.Net.Dns.GetHostName() + "\"";
+                    string commands = "remoterun -rcvv \"" + (string)baseVVs[0] + "\" -t \"" + timestamp + "\" -s \"" + virtualserver + "\" -ps \"" + System.Net.Dns.GetHostName() + "\"";
                     if (!(instance.Equals("") || (String.Compare(instance, "(local)", true) == 0))) // when the input for instance is "(local)", don't need to construct "-i (local)"
                     {
                         commands = commands + " -i \"" + instance + "\"";
@@ -476,11 +476,11 @@ namespace rmsql.Commands
                     rco.backExecute("rmsql.exe", commands, DisasterRecovery);
                     #endregion
 
-                    Logger.Write(log, "\nA Remote Virtual Copy request has been sent to server [" + secondaryserver + "]\n", 1);
+                    Logger.Write(log, "\nA Remote Virtual Copy request has been sent to server [" + secondaryserver + "]\n", Logger.LevelFull);
                 }
                 else if (isExceedPolicy == true)
                 {
-                    Logger.Write(log, "\nThe number of Virtual Copies exceed the limit specified in the policy. The oldest Virtual Copy will be removed.\n", 1);
+                    Logger.Write(log, "\nThe number of Virtual Copies exceed the limit specified in the policy. The oldest Virtual Copy will be removed.\n", Logger.LevelFull);
                     RmsShared.ApplyPolicyAndRemoveVCs(virtualserver, instance, database);
                 }
             }
@@ -489,20 +489,20 @@ namespace rmsql.Commands
                 try
                 {
                     //cleaning
-                    RmsShared.RemoveClean(productionBrowseName, virtualserver, database, instance);
+                    RmsShared.RemoveClean(timestamp, virtualserver, database, instance);
                 }
                 catch (RmException e1)
                 {
-                    Logger.Write(log, "Cleanup Failed: " + e1.ToString(), 0);
-                    Logger.Write(log, "Cleanup Failed.\n", 1);
+                    Logger.Write(log, "Cleanup Failed: " + e1.ToString(), Logger.LevelTraceOnly);
+                    Logger.Write(log, "Cleanup Failed.\n", Logger.LevelFull);
                 }
-                Logger.Write(log, "Exception: " + e.ToString(), 0);
+                Logger.Write(log, "Exception: " + e.ToString(), Logger.LevelTraceOnly);
                 string errCodeStr = "0x" + string.Format("{0:X}", e.ErrorCode);
                 // Codes with all bits of 0xC3020000 set are shown as "RMS" plus the low 16 bits.
                 // For example, 0xC3020010 becomes "RMS16". Other codes are shown in hex.
-                if ((e.ErrorCode & 0xC3020000u) == 0xC3020000u)
-                    errCodeStr = "RMS" + (e.ErrorCode & (uint)0xFFFF);
-                Logger.Write(log, errCodeStr + ": ERROR: " + e.Message + "\n", 1);
+                if ((e.ErrorCode & RmsShared.RmsBaseErrorCode) == RmsShared.RmsBaseErrorCode)
+                    errCodeStr = "RMS" + (e.ErrorCode & 0xFFFF);
+                Logger.Write(log, errCodeStr + ": ERROR: " + e.Message + "\n", Logger.LevelFull);
                 retVal = e.ErrorCode;
             }
             return retVal;

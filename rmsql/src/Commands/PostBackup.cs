@@ -123,7 +123,7 @@ namespace rmsql.Commands
                 // Codes whose bits include 0xC3020000 are shown as "RMS" followed by the low 16
                 // bits in decimal, for example 0xC3020005 becomes RMS5; all other codes are shown
                 // as hex.
-                if ((rmex.ErrorCode & 0xC3020000) == 0xC3020000)
+                if ((rmex.ErrorCode & RmsShared.RmsBaseErrorCode) == RmsShared.RmsBaseErrorCode)
                 {
                     errormsg = "RMS" + (rmex.ErrorCode & 0x0000FFFF);
                 }

@@ -257,7 +257,7 @@ namespace rmsql.Commands
                 string strRMErrorCode = "0x" + String.Format("{0:X}", rme.ErrorCode);
                 // Same error-code formatting as Remove: codes carrying the 0xC3020000 bits are
                 // shown as RMS plus the low 16 bits.
-                if ((rme.ErrorCode & 0xC3020000u) == 0xC3020000u)
+                if ((rme.ErrorCode & RmsShared.RmsBaseErrorCode) == RmsShared.RmsBaseErrorCode)
                 {
                     strRMErrorCode = "RMS" + (rme.ErrorCode & 0xFFFFu);
                 }

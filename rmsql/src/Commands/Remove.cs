@@ -119,7 +119,7 @@ namespace rmsql.Commands
                 strRMErrorCode = "0x" + String.Format("{0:X}", rme.ErrorCode);
                 // Codes that carry all the bits of 0xC3020000 are shown as RMS plus the low 16
                 // bits. For example, 0xC3020011 is shown as RMS17.
-                if ((rme.ErrorCode & 0xC3020000u) == 0xC3020000u)
+                if ((rme.ErrorCode & RmsShared.RmsBaseErrorCode) == RmsShared.RmsBaseErrorCode)
                 {
                     strRMErrorCode = "RMS" + (rme.ErrorCode & 0xFFFFu);
                 }

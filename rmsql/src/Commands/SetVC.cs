@@ -111,20 +111,20 @@ namespace rmsql.Commands
 		   
 			 // create RmUtilsObject object which is used to connect to RmUtils.CLI.Net.dll
             RmUtilsObject m_rmUtils = null;
-            UInt32 gType = 0;
-            UInt32 gTime = 0;
-            UInt32 gSpec = 0;
-            bool gForce = false;
+            UInt32 policyDbVCs = 0;
+            UInt32 policyInstVCs = 0;
+            UInt32 policyExpiration = 0;
+            bool policyRemoveVC = false;
 
 
             // Connects through the local host name, upper-cased, to read the global copy policy
             // for this server and instance.
             RmsShared.CreateRmUtilsObject(System.Net.Dns.GetHostName().ToUpper(), ref m_rmUtils);
-            m_rmUtils.QueryVirtualCopyPolicy(virtualserver, instance, ref gType, ref gTime, ref gForce, ref gSpec);
+            m_rmUtils.QueryVirtualCopyPolicy(virtualserver, instance, ref policyDbVCs, ref policyInstVCs, ref policyRemoveVC, ref policyExpiration);
 
 			// Under a numeric global policy the command is refused before any expiration is
 			// changed.
-			if (gSpec == (UInt32)policy.ePolicySpecification.numeric)
+			if (policyExpiration == (UInt32)policy.ePolicySpecification.numeric)
 			{
 				Logger.Write(log, "The global policy type is numeric, editing expiration policy  is not allowed\n", Logger.LevelFull);
                     return 1;
@@ -146,7 +146,7 @@ namespace rmsql.Commands
                 // The expiry date is taken from the clock before the array calls. For example, 48
                 // hours set at 10:00 records 10:00 two days later, even if the loop takes a while.
                 DateTime now = DateTime.Now;
-                DateTime vcTimeStamp = now.AddHours((double)expirationTime);
+                DateTime vcTimeStamp = now.AddHours(expirationTime);
                 int i;
 
                 Logger.Write(log, "Setting expiration time [" + expirationTime + "] hours for timestamp [" + timestamp + "]...\n", Logger.LevelFull);
@@ -155,7 +155,7 @@ namespace rmsql.Commands
                 // updated.
                 for (i = 0; i < rolist.Count; i++)
                 {
-                    RetVal = InFormCliNet.SetExpirationTime((string)rolist[i], (UInt32)expirationTime);
+                    RetVal = InFormCliNet.SetExpirationTime((string)rolist[i], expirationTime);
                     if (RetVal != ErrorCode.ERROR_SUCCESS)
                     {
                         Logger.Write(log, "Error during setting expiration date for [" + (string)rolist[i] + "]\n", Logger.LevelFull);
@@ -203,16 +203,16 @@ namespace rmsql.Commands
                 // When all bits of the mask are set, the code is shown as "RMS" followed by the
                 // low 16 bits in decimal. For example, 0xC3020005 prints "RMS5", while other codes
                 // print in hex.
-                if ((Exc.ErrorCode & 0xC3020000) == 0xC3020000)
+                if ((Exc.ErrorCode & RmsShared.RmsBaseErrorCode) == RmsShared.RmsBaseErrorCode)
                 {
-                    code = "RMS" + ((uint)(Exc.ErrorCode & 0x0000ffff));
+                    code = "RMS" + (Exc.ErrorCode & 0x0000ffff);
                 }
 
                 Logger.Write(log, code + ": ERROR: " + Exc.Message + "\n", Logger.LevelFull);
 
                 // The raw code is returned. Main casts it to int, so high codes become negative
                 // exit codes.
-                RetVal = (uint)Exc.ErrorCode;
+                RetVal = Exc.ErrorCode;
 
             }
             return RetVal;

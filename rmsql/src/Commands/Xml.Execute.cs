@@ -29,13 +29,13 @@ namespace rmsql.Commands
             // check OS version      
             if (!RmsShared.IsOSVersionMatch( virtualserver ))
             {
-                Logger.Write(log, "OS versions did not match for " + "server " + virtualserver + " instance " + instance, 1);
+                Logger.Write(log, "OS versions did not match for " + "server " + virtualserver + " instance " + instance, Logger.LevelFull);
                 return 1;
             }
 
             if (!Smo.SMOGenerateSQLTree(log, virtualserver, instance, RmsShared.DataFilePath, "", ""))
             {
-                Logger.Write(log, "Could not find databases for server " + virtualserver + " instance " + instance, 1);
+                Logger.Write(log, "Could not find databases for server " + virtualserver + " instance " + instance, Logger.LevelFull);
                 return 1;          
             }
 
@@ -43,7 +43,7 @@ namespace rmsql.Commands
             if (instance != "(local)")
                 virtualserver = virtualserver + "\\" + instance;
 
-			Logger.Write(log, "Successfully registered server [" + virtualserver + "]\n", 1);            
+			Logger.Write(log, "Successfully registered server [" + virtualserver + "]\n", Logger.LevelFull);            
 			return 0;
         }
 

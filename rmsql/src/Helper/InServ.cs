@@ -23,7 +23,7 @@ namespace rmsql.Helper
             }
             catch (Exception e)
             {
-                Logger.Write(RmsShared.log, "InServ Checking...FAILED!!\nServer [" + host + "] can not reach the InServ storage system: " + e.Message + "\n", 1);
+                Logger.Write(RmsShared.log, "InServ Checking...FAILED!!\nServer [" + host + "] can not reach the InServ storage system: " + e.Message + "\n", Logger.LevelFull);
                 return false;
             }
             Logger.Write(RmsShared.log, "InServ serial number: " + serial);
@@ -43,7 +43,7 @@ namespace rmsql.Helper
             }
             catch (Exception e)
             {
-                Logger.Write(RmsShared.log, "Failed to get the InForm version through server [" + host + "]: " + e.Message + "\n", 1);
+                Logger.Write(RmsShared.log, "Failed to get the InForm version through server [" + host + "]: " + e.Message + "\n", Logger.LevelFull);
                 return false;
             }
             return true;

@@ -82,8 +82,8 @@ namespace rmsql.Helper
             }
             catch(Exception e)
             {
-            	Logger.Write(log, "Validate server...FAILED\n", 1);
-            	 Logger.Write(log, "Host [" + serverName + "] can NOT be reached.\n", 1);
+            	Logger.Write(log, "Validate server...FAILED\n", Logger.LevelFull);
+            	 Logger.Write(log, "Host [" + serverName + "] can NOT be reached.\n", Logger.LevelFull);
             	  Logger.Write(log, "Exception: " + e.ToString() + "\n");
             	return 1;
             }
@@ -93,7 +93,7 @@ namespace rmsql.Helper
             }
             else
             {
-            	Logger.Write(log, "\nDestination server can NOT be reached\n\n", 1);
+            	Logger.Write(log, "\nDestination server can NOT be reached\n\n", Logger.LevelFull);
 				return 1;
             }
 
@@ -109,7 +109,7 @@ namespace rmsql.Helper
             uint retVal = 0;
             SQLObject SQLObj = null;
             
-            Logger.Write(log, "Validating server [" + virtualserver + "] connection...\n", 1);
+            Logger.Write(log, "Validating server [" + virtualserver + "] connection...\n", Logger.LevelFull);
             retVal = PingServer(virtualserver);
             if (retVal != 0)
             {
@@ -133,12 +133,12 @@ namespace rmsql.Helper
                 {
                     if (retVal == 1) //Version mismatch
                     {
-                        Logger.Write(log, "ERROR: package version mis-match.\n", 1);
-                        Logger.Write(log, "The Backup Server and the Production Server need to have the same version of Recovery Manager for SQL.\n", 1);
+                        Logger.Write(log, "ERROR: package version mis-match.\n", Logger.LevelFull);
+                        Logger.Write(log, "The Backup Server and the Production Server need to have the same version of Recovery Manager for SQL.\n", Logger.LevelFull);
                     }
                     else
                     {
-                        Logger.Write(log, "Error on the Production Server", 1);
+                        Logger.Write(log, "Error on the Production Server", Logger.LevelFull);
                     }
                     return 1;
                 }
@@ -147,7 +147,7 @@ namespace rmsql.Helper
             {
                 Logger.Write(log, "Error accessing server: " + virtualserver);
                 Logger.Write(log, e.ToString());
-                Logger.Write(log, "ERROR: Recovery Manager for SQL is either not installed or the service is currently not running on server [" + virtualserver + "]\n", 1);
+                Logger.Write(log, "ERROR: Recovery Manager for SQL is either not installed or the service is currently not running on server [" + virtualserver + "]\n", Logger.LevelFull);
                 return 1;
             }
 
@@ -173,7 +173,7 @@ namespace rmsql.Helper
 
             if (!File.Exists(curPath))
             {
-                Logger.Write(log, "Repository is missing...", 1);
+                Logger.Write(log, "Repository is missing...", Logger.LevelFull);
                 return 1;
             }
 
@@ -236,7 +236,7 @@ namespace rmsql.Helper
 
             if (retVal != 0)
             {
-                Logger.Write(log, ErrMsg + "Please check your parameters.\n", 1);
+                Logger.Write(log, ErrMsg + "Please check your parameters.\n", Logger.LevelFull);
             }
             else
             {
@@ -260,7 +260,7 @@ namespace rmsql.Helper
             if (!prin.IsInRole(WindowsBuiltInRole.Administrator) &&
                 !prin.IsInRole(WindowsBuiltInRole.PowerUser))
             {
-                Logger.Write(log, "You need Administrative privileges to run this application.\n", 1);
+                Logger.Write(log, "You need Administrative privileges to run this application.\n", Logger.LevelFull);
                 return 1;
             }
 
@@ -352,9 +352,9 @@ namespace rmsql.Helper
             vcdbaPSlib.RmSqlObject rmSqlObject2 = null;
             uint retVal = 0;
 
-            Logger.Write(log, "<<UnMount>>", 0);
+            Logger.Write(log, "<<UnMount>>", Logger.LevelTraceOnly);
             
-            Logger.Write(log, "\nUnMount Virtual Copy [" + timestamp + "] ...\n", 1);
+            Logger.Write(log, "\nUnMount Virtual Copy [" + timestamp + "] ...\n", Logger.LevelFull);
             //UM
             RmsShared.CreateRmSqlObject(targetserver, ref rmSqlObject);
             rmSqlObject.UnmountVirtualCopy(virtualserver, instance, database, targetserver, timestamp);
@@ -365,7 +365,7 @@ namespace rmsql.Helper
             DeleteSnapshotInfoXml(timestamp, virtualserver, SQLObj);
             DeleteBackupXml(timestamp, virtualserver, SQLObj);
 
-            Logger.Write(log, "Virtual Copy [" + timestamp + "] unmounted successfully\n", 1);
+            Logger.Write(log, "Virtual Copy [" + timestamp + "] unmounted successfully\n", Logger.LevelFull);
             
             return retVal;
         }
@@ -389,7 +389,7 @@ namespace rmsql.Helper
 
             try
             {
-                Logger.Write(log, "<<Mount>>", 0);
+                Logger.Write(log, "<<Mount>>", Logger.LevelTraceOnly);
 
                 mountedServer = XmlRepository.MountServer(timestamp, virtualserver, System.Net.Dns.GetHostName().ToUpper(), ref snapinstance, ref snapdatabase, log, ref sizeOfarray);
                 
@@ -415,7 +415,7 @@ namespace rmsql.Helper
                         throw new RmException("Can not mount more than " + vvcnt + " Virtual copies on a database\n\nFailed to mount Virtual Copy [" + timestamp + "]\n", 1);    
                 	}
 
-                    Logger.Write(log, "\nMounting Virtual Copy [" + timestamp + "] ...\n", 1);
+                    Logger.Write(log, "\nMounting Virtual Copy [" + timestamp + "] ...\n", Logger.LevelFull);
 
                     RmsShared.CreateRmSqlObject(targetserver, ref rmSqlObject);
 
@@ -431,7 +431,7 @@ namespace rmsql.Helper
                     rmSqlObject2.UpdateMountUnmount(virtualserver, instance, database, timestamp, targetserver, mountpoint, false);
 
                     mounted = true;
-                    Logger.Write(log, "Virtual Copy [" + timestamp + "] mounted successfully\n", 1);
+                    Logger.Write(log, "Virtual Copy [" + timestamp + "] mounted successfully\n", Logger.LevelFull);
                 }
                 else
                 {
@@ -456,7 +456,7 @@ namespace rmsql.Helper
                         }
                         else
                         {
-                            Logger.Write(log, "The Virtual Copy [" + timestamp + "] is mounted on server [" + mountedServer + "]\n", 1);
+                            Logger.Write(log, "The Virtual Copy [" + timestamp + "] is mounted on server [" + mountedServer + "]\n", Logger.LevelFull);
                             retVal = 0;
                         }
                     }
@@ -489,9 +489,9 @@ namespace rmsql.Helper
                 return 0;
             }
 
-            Logger.Write(log, "<<RemoveClean>>", 0);
+            Logger.Write(log, "<<RemoveClean>>", Logger.LevelTraceOnly);
 
-            Logger.Write(log, "\nRemoving Virtual Copy [" + timestamp + "]...\n", 1);
+            Logger.Write(log, "\nRemoving Virtual Copy [" + timestamp + "]...\n", Logger.LevelFull);
             string snapinstance = "";
             string snapdatabase = "";
             System.Int32 sizeofarray = 0;
@@ -516,7 +516,7 @@ namespace rmsql.Helper
             	RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmSqlObject);
             	rmSqlObject.RemoveVirtualCopy(virtualserver, instance, database, timestamp);
 
-            	Logger.Write(log, "Virtual Copy [" + timestamp + "] removed successfully\n", 1);
+            	Logger.Write(log, "Virtual Copy [" + timestamp + "] removed successfully\n", Logger.LevelFull);
             	return retVal;
             }
             else
@@ -529,7 +529,7 @@ namespace rmsql.Helper
          * */
         public static string GetVCType(string xmlcontent, string server, string timestampp, ref string database, ref string instance)
         {
-            Logger.Write(log, "<<GetVCType>>", 0);
+            Logger.Write(log, "<<GetVCType>>", Logger.LevelTraceOnly);
 
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlcontent);
@@ -576,14 +576,14 @@ namespace rmsql.Helper
                                         Logger.Write(log, "node is :" + snapnode.Name);
                                         if (snapnode.Name.Equals("Snapshots"))
                                         {
-                                            XmlNode snaphot = snapnode.FirstChild;
-                                            if (snaphot != null)
+                                            XmlNode snapshot = snapnode.FirstChild;
+                                            if (snapshot != null)
                                             {
                                                 do
                                                 {
-                                                    if (snaphot.Name.Equals("Snapshot"))
+                                                    if (snapshot.Name.Equals("Snapshot"))
                                                     {
-                                                        timestamp = snaphot.FirstChild.FirstChild.Value;
+                                                        timestamp = snapshot.FirstChild.FirstChild.Value;
                                                         Logger.Write(log, "timestamp is :" + timestamp);
                                                         if (timestamp.Equals(timestampp))
                                                         {
@@ -593,7 +593,7 @@ namespace rmsql.Helper
                                                         }
                                                     }
                                                 }
-                                                while ((snaphot = snaphot.NextSibling) != null);
+                                                while ((snapshot = snapshot.NextSibling) != null);
                                             }
                                         }
                                     }
@@ -604,15 +604,15 @@ namespace rmsql.Helper
                     }
                     else if (childNode.Name.Equals("Snapshots"))
                     {
-                        XmlNode snaphot = childNode.FirstChild;
-                        if (snaphot != null)
+                        XmlNode snapshot = childNode.FirstChild;
+                        if (snapshot != null)
                         {
                             Logger.Write(log, "starting Instance level search");
                             do
                             {
-                                if (snaphot.Name.Equals("Snapshot"))
+                                if (snapshot.Name.Equals("Snapshot"))
                                 {
-                                    timestamp = snaphot.FirstChild.FirstChild.Value;
+                                    timestamp = snapshot.FirstChild.FirstChild.Value;
                                     Logger.Write(log, "timestamp is :" + timestamp);
                                     if (timestamp.Equals(timestampp))
                                     {
@@ -622,7 +622,7 @@ namespace rmsql.Helper
                                     }
                                 }
                             }
-                            while ((snaphot = snaphot.NextSibling) != null);
+                            while ((snapshot = snapshot.NextSibling) != null);
                         }
                     }
                 }
@@ -633,7 +633,7 @@ namespace rmsql.Helper
 
         public static string GetNBUType(string xmlcontent, string server, string timestampp, ref string database, ref string instance)
         {
-            Logger.Write(log, "<<GetNBUType>>", 0);
+            Logger.Write(log, "<<GetNBUType>>", Logger.LevelTraceOnly);
 
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.LoadXml(xmlcontent);
@@ -658,25 +658,25 @@ namespace rmsql.Helper
                     // The record type is the element name two levels above the timestamp. Names
                     // other than database or instance are returned as they are, and the caller
                     // then treats them as no match.
-                    XmlNode snaphot = childNode.ParentNode.ParentNode;   //now this is element version of the DBInstance or BIInstance tag
-                    returnStr = snaphot.Name;
+                    XmlNode recordNode = childNode.ParentNode.ParentNode;   //now this is element version of the DBInstance or BIInstance tag
+                    returnStr = recordNode.Name;
 
                     if (returnStr.Equals("database", StringComparison.OrdinalIgnoreCase))
                     {
                         // For a database record, the instance is taken from two more levels up
                         // only when that element is named instance; otherwise the ref stays
                         // unchanged.
-                        database = snaphot.FirstChild.InnerText;
-                        XmlNode snaphot2 = snaphot.ParentNode.ParentNode;
-                        string nodename = snaphot2.Name;
+                        database = recordNode.FirstChild.InnerText;
+                        XmlNode instanceNode = recordNode.ParentNode.ParentNode;
+                        string nodename = instanceNode.Name;
                         if (nodename.Equals("instance", StringComparison.OrdinalIgnoreCase))
                         {
-                            instance = snaphot2.FirstChild.InnerText;
+                            instance = instanceNode.FirstChild.InnerText;
                         }
                     }
                     else if (returnStr.Equals("instance", StringComparison.OrdinalIgnoreCase))
                     {
-                        instance = snaphot.FirstChild.InnerText;
+                        instance = recordNode.FirstChild.InnerText;
                     }
 
                     Logger.Write(log, "Type: " + returnStr);
@@ -767,9 +767,9 @@ namespace rmsql.Helper
         {
             vcdbaPSlib.RmSqlObject rmSqlObject = null; 
             bool retVal;
-            Logger.Write(log, "<<PreRunCheck>>", 0);
-            Logger.Write(log, "\nPerforming environment check. Please wait...\n\n", 1);
-            Logger.Write(log, "Agent Running Checking...", 0);
+            Logger.Write(log, "<<PreRunCheck>>", Logger.LevelTraceOnly);
+            Logger.Write(log, "\nPerforming environment check. Please wait...\n\n", Logger.LevelFull);
+            Logger.Write(log, "Agent Running Checking...", Logger.LevelTraceOnly);
 
             RmsShared.CreateRmSqlObject(targetserver, ref rmSqlObject);
 
@@ -777,8 +777,8 @@ namespace rmsql.Helper
             retVal = rmSqlObject.IsServiceRunning(targetserver, "", "", "RMSQLAgent");
             if (retVal == false)
             {
-                Logger.Write(log, "Agent Running Checking...FAILED\n", 1);
-                Logger.Write(log, "The Recovery Manager for SQL service is not running on server [" + targetserver + "]", 1);
+                Logger.Write(log, "Agent Running Checking...FAILED\n", Logger.LevelFull);
+                Logger.Write(log, "The Recovery Manager for SQL service is not running on server [" + targetserver + "]", Logger.LevelFull);
                 return false;
             }
             Logger.Write(log, "PASSED!!\n");
@@ -787,8 +787,8 @@ namespace rmsql.Helper
             Logger.Write(log, "Recovery Manager license Checking...");
             if (InServ.checklicense(productName) == false)
             {
-                Logger.Write(log, "Recovery Manager license Checking...FAILED!!\n", 1);
-                Logger.Write(log, "Couldn't determine the license requirement for Recovery Manager SQL from ZENTETRA InServ Storage.\n", 1);
+                Logger.Write(log, "Recovery Manager license Checking...FAILED!!\n", Logger.LevelFull);
+                Logger.Write(log, "Couldn't determine the license requirement for Recovery Manager SQL from ZENTETRA InServ Storage.\n", Logger.LevelFull);
                 return false;
             }
             Logger.Write(log, "PASSED!!\n");
@@ -800,8 +800,8 @@ namespace rmsql.Helper
             string remoteport = (string)Registry.GetValue(RegProdKeyFull, "PortNo", null);
             if (rmSqlObject.Checkport(remoteport) == false)
             {
-                Logger.Write(log, "Ports Checking...FAILED!!\n", 1);
-                Logger.Write(log, "The local port and remote port are not the same ", 1);
+                Logger.Write(log, "Ports Checking...FAILED!!\n", Logger.LevelFull);
+                Logger.Write(log, "The local port and remote port are not the same ", Logger.LevelFull);
                 return false;
             }
             Logger.Write(log, "PASSED!!\n");
@@ -815,8 +815,8 @@ namespace rmsql.Helper
                 int jobrun = rmSqlObject.CheckJobRunning();
                 if (jobrun != 0)
                 {
-                    Logger.Write(log, "Job Running Checking...FAILED!!\n", 1);
-                    Logger.Write(log, "Another RM job(s) is currently running at " + targetserver, 1);
+                    Logger.Write(log, "Job Running Checking...FAILED!!\n", Logger.LevelFull);
+                    Logger.Write(log, "Another RM job(s) is currently running at " + targetserver, Logger.LevelFull);
                     return false;
                 }
             }
@@ -832,9 +832,9 @@ namespace rmsql.Helper
                 
                 if (!Smo.SMOSqlAccessCheck(log, virtualserver, instance, database,"",""))
                 {
-                    Logger.Write(log, "SQL Server Security Checking...FAILED!!\n", 1);
+                    Logger.Write(log, "SQL Server Security Checking...FAILED!!\n", Logger.LevelFull);
                     Logger.Write(log, userid.Name + " doesn't have access to SQL Server [" + SQLServerName + "]\n" +
-                        "\nUnable to access instance [" + instance + "] under server [" + virtualserver + "]\n", 1);
+                        "\nUnable to access instance [" + instance + "] under server [" + virtualserver + "]\n", Logger.LevelFull);
                     return false;
                 }
                 Logger.Write(log, "PASSED!!\n");
@@ -871,7 +871,7 @@ namespace rmsql.Helper
         {
             uint numOfVC = 0, CurrentVCno = 0;
             int noMount = 0;
-            uint numOfVCDatabase = 0, numOfVCNewYorkDatabase = 0;
+            uint numOfVCDatabase = 0, numOfVCInstance = 0;
             bool isRemovable = false;
             RmUtilsObject rmUtilsObj = null;
             string mountedServer;
@@ -886,7 +886,7 @@ namespace rmsql.Helper
 
             //get the policy for this node
             RmsShared.CreateRmUtilsObject(repositoryServer, ref rmUtilsObj);
-            rmUtilsObj.QueryVirtualCopyPolicy(virtualserver, instance, ref numOfVCDatabase, ref numOfVCNewYorkDatabase, ref isRemovable, ref expiration);
+            rmUtilsObj.QueryVirtualCopyPolicy(virtualserver, instance, ref numOfVCDatabase, ref numOfVCInstance, ref isRemovable, ref expiration);
 
             //if expiration is set apply it
             if (expiration != 0)
@@ -897,7 +897,7 @@ namespace rmsql.Helper
 
             // An empty database selects the instance-level limit; otherwise the database-level
             // limit applies.
-            numOfVC = database.Equals("") ? numOfVCNewYorkDatabase : numOfVCDatabase;
+            numOfVC = database.Equals("") ? numOfVCInstance : numOfVCDatabase;
 
             Logger.Write(log, "\nCurrentVCno :" + CurrentVCno + " noVC: " + numOfVC + " removable " + (isRemovable == true ? "true" : "false"));
 
@@ -914,7 +914,7 @@ namespace rmsql.Helper
                 {
                     string ERRMSG = "\nThe number of virtual copies on your server [" + repositoryServer + "] has reached its policy limit.\n" +
                                           "And your option for removing the oldest virtual copy is NOT selected.\n\n";
-                    Logger.Write(log, ERRMSG + LIMITREACHED, 1);
+                    Logger.Write(log, ERRMSG + LIMITREACHED, Logger.LevelFull);
                     return 1;
                 }
 
@@ -924,7 +924,7 @@ namespace rmsql.Helper
                 {
                     string ERRMSG = "The Virtual Copy [" + oldest + "] is mounted at [" + mountedServer + "].\n\n" + "The number of virtual copies on your server [" + repositoryServer + "] has reached its policy limit.\n" +
                         "On the server, your option for removing the oldest virtual copy is selected.\nHowever, because the server's oldest virtual copy was mounted, we were NOT able to remove it.\n\n";
-                    Logger.Write(log, ERRMSG + LIMITREACHED, 1);
+                    Logger.Write(log, ERRMSG + LIMITREACHED, Logger.LevelFull);
                     return 1;
                 }
                 shouldRemoveVC = true;
@@ -937,7 +937,7 @@ namespace rmsql.Helper
         {
             uint numOfVC = 0, CurrentVCno = 0;
             int noMount = 0;
-            uint numOfVCDatabase = 0, numOfVCNewYorkDatabase = 0;
+            uint numOfVCDatabase = 0, numOfVCInstance = 0;
             uint expiration = 0;
             bool isRemovable = false;
             RmUtilsObject rmUtilsObj = null;
@@ -946,8 +946,8 @@ namespace rmsql.Helper
             string repositoryServer = System.Net.Dns.GetHostName().ToUpper();
 
             RmsShared.CreateRmUtilsObject(repositoryServer, ref rmUtilsObj);
-            rmUtilsObj.QueryVirtualCopyPolicy(virtualserver, instance, ref numOfVCDatabase, ref numOfVCNewYorkDatabase, ref isRemovable, ref expiration);
-            numOfVC = database.Equals("") ? numOfVCNewYorkDatabase : numOfVCDatabase;
+            rmUtilsObj.QueryVirtualCopyPolicy(virtualserver, instance, ref numOfVCDatabase, ref numOfVCInstance, ref isRemovable, ref expiration);
+            numOfVC = database.Equals("") ? numOfVCInstance : numOfVCDatabase;
 
             CurrentVCno = (uint)XmlRepository.listsnapshot(virtualserver, instance, database, repositoryServer, ref oldest, log, ref noMount);
             Logger.Write(log, "CurrentVCno :" + CurrentVCno + " noVC: " + numOfVC + " noMount: " + noMount);
@@ -970,36 +970,34 @@ namespace rmsql.Helper
         public static uint CreateVC(string virtualserver, string database, string instance, string physicalHostName, string sqlNetworkName,
             bool copyBackup, bool DisasterRecovery, uint expirationTime, ref string timestamp)
         {
-        	Logger.Write(log, "<<Create>>", 0);
+        	Logger.Write(log, "<<Create>>", Logger.LevelTraceOnly);
 
-        	// This local rcrepository shadows the static repository file name field inside this
-        	// method.
-        	String xmlpath = "", rcrepository = "", AllXml = "";
-            string localpath;
-            string localpath2;
+        	String writerDocPath = "", backupXmlFile = "", AllXml = "";
+            string snapshotInfoPath;
+            string remoteXmlDocPath;
             string xmlcontents;
-            string secondary;
-            string tertiary;
+            string snapshotInfoFile;
+            string writerXmlFile;
             RmSqlObject rmSqlObject = null;
             SQLObject SQLObj = null;
             RmSqlObject rmSqlObject2 = null;
             uint retVal = 0;
-            string xmlpath2;
-            string rcrepository2;
+            string xmlDocPath;
+            string backupDocPath;
 
             if (!database.Equals(""))
             {
-                Logger.Write(log, "\nCreating Virtual Copy for database [" + database + "] ...\n", 1);
+                Logger.Write(log, "\nCreating Virtual Copy for database [" + database + "] ...\n", Logger.LevelFull);
             }
             else
             {
                 if (instance.Equals("") || instance.Equals("(local)"))
                 {
-                    Logger.Write(log, "\nCreating Virtual Copy for all databases under instance [Default] ...\n", 1);
+                    Logger.Write(log, "\nCreating Virtual Copy for all databases under instance [Default] ...\n", Logger.LevelFull);
                 }
                 else
                 {
-                    Logger.Write(log, "\nCreating Virtual Copy for all databases under instance [" + instance + "] ...\n", 1);
+                    Logger.Write(log, "\nCreating Virtual Copy for all databases under instance [" + instance + "] ...\n", Logger.LevelFull);
                 }
             }
 
@@ -1010,54 +1008,54 @@ namespace rmsql.Helper
             rmSqlObject.CreateVirtualCopy(virtualserver, instance, database, sqlNetworkName, DisasterRecovery, copyBackup, ref timestamp);
 
         	RmsShared.CreateSQLObject(physicalHostName, ref SQLObj);
-            localpath2 = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
-            secondary = timestamp + "_snapshotinfo.xml";
-            localpath = localpath2 + secondary;
+            remoteXmlDocPath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
+            snapshotInfoFile = timestamp + "_snapshotinfo.xml";
+            snapshotInfoPath = remoteXmlDocPath + snapshotInfoFile;
 
-            tertiary = virtualserver.ToUpper() + "_writer_"+ timestamp + ".xml";
-            rcrepository = virtualserver.ToUpper() + "_"+ timestamp + ".xml";
+            writerXmlFile = virtualserver.ToUpper() + "_writer_"+ timestamp + ".xml";
+            backupXmlFile = virtualserver.ToUpper() + "_"+ timestamp + ".xml";
             // start to update repository info for update owner
-            Logger.Write(log, "timestamp from create: " + timestamp + " snapinfoXmlPath " + localpath + "\n");
+            Logger.Write(log, "timestamp from create: " + timestamp + " snapinfoXmlPath " + snapshotInfoPath + "\n");
             XmlDocument xmldoc = new XmlDocument();
-            AllXml = SQLObj.GetXMLPlain(localpath);
-            Logger.Write(log, "Loaded XML " + localpath + " successfully\n");
+            AllXml = SQLObj.GetXMLPlain(snapshotInfoPath);
+            Logger.Write(log, "Loaded XML " + snapshotInfoPath + " successfully\n");
             xmldoc.LoadXml(AllXml);
 
             string xpath = "//Snapshotinfo/SnapshotSet/BackupDocHome";
-            XmlNode node1 = xmldoc.SelectSingleNode(xpath);
+            XmlNode backupDocNode = xmldoc.SelectSingleNode(xpath);
             // SelectSingleNode returns null if the element is missing, and FirstChild then throws;
             // the snapshot info file must contain both home paths.
-            rcrepository2 = node1.FirstChild.Value;
-            Logger.Write(log, "backupdocxml:" + rcrepository2 + "\n");
+            backupDocPath = backupDocNode.FirstChild.Value;
+            Logger.Write(log, "backupdocxml:" + backupDocPath + "\n");
 
             string xpath2 = "//Snapshotinfo/SnapshotSet/WriterDocHome";
-            XmlNode node2 = xmldoc.SelectSingleNode(xpath2);
-            xmlpath = node2.FirstChild.Value;
-            Logger.Write(log, "writer xml:" + xmlpath + "\n");
+            XmlNode writerDocNode = xmldoc.SelectSingleNode(xpath2);
+            writerDocPath = writerDocNode.FirstChild.Value;
+            Logger.Write(log, "writer xml:" + writerDocPath + "\n");
 
             //create the reserve directory and keep the xml documents there
-            xmlpath2 = DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
-            if (!Directory.Exists(xmlpath2))
+            xmlDocPath = DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            if (!Directory.Exists(xmlDocPath))
             {
-                Directory.CreateDirectory(xmlpath2);
+                Directory.CreateDirectory(xmlDocPath);
             }
-            string localclentdataswrstuff = xmlpath2 + "reserve\\";
+            string reservePath = xmlDocPath + "reserve\\";
 
-            if (!Directory.Exists(localclentdataswrstuff))
+            if (!Directory.Exists(reservePath))
             {
-                Directory.CreateDirectory(localclentdataswrstuff);
+                Directory.CreateDirectory(reservePath);
             }
-            Logger.Write(log, "New location will save at " + localclentdataswrstuff + secondary + "\n");
+            Logger.Write(log, "New location will save at " + reservePath + snapshotInfoFile + "\n");
             // The reserve folder holds the XMLs that later CopySnapshotInfoXml, CopyBackupXml and
             // CopyWriterXml read. The source files on the remote host are deleted below, so these
             // copies are what remains.
-            XmlRepository.saveXML(AllXml, localclentdataswrstuff + secondary);
+            XmlRepository.saveXML(AllXml, reservePath + snapshotInfoFile);
 
             //move all vv's.
             ArrayList baseVVs = new ArrayList();
             ArrayList rwVVs = new ArrayList();
             ArrayList roVVs = new ArrayList();
-            XmlRepository.getbaseVVsROsRWs(localclentdataswrstuff + secondary, ref baseVVs, ref rwVVs, ref roVVs, log);
+            XmlRepository.getbaseVVsROsRWs(reservePath + snapshotInfoFile, ref baseVVs, ref rwVVs, ref roVVs, log);
             // Read-only volumes listed in the snapshot info are removed right after creation; only
             // base and read-write volumes are kept.
             for (int i = 0; i < roVVs.Count; i++)
@@ -1076,18 +1074,18 @@ namespace rmsql.Helper
                     InFormCliNet.SetExpirationTime((string)rwVVs[i], expirationTime);
                 }
             }
-            xmlcontents = SQLObj.GetXMLPlain(xmlpath);
-            XmlRepository.saveXMLPlain(xmlcontents, localclentdataswrstuff + tertiary, log);
+            xmlcontents = SQLObj.GetXMLPlain(writerDocPath);
+            XmlRepository.saveXMLPlain(xmlcontents, reservePath + writerXmlFile, log);
 
-            xmlcontents = SQLObj.GetXMLPlain(rcrepository2);
-            XmlRepository.saveXMLPlain(xmlcontents, localclentdataswrstuff + rcrepository, log);
+            xmlcontents = SQLObj.GetXMLPlain(backupDocPath);
+            XmlRepository.saveXMLPlain(xmlcontents, reservePath + backupXmlFile, log);
 
-            Logger.Write(log, "Copying done. creating rmsqlobj", 0);
+            Logger.Write(log, "Copying done. creating rmsqlobj", Logger.LevelTraceOnly);
 
             // The remote copies are deleted only after all three were saved locally.
-            SQLObj.DeleteFile(localpath);
-            SQLObj.DeleteFile(xmlpath);
-            SQLObj.DeleteFile(rcrepository2);
+            SQLObj.DeleteFile(snapshotInfoPath);
+            SQLObj.DeleteFile(writerDocPath);
+            SQLObj.DeleteFile(backupDocPath);
 
             // "0" is recorded when there is no expiry; otherwise the local time string is written.
             string newExp = "0";
@@ -1100,7 +1098,7 @@ namespace rmsql.Helper
             RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmSqlObject2);
             rmSqlObject2.UpdateCreate(virtualserver, instance, database, timestamp, "", newExp, loggedonuserid);
 
-            Logger.Write(log, "Virtual copy [" + timestamp + "] created successfully\n", 1);
+            Logger.Write(log, "Virtual copy [" + timestamp + "] created successfully\n", Logger.LevelFull);
             return retVal;
         }
         
@@ -1128,9 +1126,9 @@ namespace rmsql.Helper
             String localServerPath = DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String cloneserverpath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
 
-            string secondary = timestamp + "_snapshotinfo.xml";
-            String localpath = localServerPath + "reserve\\" + secondary;
-            String clonepath = cloneserverpath + secondary;
+            string fileName = timestamp + "_snapshotinfo.xml";
+            String localpath = localServerPath + "reserve\\" + fileName;
+            String clonepath = cloneserverpath + fileName;
 
             //copy the file
             //first make sure where we are coping is existing
@@ -1145,9 +1143,9 @@ namespace rmsql.Helper
 
             // The virtual server name is not uppercased here, unlike in CreateVC, which saves the
             // file with an uppercased name. This matches only on case-insensitive file systems.
-            string secondary = virtualserver + "_" + timestamp + ".xml";
-            String localpath = localServerPath + "reserve\\" + secondary;
-            String clonepath = cloneserverpath + secondary;
+            string fileName = virtualserver + "_" + timestamp + ".xml";
+            String localpath = localServerPath + "reserve\\" + fileName;
+            String clonepath = cloneserverpath + fileName;
 
             //copy the file
             //first make sure where we are coping is existing
@@ -1160,9 +1158,9 @@ namespace rmsql.Helper
             String localServerPath = DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String cloneserverpath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
 
-            string secondary = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
-            String localpath = localServerPath + "reserve\\" + secondary;
-            String clonepath = cloneserverpath + secondary;
+            string fileName = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
+            String localpath = localServerPath + "reserve\\" + fileName;
+            String clonepath = cloneserverpath + fileName;
 
             //copy the file
             //first make sure where we are coping is existing
@@ -1195,8 +1193,8 @@ namespace rmsql.Helper
         public static void DeleteBackupXml(string timestamp, string virtualserver, SQLObject SQLObj)
         {
             String localServerPath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
-            string secondary = virtualserver + "_" + timestamp + ".xml";
-            String localpath = localServerPath + secondary;
+            string fileName = virtualserver + "_" + timestamp + ".xml";
+            String localpath = localServerPath + fileName;
 
             SQLObj.DeleteFile(localpath);
             return;
@@ -1205,8 +1203,8 @@ namespace rmsql.Helper
         public static void DeleteSnapshotInfoXml(string timestamp, string virtualserver, SQLObject SQLObj)
         {
             String localServerPath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
-            string secondary = timestamp + "_snapshotinfo.xml";
-            String localpath = localServerPath + secondary;
+            string fileName = timestamp + "_snapshotinfo.xml";
+            String localpath = localServerPath + fileName;
 
             SQLObj.DeleteFile(localpath);
             return;
@@ -1215,8 +1213,8 @@ namespace rmsql.Helper
         public static void DeleteWriterXml(string timestamp, string virtualserver, SQLObject SQLObj)
         {
             String localServerPath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
-            string secondary = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
-            String localpath = localServerPath + secondary;
+            string fileName = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
+            String localpath = localServerPath + fileName;
 
             SQLObj.DeleteFile(localpath);
             return;
@@ -1226,13 +1224,11 @@ namespace rmsql.Helper
         {
             String cloneserverpath = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\" + timestamp;
 
-            // Both repository files are deleted; the variable names are swapped relative to their
-            // contents, which has no effect on deletion.
-            string rcrepospath = cloneserverpath + "\\" + virtualserver.ToUpper() + "_" + NBUrepository;
-            string NBUreposclone = cloneserverpath + "\\" + virtualserver.ToUpper() + "_" + rcrepository;
+            string NBUreposclone = cloneserverpath + "\\" + virtualserver.ToUpper() + "_" + NBUrepository;
+            string rcreposclone = cloneserverpath + "\\" + virtualserver.ToUpper() + "_" + rcrepository;
 
-            SQLObj.DeleteFile(rcrepospath);
             SQLObj.DeleteFile(NBUreposclone);
+            SQLObj.DeleteFile(rcreposclone);
             SQLObj.DeleteDir(cloneserverpath);
             return;
         }
@@ -1240,7 +1236,7 @@ namespace rmsql.Helper
         public static uint backupcleanup(SQLObject SQLObj, string timestamp, string virtualserver, string targetserver,
             string database, string instance, bool successful)
         {
-            Logger.Write(log, "<<backupcleanup>>", 0);
+            Logger.Write(log, "<<backupcleanup>>", Logger.LevelTraceOnly);
             string createVC = "", retain = "", mount = "", policy = "", nbuserver = "", nbuschedule = "";
             RmSqlObject rmSqlObject = null;
             uint retVal = 0, policyExp = 0;
@@ -1300,7 +1296,7 @@ namespace rmsql.Helper
                     }
                     else
                     {
-                        Logger.Write(log, "The Virtual Copy " + timestamp + " is not mounted\n", 1);
+                        Logger.Write(log, "The Virtual Copy " + timestamp + " is not mounted\n", Logger.LevelFull);
                     }
                 }
 
@@ -1330,7 +1326,7 @@ namespace rmsql.Helper
                             Logger.Write(log, "Applying policy and removing vcs");
                             if (ApplyPolicyAndRemoveVCs(virtualserver, instance, database) != 0)
                             {
-                                Logger.Write(log, "Failed to remove the old Virtual Copies.", 1);
+                                Logger.Write(log, "Failed to remove the old Virtual Copies.", Logger.LevelFull);
                                 return 1;
                             }
                         }
@@ -1339,7 +1335,7 @@ namespace rmsql.Helper
             }
             catch (Exception e)
             {
-                Logger.Write(log, "Failed to do post backup cleanup, Please do it manually", 1);
+                Logger.Write(log, "Failed to do post backup cleanup, Please do it manually", Logger.LevelFull);
                 throw e;
             }
             finally
@@ -1352,7 +1348,7 @@ namespace rmsql.Helper
                     
                     if (retVal != 0)
                     {
-                        Logger.Write(log, "Error during updating the Repository\n", 1);
+                        Logger.Write(log, "Error during updating the Repository\n", Logger.LevelFull);
                     }
                 }
 
@@ -1393,13 +1389,13 @@ namespace rmsql.Helper
                 }
                 else
                 {
-                    Logger.Write(log, "The input for [-exp] was not in the correct format. Please specify time in the following format: <time>{h|H|d|D}", 1);
+                    Logger.Write(log, "The input for [-exp] was not in the correct format. Please specify time in the following format: <time>{h|H|d|D}", Logger.LevelFull);
                     return 1;
                 }
             }
             catch (Exception)
             {
-                Logger.Write(log, "The input for [-exp] was not in the correct format. Please specify time in numerical format", 1);
+                Logger.Write(log, "The input for [-exp] was not in the correct format. Please specify time in numerical format", Logger.LevelFull);
                 return 1;
             }
 
@@ -1408,7 +1404,7 @@ namespace rmsql.Helper
             // passes.
             if (tmpHours < 0 || tmpHours > 43800)
             {
-                Logger.Write(log, "The value of time must be in the range of 0 - 43,800 hours (1825 days)", 1);
+                Logger.Write(log, "The value of time must be in the range of 0 - 43,800 hours (1825 days)", Logger.LevelFull);
                 return 1;
             }
             else
@@ -1421,7 +1417,7 @@ namespace rmsql.Helper
 
         public static void CheckOwnerName(string timestamp, string server)
         {
-            Logger.Write(log, "<<CheckOwnerName>>", 0);
+            Logger.Write(log, "<<CheckOwnerName>>", Logger.LevelTraceOnly);
             string curPath = DataFilePath + server.ToUpper() + "\\" + server.ToUpper() + "_" + rcrepository;
             if (File.Exists(curPath))
             {
@@ -1494,7 +1490,7 @@ namespace rmsql.Helper
                 // Any version other than "5" is reported as Windows 2008.
                 string winversion = osVersion == "5" ? "Windows 2003" : "Windows 2008";
                 string winversion2 = osVersion2 == "5" ? "Windows 2003" : "Windows 2008";
-                Logger.Write(log, "ERROR: Windows version mismatch. The Backup Server is [" + winversion + "] and the SQL Server is [" + winversion2 + "]\n", 1);
+                Logger.Write(log, "ERROR: Windows version mismatch. The Backup Server is [" + winversion + "] and the SQL Server is [" + winversion2 + "]\n", Logger.LevelFull);
                 return false;
             }
             return true;
