@@ -62,7 +62,7 @@ namespace rmsql.Commands
             string virtualCopySourceHost = "";
             uint returnValue = 0;
 
-            string metadataXMLFileName, logpath;
+            string notifyPath, logpath;
             string includexml = "";
             string includeVCName = "";
             string isBackupped = "";
@@ -71,11 +71,11 @@ namespace rmsql.Commands
             string registryKey = "";
             RegistryKey backupkey;
             string srcbatch = "";
-            string bakupbatch = "";
+            string templateText = "";
             uint retentionLockValue = 0;
             string nbucmd;
             string newbat;
-            string nemetadataTxt ;
+            string nbuLogFile ;
             string errorMessage;
 
             try
@@ -216,7 +216,7 @@ namespace rmsql.Commands
                 //copy bpend_notify.bat and bpstart_notify.bat to host server
 
                 //bpend_notify.bat
-                bakupbatch = "postbackup -r";
+                templateText = "postbackup -r";
 
                 // The end-notify command identifies the server, local host, timestamp and optional
                 // database and instance. The default instance "(local)" is left out.
@@ -229,17 +229,17 @@ namespace rmsql.Commands
                 newbat += " -r ";
 
                 Logger.Write(log, "changing the file");
-                XmlRepository.change(@"newbpend_notify.bat", @"bpend_notify.bat", bakupbatch, newbat, log);
+                XmlRepository.change(@"newbpend_notify.bat", @"bpend_notify.bat", templateText, newbat, log);
                 includexml = XmlRepository.GetXMLPlain(RmsShared.InstallPath + @"bpend_notify.bat", log);
                 Logger.Write(log, "Bpend_notify.bat @" + RmsShared.InstallPath);
 
-                metadataXMLFileName = sqlObject.getDataPath() + virtualserver.ToUpper();
-                Logger.Write(log, "Bpend_notify.bat will locate @" + metadataXMLFileName + @"\bpend_notify.bat");
+                notifyPath = sqlObject.getDataPath() + virtualserver.ToUpper();
+                Logger.Write(log, "Bpend_notify.bat will locate @" + notifyPath + @"\bpend_notify.bat");
 
                 // The notify batch files are written under the data path in a folder named after
                 // the upper-cased server.
-                sqlObject.verifyDir(metadataXMLFileName);
-                sqlObject.saveXMLPlain(includexml, metadataXMLFileName + @"\bpend_notify.bat");
+                sqlObject.verifyDir(notifyPath);
+                sqlObject.saveXMLPlain(includexml, notifyPath + @"\bpend_notify.bat");
 
                 // make the change to bpstart_notify.bat and move it to the host exec directory
 
@@ -253,13 +253,13 @@ namespace rmsql.Commands
                     srcbatch += " -i " + instance;
 
                 // This is the text replaced in the bpstart_notify.bat template.
-                bakupbatch = "2.2.4";
+                templateText = "2.2.4";
                 Logger.Write(log, "changing the file");
-                XmlRepository.change(@"newbpstart_notify.bat", @"bpstart_notify.bat", bakupbatch, srcbatch, log);
+                XmlRepository.change(@"newbpstart_notify.bat", @"bpstart_notify.bat", templateText, srcbatch, log);
                 includexml = XmlRepository.GetXMLPlain(RmsShared.InstallPath + @"bpstart_notify.bat", log);
                 Logger.Write(log, "bpstart_notify.bat @" + RmsShared.InstallPath);
-                Logger.Write(log, "bpstart_notify.bat will locate @" + metadataXMLFileName + @"\bpstart_notify.bat");
-                sqlObject.saveXMLPlain(includexml, metadataXMLFileName + @"\bpstart_notify.bat");
+                Logger.Write(log, "bpstart_notify.bat will locate @" + notifyPath + @"\bpstart_notify.bat");
+                sqlObject.saveXMLPlain(includexml, notifyPath + @"\bpstart_notify.bat");
                 Logger.Write(log, "\nBacking up Virtual Copy [" + timestamp + "]...\n", Logger.LOGGER_INFO);
                 returnValue = rmsqlObject.CreateBackup(virtualserver, instance, database, timestamp, policyname, nbuschedule, nbubkupserver); 
                 includeVCName = sqlObject.getNBUincludesFile();
@@ -295,7 +295,7 @@ namespace rmsql.Commands
                     logpath += instance;
                 }
                 logpath = logpath + "_" + database + "_" + timestamp;
-                nemetadataTxt = RmsShared.InstallPath + @"log\NBUlog\" + logpath + @".log";
+                nbuLogFile = RmsShared.InstallPath + @"log\NBUlog\" + logpath + @".log";
                 
                 if (returnValue == 0)
                 {
@@ -304,7 +304,7 @@ namespace rmsql.Commands
                 else if (returnValue == 23 || returnValue == 1)
                 {
                     Logger.Write(log, "The NBU backup process has started\n", Logger.LOGGER_INFO); ;
-                    Logger.Write(log, "To monitor the backup progress please check log " + nemetadataTxt + " on server [" + targetserver + "]\n", Logger.LOGGER_INFO);
+                    Logger.Write(log, "To monitor the backup progress please check log " + nbuLogFile + " on server [" + targetserver + "]\n", Logger.LOGGER_INFO);
                     returnValue = 0;
                 }
             }

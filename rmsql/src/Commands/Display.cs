@@ -177,7 +177,7 @@ namespace rmsql.Commands
                             string snapVV = "";
                             string rvv = "";
                             string mountPoint = "";
-                            string timeTobeDeleted = "";
+                            string vcTimestamp = "";
                             // A snapshot with no Exposure child is shown as "Available" with an
                             // empty mount point, and DisplayTimestamp then leaves out the Exposure
                             // line.
@@ -188,7 +188,7 @@ namespace rmsql.Commands
                             {
                                 if (snapshotValueNode.Name.Equals("VCTimestamp"))
                                 {
-                                    timeTobeDeleted = snapshotValueNode.FirstChild.Value;
+                                    vcTimestamp = snapshotValueNode.FirstChild.Value;
                                 }
                                 else if (snapshotValueNode.Name.Equals("RCvv"))
                                 {
@@ -217,10 +217,10 @@ namespace rmsql.Commands
 
                             } while ((snapshotValueNode = snapshotValueNode.NextSibling) != null);
                             
-                            displayData.Add(timeTobeDeleted, server, instance, database, mStatus, rvv, snapVV, mountPoint, expirationTime);
+                            displayData.Add(vcTimestamp, server, instance, database, mStatus, rvv, snapVV, mountPoint, expirationTime);
                             // Column widths only grow as rows are added, so they end up fitting
                             // the longest value seen.
-                            displayData.UpdateMaxTimestampLength(timeTobeDeleted.Length);
+                            displayData.UpdateMaxTimestampLength(vcTimestamp.Length);
                             displayData.UpdateMaxMountedStatus(mStatus.Length);
 
                             //reset the mountedStatus to available:

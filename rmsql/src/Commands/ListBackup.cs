@@ -130,7 +130,7 @@ namespace rmsql.Commands
             XmlNode child;
             XmlNode c_node,ip_node;
 			string dbAll = "ALL";
-            string su = "", si = "", strMaster = "",ssvr="",skeyword="",sdir,ts;
+            string vcTimestamp = "", backupTimestamp = "", strMaster = "",ssvr="",skeyword="",sdir,databaseName;
 			
             // The node is advanced before the first test, so the starting name node itself is
             // never checked.
@@ -149,11 +149,11 @@ namespace rmsql.Commands
                             {
 								// The database name is the text of the first child of the Database
 								// element. A database with no child there throws.
-								ts = child.FirstChild.FirstChild.Value;
-								Logger.Write(log, "database is :" + ts, Logger.LevelTraceOnly);
+								databaseName = child.FirstChild.FirstChild.Value;
+								Logger.Write(log, "database is :" + databaseName, Logger.LevelTraceOnly);
                                 // An empty -d matches every database, and a name compares without
                                 // regard to case.
-                                if (dbname.Equals("") || dbname.ToLower().Equals(ts.ToLower()))
+                                if (dbname.Equals("") || dbname.ToLower().Equals(databaseName.ToLower()))
                                 {
                                     // get snapshot tag
                                     ip_node = child.FirstChild.NextSibling;
@@ -178,22 +178,22 @@ namespace rmsql.Commands
 													// Progress".
 													if (timestamp_orig.Equals(""))
 													{
-														su="";
-														si = "";
+														vcTimestamp="";
+														backupTimestamp = "";
 														
-														su += c_node.FirstChild.Value;
+														vcTimestamp += c_node.FirstChild.Value;
 														
-														si = "In Progress";
+														backupTimestamp = "In Progress";
 														
 														if (c_node.NextSibling != null)
 														{
-															si = c_node.NextSibling.NextSibling.FirstChild.Value;	
+															backupTimestamp = c_node.NextSibling.NextSibling.FirstChild.Value;	
 														}
 	   
 														// The column widths match TitleRow in NBU_display,
 														// so the rows line up under the headings.
 														string SnapshotRow = "{0,-14}{1,-24}{2,-16}{3,-18}{4,-17}\n";
-														strMaster = String.Format(SnapshotRow, su, si, server, instance, ts);
+														strMaster = String.Format(SnapshotRow, vcTimestamp, backupTimestamp, server, instance, databaseName);
 														Logger.Write(log, strMaster, Logger.LevelFull);
 														count+=1;
             
@@ -211,13 +211,13 @@ namespace rmsql.Commands
 														{
 														    if (tp_node.Name.Equals("VCTimestamp"))
 														    {
-															    su = tp_node.FirstChild.Value;
+															    vcTimestamp = tp_node.FirstChild.Value;
 														    }
 														    else if (tp_node.Name.Equals("BackupTimestamp"))
 														    {
-															    si = tp_node.FirstChild.Value;
+															    backupTimestamp = tp_node.FirstChild.Value;
 															    string SnapshotRow = "{0,-14}{1,-24}{2,-16}{3,-18}{4,-17}\n";
-															    strMaster = String.Format(SnapshotRow, su, si, server, instance, ts);
+															    strMaster = String.Format(SnapshotRow, vcTimestamp, backupTimestamp, server, instance, databaseName);
 															    Logger.Write(log, strMaster, Logger.LevelFull);
 															    count+=1;
         
@@ -278,20 +278,20 @@ namespace rmsql.Commands
                     {
                         if (timestamp_orig.Equals(""))
 						{
-							su="";
-							si = "";
+							vcTimestamp="";
+							backupTimestamp = "";
 							
-							su += c_node.FirstChild.Value;
+							vcTimestamp += c_node.FirstChild.Value;
 							
-							si = "In Progress";
+							backupTimestamp = "In Progress";
 							
 							if (c_node.NextSibling != null)
 							{
-								si = c_node.NextSibling.NextSibling.FirstChild.Value;	
+								backupTimestamp = c_node.NextSibling.NextSibling.FirstChild.Value;	
 							}
 	   
 							string SnapshotRow = "{0,-14}{1,-24}{2,-16}{3,-18}{4,-17}\n";
-							strMaster = String.Format(SnapshotRow, su, si, server, instance, dbAll);
+							strMaster = String.Format(SnapshotRow, vcTimestamp, backupTimestamp, server, instance, dbAll);
 							Logger.Write(log, strMaster, Logger.LevelFull);
 							count+=1;
             
@@ -306,13 +306,13 @@ namespace rmsql.Commands
 							{
 								if (tp_node.Name.Equals("VCTimestamp"))
 								{
-									su = tp_node.FirstChild.Value;
+									vcTimestamp = tp_node.FirstChild.Value;
 								}
 								else if (tp_node.Name.Equals("BackupTimestamp"))
 								{
-									si = tp_node.FirstChild.Value;
+									backupTimestamp = tp_node.FirstChild.Value;
 									string SnapshotRow = "{0,-14}{1,-24}{2,-16}{3,-18}{4,-17}\n";
-									strMaster = String.Format(SnapshotRow, su, si, server, instance, dbAll);
+									strMaster = String.Format(SnapshotRow, vcTimestamp, backupTimestamp, server, instance, dbAll);
 									Logger.Write(log, strMaster, Logger.LevelFull);
 									count+=1;
         

@@ -164,19 +164,19 @@ namespace rmsql.Commands
 				
 				// Defaults to 120 seconds between sync checks. The -w value is read in seconds, so
 				// 30 gives 30000 ms.
-				int waitMeltTimeInMilliseconds = 120000;
+				int waitTimeInMilliseconds = 120000;
 				
 				if (waittime != "")
 				{
-					if (!Int32.TryParse(waittime, out waitMeltTimeInMilliseconds) || waitMeltTimeInMilliseconds < 0 || waitMeltTimeInMilliseconds > Int32.MaxValue / 1000)
+					if (!Int32.TryParse(waittime, out waitTimeInMilliseconds) || waitTimeInMilliseconds < 0 || waitTimeInMilliseconds > Int32.MaxValue / 1000)
 						throw new RmException("The wait time [-w] must be a number of seconds", 1);
-					waitMeltTimeInMilliseconds = waitMeltTimeInMilliseconds*1000;
+					waitTimeInMilliseconds = waitTimeInMilliseconds*1000;
 				}
 				
 				// Wait so that melt is finished and VVs are synced.
 				do
 				{
-					Thread.Sleep(waitMeltTimeInMilliseconds);
+					Thread.Sleep(waitTimeInMilliseconds);
 					
 				}while(!rcutil.AreRcGroupVVsSynced(rcgroup));
 

@@ -288,9 +288,9 @@ namespace rmsql.Commands
 
                     if (Smo.GetClusterDrives(log, virtualserver, instance, ref mediaArray))
                     {
-                        string perferedClusterDrive = alterLocation.Substring(0, 2).ToUpper();
+                        string preferredClusterDrive = alterLocation.Substring(0, 2).ToUpper();
 
-                        if (Array.IndexOf(mediaArray, perferedClusterDrive) == -1)
+                        if (Array.IndexOf(mediaArray, preferredClusterDrive) == -1)
                         {
                             Logger.Write(log, "ERROR: The alternate path doesn't belong to any of the SQL cluster media.\nRestore cannot continue.\n", eSeverity.error);
                             return 1;
@@ -367,12 +367,12 @@ namespace rmsql.Commands
                 Logger.Write(log, "Exception: " + e.ToString(), eSeverity.info);
                 // Codes that have all bits of 0xC1040000 set are shown as "RMS" plus the low 16
                 // bits, for example 0xC1040005 becomes RMS5. Other codes are shown in hex.
-                string m = "0x" + String.Format("{0:X}", e.ErrorCode);
+                string errCodeStr = "0x" + String.Format("{0:X}", e.ErrorCode);
                 if ((e.ErrorCode & 0xC1040000) == 0xC1040000)
                 {
-                    m = "RMS" + (e.ErrorCode & 0x0000FFFF);
+                    errCodeStr = "RMS" + (e.ErrorCode & 0x0000FFFF);
                 }
-                Logger.Write(log, m + ": ERROR: " + e.Message +"\n", eSeverity.error);
+                Logger.Write(log, errCodeStr + ": ERROR: " + e.Message +"\n", eSeverity.error);
                 rc = e.ErrorCode;
             }
             return rc;
@@ -384,9 +384,9 @@ namespace rmsql.Commands
         /// </summary>
         uint RestoreVolume()
         {
-            string msg;
-            string cloneguid = "";
-            int mounted = 0;
+            string mountedServer;
+            string snapinstance = "";
+            int sizeOfarray = 0;
             RmSqlObject rmsql = null;
             uint rc = 0;
 
@@ -422,11 +422,11 @@ namespace rmsql.Commands
 
             Logger.Write(log, "\nPerforming Volume Restore for [" + timestamp + "] ...\n", eSeverity.error);
 
-            string mountserver = "";
-            msg = XmlRepository.MountServer(timestamp, virtualserver, System.Net.Dns.GetHostName().ToUpper(), ref cloneguid, ref mountserver, log, ref mounted);
-            // An empty message means the snapshot isn't mounted. A mounted snapshot blocks the
+            string snapdatabase = "";
+            mountedServer = XmlRepository.MountServer(timestamp, virtualserver, System.Net.Dns.GetHostName().ToUpper(), ref snapinstance, ref snapdatabase, log, ref sizeOfarray);
+            // An empty server name means the snapshot isn't mounted. A mounted snapshot blocks the
             // volume revert.
-            if (msg.Equals(""))
+            if (mountedServer.Equals(""))
             {
                 Logger.Write(log, "This snapshot is NOT mounted. Continue", eSeverity.info);
             }
@@ -591,11 +591,11 @@ namespace rmsql.Commands
             }
 
             String nbuxmlfilename = virtualserver.ToUpper() + "_SQLNBUBackupRepository.xml";
-            String sguidPath = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\";
-            String nbufilepath = sguidPath + nbuxmlfilename;
+            String serverPath = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\";
+            String nbufilepath = serverPath + nbuxmlfilename;
             if (!File.Exists(nbufilepath))
             {
-                Logger.Write(log, "NBU repository file cannot be found: " + sguidPath + virtualserver.ToUpper() + "\n", eSeverity.error);
+                Logger.Write(log, "NBU repository file cannot be found: " + serverPath + virtualserver.ToUpper() + "\n", eSeverity.error);
                 return 1;
             }
 
@@ -603,8 +603,8 @@ namespace rmsql.Commands
             // presumably where the media restore reads it.
             SQLObj.verifyDir(SQLObj.getDataPath() + virtualserver.ToUpper());
 
-            string nborepoDoc = XmlRepository.GetXMLPlain(sguidPath + nbuxmlfilename, log);
-            Logger.Write(log, "NBU repository document xml @" + sguidPath, eSeverity.info);
+            string nborepoDoc = XmlRepository.GetXMLPlain(serverPath + nbuxmlfilename, log);
+            Logger.Write(log, "NBU repository document xml @" + serverPath, eSeverity.info);
             Logger.Write(log, "NBU repository document xml will locate @" + SQLObj.getDataPath() + "\\" + virtualserver.ToUpper() + nbuxmlfilename, eSeverity.info);
             
             SQLObj.saveXMLPlain(nborepoDoc, SQLObj.getDataPath() + virtualserver.ToUpper() + "\\" + nbuxmlfilename);

@@ -110,7 +110,7 @@ namespace rmsql.Commands
             }
 		   
 			 // create RmUtilsObject object which is used to connect to RmUtils.CLI.Net.dll
-            RmUtilsObject m_rmUtils = null;
+            RmUtilsObject rmUtils = null;
             UInt32 policyDbVCs = 0;
             UInt32 policyInstVCs = 0;
             UInt32 policyExpiration = 0;
@@ -119,8 +119,8 @@ namespace rmsql.Commands
 
             // Connects through the local host name, upper-cased, to read the global copy policy
             // for this server and instance.
-            RmsShared.CreateRmUtilsObject(System.Net.Dns.GetHostName().ToUpper(), ref m_rmUtils);
-            m_rmUtils.QueryVirtualCopyPolicy(virtualserver, instance, ref policyDbVCs, ref policyInstVCs, ref policyRemoveVC, ref policyExpiration);
+            RmsShared.CreateRmUtilsObject(System.Net.Dns.GetHostName().ToUpper(), ref rmUtils);
+            rmUtils.QueryVirtualCopyPolicy(virtualserver, instance, ref policyDbVCs, ref policyInstVCs, ref policyRemoveVC, ref policyExpiration);
 
 			// Under a numeric global policy the command is refused before any expiration is
 			// changed.
@@ -172,11 +172,11 @@ namespace rmsql.Commands
                 if (expirationTime != 0)
                     expirationDate = vcTimeStamp.ToString();
 
-                RmSqlObject dbRmSql = null;
-                RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref dbRmSql);
+                RmSqlObject rmSqlObject = null;
+                RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmSqlObject);
 
 				// The repository record is written only after every array call has succeeded.
-				RetVal = dbRmSql.UpdateCreate(virtualserver,
+				RetVal = rmSqlObject.UpdateCreate(virtualserver,
 								instance,
 								database,
 								timestamp,

@@ -53,9 +53,9 @@ namespace rmsql.Commands
             uint ret = 0;
             bool diff = false;
             string mountserver = "";
-            string prefermount = "";
-            int mode = 0;
-            string serverType = "";
+            string snapinstance = "";
+            int sizeOfarray = 0;
+            string snapdatabase = "";
             try
             {
                 ret = RmsShared.ValidateServer(virtualserver);
@@ -66,7 +66,7 @@ namespace rmsql.Commands
                 // An empty result means the repository has no mount recorded for this timestamp;
                 // that case is reported as user error instead of attempting an unmount.
                 mountserver = XmlRepository.MountServer(timestamp, virtualserver, System.Net.Dns.GetHostName().ToUpper(),
-                                                           ref prefermount, ref serverType, log, ref mode);
+                                                           ref snapinstance, ref snapdatabase, log, ref sizeOfarray);
                 if (mountserver.Equals(""))
                 {
                     Logger.Write(log, "The Virtual Copy " + timestamp + " is not mounted\n", Logger.RMSAction.TUI_Error);
