@@ -51,13 +51,11 @@ public class CVcdbaDirectory
 	/// </summary>
 	public bool DeleteFamilyIfOnlyChild()
 	{
-		DirectoryInfo parent = null;
 		bool hasSiblings;
 		bool hasFiles;
 		FileInfo[] dirFiles;
-		DirectoryInfo[] childDirs = null;
-		dirFiles = null;
-		parent = this.m_di.Parent;
+		DirectoryInfo[] childDirs;
+		DirectoryInfo parent = this.m_di.Parent;
 		if (parent != null)
 		{
 			hasFiles = false;
@@ -92,8 +90,7 @@ public class CVcdbaDirectory
 		{
 			this.m_di.Delete(true);
 		}
-		bool result = true;
-		return result;
+		return true;
 	}
 
 	public void Dispose()

@@ -16,7 +16,7 @@ namespace std
 /// <summary>
 /// The native runtime calls that the string marshalling uses.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeRuntime
 {
     public static void* malloc(uint size)
     {
