@@ -36,8 +36,8 @@ namespace vcdbaPSlib
             Console.WriteLine(String.IsNullOrEmpty(sysdrive)?"doesn't exist":sysdrive);
             #endregion
             #region log file 
-            string rm_reg = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "LogFilePath", null);
-            remotelog = rm_reg + "rmsql_remote.log";
+            string logPath = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "LogFilePath", null);
+            remotelog = logPath + "rmsql_remote.log";
             #endregion
 
 
@@ -66,9 +66,9 @@ namespace vcdbaPSlib
 
         {
             //set up the command
-            string rm_reg = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", null);
-            rm_reg = rm_reg.Remove(rm_reg.Length - 4);
-            string tmpPath = rm_reg + @"goodies\temp\";
+            string rmPath = (string)Registry.GetValue(GlobalKeys.RegProdKeyFull, "InstallPath", null);
+            rmPath = rmPath.Remove(rmPath.Length - 4);
+            string tmpPath = rmPath + @"goodies\temp\";
             // Mono reads a backslash in the arguments as an escape, so the folder is passed with '/'.
             string args = "/path=\"" + tmpPath.Replace('\\', '/') + "\"";
             if (System.IO.Directory.Exists(tmpPath))
@@ -78,17 +78,17 @@ namespace vcdbaPSlib
             System.IO.Directory.CreateDirectory(tmpPath);
 
 
-            CreateCLIProcess(args,rm_reg + @"goodies\RMReport.cmd");
+            CreateCLIProcess(args,rmPath + @"goodies\RMReport.cmd");
 
             System.Threading.Thread.Sleep(10000);
             DirectoryInfo di = new DirectoryInfo(tmpPath);
             FileInfo[] files = di.GetFiles();
-            int finalfile = files.Length;
-            if (finalfile == 0)
+            int fileCount = files.Length;
+            if (fileCount == 0)
             {
                 return false;
             }
-            else if (finalfile != 1)
+            else if (fileCount != 1)
             {
                 return false;
             }
@@ -214,9 +214,9 @@ namespace vcdbaPSlib
                 try
                 {
 
-                    int stuff = (int)Registry.GetValue(GlobalKeys.RegProdKeyFull,
+                    int dwordValue = (int)Registry.GetValue(GlobalKeys.RegProdKeyFull,
                          valueName, null);
-                    outValue = stuff.ToString();
+                    outValue = dwordValue.ToString();
 
                 }
                 catch (Exception e) { 
@@ -369,10 +369,10 @@ namespace vcdbaPSlib
         /// </summary>
         /// <param name="content"></param>
         /// <param name="filename"></param>
-        public void saveXMLPlain(string content, string @filename)
+        public void saveXMLPlain(string content, string filename)
         {
 
-            System.IO.FileStream fs = new System.IO.FileStream(@filename, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
+            System.IO.FileStream fs = new System.IO.FileStream(filename, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
             System.IO.StreamWriter writer = new System.IO.StreamWriter(fs);
             writer.Write(content);
             writer.Close();
@@ -384,12 +384,12 @@ namespace vcdbaPSlib
         /// </summary>
         /// <param name="filename"></param>
         /// <returns></returns>
-        public string GetXMLPlain(string @filename)
+        public string GetXMLPlain(string filename)
         {
-            if (System.IO.File.Exists(@filename))
+            if (System.IO.File.Exists(filename))
             {
                 string str;
-                System.IO.StreamReader reader = new System.IO.StreamReader(@filename);
+                System.IO.StreamReader reader = new System.IO.StreamReader(filename);
                 str = reader.ReadToEnd();
 
                 reader.Close();

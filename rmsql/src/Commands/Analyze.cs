@@ -114,10 +114,8 @@ namespace rmsql.Commands
                     }
                     if (sync)
                     {
-                        Dictionary<string, bool>.Enumerator uniqueTimestampEnumerator = removeUniqueTimestamps.GetEnumerator();
-                        while (uniqueTimestampEnumerator.MoveNext())
+                        foreach (string virtualCopyTimestamp in removeUniqueTimestamps.Keys)
                         {
-                            string virtualCopyTimestamp = uniqueTimestampEnumerator.Current.Key;
                             // The instance and database arguments are passed as empty strings
                             // here, whatever was set in the fields.
                             RmsShared.RemoveClean(virtualCopyTimestamp, virtualserver, "", "");

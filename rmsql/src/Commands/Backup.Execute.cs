@@ -65,7 +65,7 @@ namespace rmsql.Commands
             string notifyPath, logpath;
             string includexml = "";
             string includeVCName = "";
-            string isBackupped = "";
+            string nbuModel = "";
             bool createVC = false;
             bool mount = false;
             string registryKey = "";
@@ -137,8 +137,8 @@ namespace rmsql.Commands
 				//validating RLV if specified.
                 if (!timestamp.Equals(""))
                 {
-                    bool isRetLocked = true;
-                    returnValue = RmsShared.ValidateTimestamp(virtualserver, instance, database, timestamp, isRetLocked);
+                    bool useRCRepository = true;
+                    returnValue = RmsShared.ValidateTimestamp(virtualserver, instance, database, timestamp, useRCRepository);
                     if (returnValue != 0)
                     {
                         return returnValue;
@@ -263,10 +263,10 @@ namespace rmsql.Commands
                 Logger.Write(log, "\nBacking up Virtual Copy [" + timestamp + "]...\n", Logger.LOGGER_INFO);
                 returnValue = rmsqlObject.CreateBackup(virtualserver, instance, database, timestamp, policyname, nbuschedule, nbubkupserver); 
                 includeVCName = sqlObject.getNBUincludesFile();
-                isBackupped = sqlObject.isNBUinstalled();
+                nbuModel = sqlObject.isNBUinstalled();
                 // Client installs keep the include list at <dir><policy>.inc, others at
                 // <dir><policy>\includes.
-                if (isBackupped.Contains("Client"))
+                if (nbuModel.Contains("Client"))
                 {
                     includeVCName = includeVCName + policyname + @".inc";
                 }

@@ -520,14 +520,11 @@ namespace rmsql.Commands
                                                         "--------------", "---------------");
                 Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
 
-                using (HashSet<VcInfo>.Enumerator it = this.displayData.GetEnumerator())
+                foreach (VcInfo vc in this.displayData)
                 {
-                    while (it.MoveNext())
-                    {
-                        titlename = string.Format(StrFormat, it.Current.timestamp, it.Current.serverName, it.Current.InstanceName, it.Current.database,
-                                                            it.Current.mountedStatus, it.Current.expirationTime);
-                        Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
-                    }
+                    titlename = string.Format(StrFormat, vc.timestamp, vc.serverName, vc.InstanceName, vc.database,
+                                                        vc.mountedStatus, vc.expirationTime);
+                    Logger.Write(log, titlename, Logger.ERR_LEVEL_INFO_UI);
                 }
                 Logger.Write(log, "\n", Logger.ERR_LEVEL_INFO_UI);
                 if (displayData.Count == 1)
@@ -549,27 +546,24 @@ namespace rmsql.Commands
             private void DisplayTimestamp(string log)
             {
                 bool found = false;
-                using (HashSet<VcInfo>.Enumerator it = this.displayData.GetEnumerator())
+                foreach (VcInfo vc in this.displayData)
                 {
-                    while (it.MoveNext())
+                    // Matching is exact and case-sensitive. Every row with this timestamp is
+                    // printed, so the same timestamp under several databases prints several
+                    // blocks.
+                    if (vc.timestamp.Equals(this.timestampDisplay))
                     {
-                        // Matching is exact and case-sensitive. Every row with this timestamp is
-                        // printed, so the same timestamp under several databases prints several
-                        // blocks.
-                        if (it.Current.timestamp.Equals(this.timestampDisplay))
+                        Logger.Write(log, "\n    - OriginalVolumeName: " + vc.OriginalVolumeName, Logger.ERR_LEVEL_INFO_UI);
+                        Logger.Write(log, "\n    - Snapshot: " + vc.Snapshotvv, Logger.ERR_LEVEL_INFO_UI);
+                        Logger.Write(log, "\n    - ExpirationTime: " + vc.expirationTime, Logger.ERR_LEVEL_INFO_UI);
+                        Logger.Write(log, "\n    - VCTimestamp: " + vc.timestamp, Logger.ERR_LEVEL_INFO_UI);
+                        if (!vc.mountPoint.Equals(""))
                         {
-                            Logger.Write(log, "\n    - OriginalVolumeName: " + it.Current.OriginalVolumeName, Logger.ERR_LEVEL_INFO_UI);
-                            Logger.Write(log, "\n    - Snapshot: " + it.Current.Snapshotvv, Logger.ERR_LEVEL_INFO_UI);
-                            Logger.Write(log, "\n    - ExpirationTime: " + it.Current.expirationTime, Logger.ERR_LEVEL_INFO_UI);
-                            Logger.Write(log, "\n    - VCTimestamp: " + it.Current.timestamp, Logger.ERR_LEVEL_INFO_UI);
-                            if (!it.Current.mountPoint.Equals(""))
-                            {
-                                Logger.Write(log, "\n    - Exposure: " + it.Current.mountPoint, Logger.ERR_LEVEL_INFO_UI);
-                            }
-
-                            found = true;
-                            Logger.Write(log, "\n    ------------------------------------------------------------\r\n", Logger.ERR_LEVEL_INFO_UI);
+                            Logger.Write(log, "\n    - Exposure: " + vc.mountPoint, Logger.ERR_LEVEL_INFO_UI);
                         }
+
+                        found = true;
+                        Logger.Write(log, "\n    ------------------------------------------------------------\r\n", Logger.ERR_LEVEL_INFO_UI);
                     }
                 }
 
@@ -585,7 +579,7 @@ namespace rmsql.Commands
             {
                 // Set only by SetDisplayTimestamp; the default is false, which gives the table
                 // view.
-                if (displatTimestamp)
+                if (isTimestampDisplay)
                 {
                     DisplayTimestamp(log);
                 }
@@ -642,13 +636,13 @@ namespace rmsql.Commands
             }
 
 
-            private bool displatTimestamp;
+            private bool isTimestampDisplay;
 
             private string timestampDisplay;
 
             public void SetDisplayTimestamp(string _timestamp)
             {
-                this.displatTimestamp = true;
+                this.isTimestampDisplay = true;
                 this.timestampDisplay = _timestamp;
             }
         }

@@ -407,10 +407,9 @@ namespace rmsql.Commands
                     // are compared against its mount point.
                     htDbPaths.Remove(database.ToUpper());
 
-                    IEnumerator en2 = htDbPaths.Values.GetEnumerator();
-                    while(en2.MoveNext())
+                    foreach (object otherPath in htDbPaths.Values)
                     {
-                        string mp = Smo.GetVolumeMountPoint(virtualserver, en2.Current.ToString());
+                        string mp = Smo.GetVolumeMountPoint(virtualserver, otherPath.ToString());
                         if (mp == restoreMountpoint)
                         {
                             Logger.Write(log, "\nRestore location [" + restoreMountpoint + "] contains other SQL databases; Volume restore cannot be performed, try file restore.\n", eSeverity.error);
