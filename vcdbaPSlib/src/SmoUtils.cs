@@ -149,7 +149,7 @@ namespace vcdbaPSlib
             if (!database.Equals(""))
             {
                 // Must convert the passing database to upper case
-                string passingDatabase = database.ToUpper();
+                string databaseUpper = database.ToUpper();
                 Logger.Write(log, "Performing -d validation...\n", MsgLogLevelEnum.DEBUG_MSG);
                 try
                 {
@@ -160,7 +160,7 @@ namespace vcdbaPSlib
                         Database db = dbs[index];
                         Logger.Write(log, index + ") db name: " + db.Name + "\n", MsgLogLevelEnum.DEBUG_MSG);
 
-                        if (passingDatabase.Equals(db.Name.ToUpper()))
+                        if (databaseUpper.Equals(db.Name.ToUpper()))
                         {
                             Logger.Write(log, "Database validated\n", MsgLogLevelEnum.DEBUG_MSG);
                             // If VC is expanded into a database snapshot, the VC will be
@@ -477,10 +477,10 @@ namespace vcdbaPSlib
                         Logger.Write(log, "\nDataFile: " + df.FileName, MsgLogLevelEnum.DEBUG_MSG);
 
                         // assume all the DB have [/dir/a/b/c/MyDB.mdf, /dir/a/b/c/MyDB_1.ndf, /dir/a/b/c/MyDB_2.ndf etc.]
-                        String orgNetDbName = df.FileName;
+                        String orgFileName = df.FileName;
 
                         // get the x:\dir\a\b
-                        String orgDir = Path.GetDirectoryName(orgNetDbName);
+                        String orgDir = Path.GetDirectoryName(orgFileName);
 
                         // check if we have alternate path. if no alt path, orgdir is our assumed path.
                         if (altLocation != "")
@@ -490,19 +490,19 @@ namespace vcdbaPSlib
 
                         // IndexOf > 0 matches the extension anywhere after the first character,
                         // not only at the end. ".ndf" is tested before ".mdf".
-                        if (orgNetDbName.ToLower().IndexOf(SecondaryDbExt) > 0)
+                        if (orgFileName.ToLower().IndexOf(SecondaryDbExt) > 0)
                         {
                             //  orgDir should be X:\dir\d\e\f
                             orgDir = Path.Combine(orgDir, newDbName + "_" + dataFileCount + SecondaryDbExt);
                             dataFileCount++;
                         }
-                        else if (orgNetDbName.ToLower().IndexOf(PrimaryDbExt) > 0)
+                        else if (orgFileName.ToLower().IndexOf(PrimaryDbExt) > 0)
                         {
                             orgDir = Path.Combine(orgDir, newDbName + PrimaryDbExt);
                         }
                         else
                         {
-                            Logger.Write(log, "Ignoring unknown SQL file extension:" + orgNetDbName, MsgLogLevelEnum.DEBUG_MSG);
+                            Logger.Write(log, "Ignoring unknown SQL file extension:" + orgFileName, MsgLogLevelEnum.DEBUG_MSG);
                             continue;
                         }
 
@@ -520,10 +520,10 @@ namespace vcdbaPSlib
                     Logger.Write(log, "\nLogFile: " + lf.FileName, MsgLogLevelEnum.DEBUG_MSG);
        
                     // assume all the log files are same extension [/dir/a/b/c/myLog.ldf]
-                    String orgNetDbName = lf.FileName;
+                    String orgFileName = lf.FileName;
 
                     // get the x:\dir\a\b
-                    String orgDir = Path.GetDirectoryName(orgNetDbName);
+                    String orgDir = Path.GetDirectoryName(orgFileName);
 
                     // check if we have alternate path. if no alt path, orgdir is our assumed path.
                     if (altLocation != "")

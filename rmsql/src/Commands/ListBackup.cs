@@ -362,7 +362,7 @@ namespace rmsql.Commands
             XmlDocument doc = new XmlDocument();
 			doc.LoadXml(xmlcontent);
 
-            string si = "";
+            string instanceName = "";
             int count = 0;
             string title = "";
 			
@@ -390,17 +390,17 @@ namespace rmsql.Commands
 				XmlNode node = xmlNode_lst.Item(i).FirstChild;
 				Logger.Write(log, node.Name, Logger.LevelTraceOnly);
 				 
-				 si = node.FirstChild.Value;
-				 Logger.Write(log, "instance is " + si, Logger.LevelTraceOnly);
+				 instanceName = node.FirstChild.Value;
+				 Logger.Write(log, "instance is " + instanceName, Logger.LevelTraceOnly);
 				  
 				  // Both branches make the same call, and an instance is visited only when its
 				  // name text equals inst, ignoring case. So the default "(local)" matches only an
 				  // entry written as "(local)".
-				  if (instAll && si.Equals(inst,StringComparison.OrdinalIgnoreCase))
+				  if (instAll && instanceName.Equals(inst,StringComparison.OrdinalIgnoreCase))
 				  {
                     	IterateInstanceNode(node, server, inst, dbname, timestamp_orig, ref count, log);                  
 				  }
-				  else if (si.Equals(inst, StringComparison.OrdinalIgnoreCase)) {
+				  else if (instanceName.Equals(inst, StringComparison.OrdinalIgnoreCase)) {
                     	IterateInstanceNode(node, server, inst, dbname, timestamp_orig, ref count, log);
                   }
 				
